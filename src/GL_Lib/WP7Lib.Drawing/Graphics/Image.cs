@@ -1,0 +1,185 @@
+using System;
+using System.IO;
+using Microsoft;
+
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Content;
+using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Input.Touch;
+using Microsoft.Xna.Framework.Audio;
+using Microsoft.Devices.Sensors;
+using Microsoft.Phone.BackgroundAudio;
+using Microsoft.Phone.Net.NetworkInformation;
+using WP7Lib.Lib2D;
+namespace WP7Lib.Drawing
+{
+	public class Image
+	{
+		public static implicit operator Texture2D(Image img) {
+			if(img != null)
+				return img.Texture;
+			return null;
+		}
+	
+		/**
+		 * Native texture support
+		 */
+		public Texture2D Texture = null;
+		
+		public void SetTexture(Texture2D text) {
+			Texture = text;
+		}
+
+        /**
+         * Getting graphics
+         */
+        public Graphics getGraphics() {
+            throw new FunctionNotImplemented(this, "getGraphics");
+        }
+
+		/**
+		 * Static Image object creation
+		 */
+        public static Image createImage(int w, int h)
+        {
+            Image img = new Image();
+            img.SetTexture(new Texture2D(WP7Lib.RalvaTor.GraphicsDevice,w,h));
+            return img;
+        }
+		
+        public static Image createImage(byte[] data, int offset, int length)
+        {
+            Image img = new Image();
+
+            Stream str = new MemoryStream(data, offset, length);
+            Texture2D tex = Microsoft.Xna.Framework.Graphics.Texture2D.FromStream(WP7Lib.RalvaTor.GraphicsDevice, str);
+            img.SetTexture(tex);
+            str.Close();
+            str = null;
+
+            return img;
+        }
+
+        public static Image createImage<T>(T[] data, int offset, int length, int width, int height, GLImageFormat surfaceFormat) where T : struct
+        {
+            Image img = new Image();
+            if (surfaceFormat == GLImageFormat.RGBA4444)
+                img.Texture = new Texture2D(WP7Lib.RalvaTor.GraphicsDevice, width,height, false, SurfaceFormat.Bgra4444);
+            else
+                img.Texture = new Texture2D(WP7Lib.RalvaTor.GraphicsDevice, width,height, false, SurfaceFormat.Color);
+            img.Texture.SetData<T>(data);
+            return img;
+        }
+
+        public static Image createImage(Image img, int x, int y, int w, int h, int flags) {
+            throw new FunctionNotImplemented("createImage");
+        }
+
+        public static Image createRGBImage(int[] data, int w, int h, bool alpha) {
+            Image img = new Image();
+            img.Texture = new Texture2D(WP7Lib.RalvaTor.GraphicsDevice, w,h,false,SurfaceFormat.Color);
+
+            Color[] colData = new Color[w * h];
+            for (int i = 0; i < colData.Length; ++i) {
+                colData[i] = Util.Converter.GetColor(data[i]);
+                if (!alpha)
+                    colData[i].A = 255;
+            }
+            img.Texture.SetData(colData);
+            return img;
+
+ 
+        }
+		/**
+		 * Image management
+		 */
+		public void getRGB( int[] data, int offset, int scanlength, int x, int y, int w, int h) {
+            throw new FunctionNotImplemented("getRGB");
+        }
+        public int getWidth() {
+            if(Texture == null)
+                return 0;
+           return Texture.Width;
+        }
+
+        public int getHeight() {
+            if(Texture == null)
+                return 0;
+            return Texture.Height;
+        }
+
+        
+        
+        /// <summary>
+        /// Frees the image object using a dispose manager and removes all references from this object
+        /// </summary>
+        public void Release()
+        {
+            if (Texture != null)
+            {
+                RalvaTor.RM.Unload(Texture);
+                Texture = null;
+            }
+        }
+		
+		
+        /// <summary>
+        /// Creates an image out of a file.
+        /// </summary>
+        public static Image createImage(System.String filename, bool isBBM)
+        {
+            if (isBBM)
+                return Image.createImageFromBBM(filename);
+            else
+                return Image.createImageFromAsset(filename);
+        }
+        public static Image createImageFromBBM(System.String filename)
+        {
+            WP7Lib.IO.CReadFile cr = new WP7Lib.IO.CReadFile(filename);
+
+            byte[] data = cr.Cache;
+            byte depth = data[0];
+            int width = WP7Lib.Util.Converter.GetShort(data, 1);
+            int height = WP7Lib.Util.Converter.GetShort(data, 3);
+
+            SurfaceFormat imageFormat = SurfaceFormat.Color;
+            if (depth == 16) imageFormat = SurfaceFormat.Color;
+            else if (depth == 2) imageFormat = SurfaceFormat.Bgra4444;
+            else if (depth == 4) imageFormat = SurfaceFormat.Bgra5551;
+            else if (depth == 8) imageFormat = SurfaceFormat.Bgr565;
+            else if (depth == 32) imageFormat = SurfaceFormat.Alpha8;
+            Image image = new Image();
+            image.SetTexture(new Texture2D(WP7Lib.RalvaTor.GraphicsDevice, width, height,false,imageFormat));
+            image.Texture.SetData(data, 5, data.Length - 5);
+
+            cr.Release();
+            cr = null;
+            data = null;
+            return image;
+
+        }
+        public static Image createImageFromAsset(System.String fileName, bool removeExtension = false)
+        {
+            Image image = new Image();
+
+            try
+            {
+                if (removeExtension)
+                    fileName = Path.GetFileNameWithoutExtension(fileName);
+                image.Texture = RalvaTor.RM.Load<Texture2D>(fileName);
+            }
+            catch (Exception)
+            {
+                image = null;
+            }
+
+            return image;
+
+        }
+        public static void DisposeTexture2D(Texture2D tex)
+        {
+            RalvaTor.RM.Unload(tex);
+        }
+	}
+}

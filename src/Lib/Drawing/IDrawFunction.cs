@@ -1,0 +1,7 @@
+namespace WP7Lib.Drawing
+{
+    public interface IDrawFunction
+    {
+        void Draw();
+    }
+}

@@ -1,0 +1,9 @@
+namespace WP7Lib.Sound
+{
+    public enum SoundStatus : byte
+    {
+        Playing,
+        Paused,
+        Stopped
+    }
+}

@@ -1,0 +1,13 @@
+namespace WP7Lib.Sound
+{
+    public enum SoundType : int
+    {
+        Music,
+        Sfx,
+        Voice,
+        Engine,
+        Custom1,
+        Custom2,
+        Custom3
+    }
+}

@@ -1,0 +1,10 @@
+namespace WP7Lib
+{
+    public enum DebugAssertType : byte
+    {
+        Default,
+        ArgumentNull,
+        InvalidOperation,
+        NotSupported
+    }
+}

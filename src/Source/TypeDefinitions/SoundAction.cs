@@ -1,0 +1,19 @@
+namespace WP7Lib.Sound
+{
+    public enum SoundAction: byte
+    {
+        None,
+
+        Stop,
+        StopSfx,
+        StopMusic,
+        StopVoice,
+
+        Pause,
+
+        Resume,
+
+        SetPitch,
+        SetPan
+    }
+}
