@@ -1,6 +1,5 @@
 using System;
 using System.IO.IsolatedStorage;
-using Microsoft.Devices.Sensors;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
@@ -8,11 +7,9 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Input.Touch;
-using WP7Lib.Sensors;
 using WP7Lib.Drawing;
 using WP7Lib;
 using WP7Lib.Lib2D;
-using WP7Lib.Engine;
 using WP7Lib.Util;
 
 namespace WP7Lib.Lib2D

@@ -1192,13 +1192,13 @@ namespace WP7Lib.Lib2D
     private const int PAL_RED_YELLOW = 1;
     private const int PAL_BLUE_CYAN = 2;
     private const int PAL_GREEN = 3;
-    private const int PAL_GREY = 4;
+    public const int PAL_GREY = 4;
     private const int PAL_BLEND_BLACK = 5;
 
     static int record_index = -1;
     static int record_frame = -1;
 
-    const int _operation = 0;
+    static int _operation = 0;
 
     // MIDP 2
     static readonly int[] midp2_flags = { RalvaTor.BS_AFLAG_TRANSFORM_NONE, RalvaTor.BS_AFLAG_TRANSFORM_FLIP_X, RalvaTor.BS_AFLAG_TRANSFORM_FLIP_Y, RalvaTor.BS_AFLAG_TRANSFORM_FLIP_X_Y, RalvaTor.BS_AFLAG_TRANSFORM_ROT_90, RalvaTor.BS_AFLAG_TRANSFORM_ROT_90_FLIP_X, RalvaTor.BS_AFLAG_TRANSFORM_ROT_90_FLIP_Y, RalvaTor.BS_AFLAG_TRANSFORM_ROT_90_FLIP_X_Y };
@@ -1219,7 +1219,7 @@ namespace WP7Lib.Lib2D
 
     const int MODULE_STATE_INIT_MASK = unchecked((int)(MODULE_STATE_MODULE_ID_MASK | MODULE_STATE_PALETTE_MASK));
 
-    public const char k_cCanBreakLine = '|';
+    public static char k_cCanBreakLine = '|';
 
     //-------------------------------
     // Reflection params functions

@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using WP7Lib.Util;
-using Microsoft.Phone.Controls;
 
-using WP7Lib.Lib2D.Util;
 using Vector = Microsoft.Xna.Framework.Vector2;
 using Microsoft.Xna.Framework;
-using WP7Lib.Framework;
 
 namespace WP7Lib.Lib2D
 {
