@@ -911,5 +911,257 @@ namespace WP7Lib.Lib2D
 
             return offset;
         }
+
+        private int LoadFModules_NI(int offset, byte[] file) {
+
+            int nFModules = (short) ((file[offset++] & 0xff) | ((file[offset++] & 0xff) << 8));
+
+            if (RalvaTorConfig.sprite_debugLoading) System.Console.WriteLine("nFModules = " + nFModules);
+
+            if (nFModules > 0) {
+                if (RalvaTorConfig.sprite_useSingleArrayForFMAF) {
+                    _fmodules = new byte[nFModules << 2];
+                    for (int j = 0; j < 4; j++) {
+                        for (int i = 0; i < nFModules; i++) {
+                            _fmodules[(i << 2) + j] = file[offset++];
+                        }
+                    }
+                    return offset;
+                }
+
+                if (RalvaTorConfig.sprite_forceShortIndexForFModules || (RalvaTorConfig.sprite_allowShortIndexForFModules && (_bs_flags & BS_FM_INDEX_SHORT) != 0)) {
+                    _fmodules_id_short = new short[nFModules];
+                } else {
+                    _fmodules_id_byte = new byte[nFModules];
+                }
+
+                if (RalvaTorConfig.sprite_useFMOffShort) {
+                    _fmodules_ox_short = new short[nFModules];
+                    _fmodules_oy_short = new short[nFModules];
+                } else {
+                    _fmodules_ox_byte = new byte[nFModules];
+                    _fmodules_oy_byte = new byte[nFModules];
+                }
+
+                _fmodules_flags = new byte[nFModules];
+
+                if ((RalvaTorConfig.sprite_forceShortIndexForFModules || RalvaTorConfig.sprite_allowShortIndexForFModules) && (_bs_flags & BS_FM_INDEX_SHORT) != 0) {
+                    offset = readArray2Short(file, offset, _fmodules_id_short, 0, nFModules, false, false);
+                } else if (RalvaTorConfig.sprite_forceShortIndexForFModules) {
+                    offset = readArray2Short(file, offset, _fmodules_id_short, 0, nFModules, true, true);
+                } else {
+                    Array.Copy(file, offset, _fmodules_id_byte, 0, nFModules);
+                    offset += nFModules;
+                }
+
+                if (RalvaTorConfig.sprite_useFMOffShort) {
+                    if (RalvaTorConfig.sprite_useBSpriteFlags && (_bs_flags & BS_FM_OFF_SHORT) == 0) {
+                        for (int i = 0; i < nFModules; i++) {
+                            _fmodules_ox_short[i] = (sbyte) file[offset++];
+                        }
+                        for (int i = 0; i < nFModules; i++) {
+                            _fmodules_oy_short[i] = (sbyte) file[offset++];
+                        }
+                    } else {
+                        offset = readArray2Short(file, offset, _fmodules_ox_short, 0, nFModules, false, false);
+                        offset = readArray2Short(file, offset, _fmodules_oy_short, 0, nFModules, false, false);
+                    }
+                } else {
+                    Array.Copy(file, offset, _fmodules_ox_byte, 0, nFModules);
+                    offset += nFModules;
+
+                    Array.Copy(file, offset, _fmodules_oy_byte, 0, nFModules);
+                    offset += nFModules;
+                }
+
+                if (RalvaTorConfig.sprite_useFMPalette) {
+                    if (!RalvaTorConfig.sprite_useBSpriteFlags || (_bs_flags & BS_FM_PALETTE) != 0) {
+                        _fmodules_pal = new byte[nFModules];
+                        Array.Copy(file, offset, _fmodules_pal, 0, nFModules);
+                        offset += nFModules;
+                    }
+                }
+
+                Array.Copy(file, offset, _fmodules_flags, 0, nFModules);
+                offset += nFModules;
+            }
+
+            return offset;
+        }
+
+        private int LoadFrames_NI(int offset, byte[] file) {
+
+            if (RalvaTorConfig.sprite_useFrameRects && (_bs_flags & BS_FRAME_RECTS) != 0) {
+                int nFrames = (short) ((file[offset++] & 0xff) | ((file[offset++] & 0xff) << 8));
+                if ((_bs_flags & BS_FM_OFF_SHORT) == 0) {
+                    _frames_rects = new byte[nFrames << 2];
+                    Array.Copy(file, offset, _frames_rects, 0, nFrames << 2);
+                    offset += (nFrames << 2);
+                } else {
+                    _frames_rects_short = new short[nFrames << 2];
+                    offset = readArray2Short(file, offset, _frames_rects_short, 0, nFrames << 2, false, false);
+                }
+            }
+
+            int nFrames2 = (short) ((file[offset++] & 0xff) | ((file[offset++] & 0xff) << 8));
+
+            if (RalvaTorConfig.sprite_debugLoading) System.Console.WriteLine("nFrames = " + nFrames2);
+
+            if (nFrames2 > 0) {
+                if ((RalvaTorConfig.sprite_forceShortNumOfFModules || RalvaTorConfig.sprite_allowShortNumOfFModules) && (_bs_flags & BS_NFM_SHORT) != 0) {
+                    _frames_nfm_short = new short[nFrames2];
+                    offset = readArray2Short(file, offset, _frames_nfm_short, 0, nFrames2, false, false);
+                } else if (RalvaTorConfig.sprite_forceShortNumOfFModules) {
+                    _frames_nfm_short = new short[nFrames2];
+                    offset = readArray2Short(file, offset, _frames_nfm_short, 0, nFrames2, true, true);
+                } else {
+                    _frames_nfm_byte = new byte[nFrames2];
+                    Array.Copy(file, offset, _frames_nfm_byte, 0, nFrames2);
+                    offset += nFrames2;
+                }
+
+                _frames_fm_start = new short[nFrames2];
+                if (RalvaTorConfig.sprite_alwaysBsNoFmStart) {
+                    short fmStart = 0;
+                    for (int i = 0; i < nFrames2; i++) {
+                        _frames_fm_start[i] = fmStart;
+                        fmStart += (short) GetFModules(i);
+                    }
+                } else {
+                    offset = readArray2Short(file, offset, _frames_fm_start, 0, nFrames2, false, false);
+                }
+
+                if (RalvaTorConfig.sprite_useFrameRects && (_bs_flags & BS_FRAME_RECTS) != 0) {
+                    _frames_rects_start = new short[nFrames2 + 1];
+                    short frectsStart = 0;
+                    for (int i = 0; i < nFrames2; i++) {
+                        _frames_rects_start[i] = frectsStart;
+                        frectsStart += file[offset++];
+                    }
+                    _frames_rects_start[nFrames2] = frectsStart;
+                }
+
+                if (!RalvaTorConfig.sprite_alwaysBsSkipFrameRc && (_bs_flags & BS_SKIP_FRAME_RC) == 0) {
+                    if (RalvaTorConfig.sprite_usePrecomputedFrameRect) {
+                        if ((_bs_flags & BS_FM_OFF_SHORT) == 0) {
+                            _frames_rc = new byte[nFrames2 << 2];
+                            Array.Copy(file, offset, _frames_rc, 0, nFrames2 << 2);
+                            offset += (nFrames2 << 2);
+                        } else {
+                            _frames_rc_short = new short[nFrames2 << 2];
+                            offset = readArray2Short(file, offset, _frames_rc_short, 0, nFrames2 << 2, false, false);
+                        }
+                    } else {
+                        offset += ((_bs_flags & BS_FM_OFF_SHORT) == 0) ? (nFrames2 << 2) : (nFrames2 << 3);
+                    }
+                }
+
+                if (RalvaTorConfig.sprite_useFrameCollRC) {
+                    if (!RalvaTorConfig.sprite_useBSpriteFlags || (_bs_flags & BS_FRAME_COLL_RC) != 0) {
+                        if ((_bs_flags & BS_FM_OFF_SHORT) == 0) {
+                            _frames_col = new byte[nFrames2 << 2];
+                            Array.Copy(file, offset, _frames_col, 0, nFrames2 << 2);
+                            offset += (nFrames2 << 2);
+                        } else {
+                            _frames_col_short = new short[nFrames2 << 2];
+                            offset = readArray2Short(file, offset, _frames_col_short, 0, nFrames2 << 2, false, false);
+                        }
+                    }
+                }
+            }
+
+            return offset;
+        }
+
+        private int LoadAFrames_NI(int offset, byte[] file) {
+
+            int nAFrames = (short) ((file[offset++] & 0xff) | ((file[offset++] & 0xff) << 8));
+
+            if (RalvaTorConfig.sprite_debugLoading) System.Console.WriteLine("nAFrames = " + nAFrames);
+
+            if (nAFrames > 0) {
+                if (RalvaTorConfig.sprite_useSingleArrayForFMAF) {
+                    _aframes = new byte[nAFrames * 5];
+                    for (int j = 0; j < 5; j++) {
+                        for (int i = 0; i < nAFrames; i++) {
+                            _aframes[i * 5 + j] = file[offset++];
+                        }
+                    }
+                    return offset;
+                }
+
+                if ((RalvaTorConfig.sprite_forceShortIndexForAFrames || RalvaTorConfig.sprite_allowShortIndexForAFrames) && (_bs_flags & BS_AF_INDEX_SHORT) != 0) {
+                    _aframes_frame_short = new short[nAFrames];
+                    offset = readArray2Short(file, offset, _aframes_frame_short, 0, nAFrames, false, false);
+                } else if (RalvaTorConfig.sprite_forceShortIndexForAFrames) {
+                    _aframes_frame_short = new short[nAFrames];
+                    offset = readArray2Short(file, offset, _aframes_frame_short, 0, nAFrames, true, true);
+                } else {
+                    _aframes_frame_byte = new byte[nAFrames];
+                    Array.Copy(file, offset, _aframes_frame_byte, 0, nAFrames);
+                    offset += nAFrames;
+                }
+
+                _aframes_time = new byte[nAFrames];
+                Array.Copy(file, offset, _aframes_time, 0, nAFrames);
+                offset += nAFrames;
+
+                if (RalvaTorConfig.sprite_useAfOffShort) {
+                    _aframes_ox_short = new short[nAFrames];
+                    _aframes_oy_short = new short[nAFrames];
+                    bool bByte = RalvaTorConfig.sprite_useBSpriteFlags && (_bs_flags & BS_AF_OFF_SHORT) == 0;
+                    offset = readArray2Short(file, offset, _aframes_ox_short, 0, nAFrames, bByte, bByte);
+                    offset = readArray2Short(file, offset, _aframes_oy_short, 0, nAFrames, bByte, bByte);
+                } else {
+                    _aframes_ox_byte = new byte[nAFrames];
+                    _aframes_oy_byte = new byte[nAFrames];
+                    Array.Copy(file, offset, _aframes_ox_byte, 0, nAFrames);
+                    offset += nAFrames;
+
+                    Array.Copy(file, offset, _aframes_oy_byte, 0, nAFrames);
+                    offset += nAFrames;
+                }
+
+                _aframes_flags = new byte[nAFrames];
+                Array.Copy(file, offset, _aframes_flags, 0, nAFrames);
+                offset += nAFrames;
+            }
+
+            return offset;
+        }
+
+        private int LoadAnims_NI(int offset, byte[] file) {
+
+            int nAnims = (short) ((file[offset++] & 0xff) | ((file[offset++] & 0xff) << 8));
+
+            if (RalvaTorConfig.sprite_debugLoading) System.Console.WriteLine("nAnims = " + nAnims);
+
+            if (nAnims > 0) {
+                if ((RalvaTorConfig.sprite_forceShortNumOfAFrames || RalvaTorConfig.sprite_allowShortNumOfAFrames) && (_bs_flags & BS_NAF_SHORT) != 0) {
+                    _anims_naf_short = new short[nAnims];
+                    offset = readArray2Short(file, offset, _anims_naf_short, 0, nAnims, false, false);
+                } else if (RalvaTorConfig.sprite_forceShortNumOfAFrames) {
+                    _anims_naf_short = new short[nAnims];
+                    offset = readArray2Short(file, offset, _anims_naf_short, 0, nAnims, true, true);
+                } else {
+                    _anims_naf_byte = new byte[nAnims];
+                    Array.Copy(file, offset, _anims_naf_byte, 0, nAnims);
+                    offset += nAnims;
+                }
+
+                _anims_af_start = new short[nAnims];
+                if (RalvaTorConfig.sprite_alwaysBsNoAfStart) {
+                    short afStart = 0;
+                    for (int i = 0; i < nAnims; i++) {
+                        _anims_af_start[i] = afStart;
+                        afStart += (short) GetAFrames(i);
+                    }
+                } else {
+                    offset = readArray2Short(file, offset, _anims_af_start, 0, nAnims, false, false);
+                }
+            }
+
+            return offset;
+        }
     }
 }
