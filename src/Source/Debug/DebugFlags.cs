@@ -5,6 +5,7 @@ namespace WP7Lib
         Default,
         ArgumentNull,
         InvalidOperation,
-        NotSupported
+        NotSupported,
+        Simple
     }
 }

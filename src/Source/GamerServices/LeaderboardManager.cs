@@ -4,7 +4,7 @@ using WP7Lib.Util;
 
 namespace WP7Lib.GamerServices
 {
-    class LeaderboardManager : WP7Lib.Util.Singleton<LeaderboardManager>
+    public class LeaderboardManager : WP7Lib.Util.Singleton<LeaderboardManager>
     {
         bool m_getLeaderboardsStarted;
         private LeaderboardReader m_reader;

@@ -140,7 +140,7 @@ namespace WP7Lib.Sound
         }		
 
         public CSound(SoundEffect se, Song song, int soundId, bool isMusic)
-            : this(se,song,soundId,isMusic ? SoundType.Music : SoundType.FX)
+            : this(se,song,soundId,isMusic ? SoundType.Music : SoundType.Sfx)
         {
         }
 

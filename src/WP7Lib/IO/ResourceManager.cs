@@ -2,7 +2,6 @@ using System;
 using Microsoft.Xna.Framework.Content;
 using System.Collections.Generic;
 using System.Diagnostics;
-using WP7Lib.Debug;
 
 namespace WP7Lib.IO
 {

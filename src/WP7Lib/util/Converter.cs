@@ -21,27 +21,27 @@ namespace WP7Lib.Util
         public static Color GetColor(int color)
         {
             return new Color(
-                (color & 0x000000FF),
-                (color & 0x0000FF00) >> 8,
                 (color & 0x00FF0000) >> 16,
+                (color & 0x0000FF00) >> 8,
+                (color & 0x000000FF),
                 (int)((color & 0xFF000000) >> 24));
         }
 
         public static Color GetColor(int color, int alpha)
         {
             return new Color(
-                (color & 0x000000FF),
-                (color & 0x0000FF00) >> 8,
                 (color & 0x00FF0000) >> 16,
+                (color & 0x0000FF00) >> 8,
+                (color & 0x000000FF),
                 alpha);
         }
 
         public static Color GetColor(uint color)
         {
             return new Color(
-                ((int)color & 0x000000FF),
-                ((int)color & 0x0000FF00) >> 8,
                 ((int)color & 0x00FF0000) >> 16,
+                ((int)color & 0x0000FF00) >> 8,
+                ((int)color & 0x000000FF),
                 (int)((color & 0xFF000000) >> 24));
         }
 

@@ -8,9 +8,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input.Touch;
 using Microsoft.Xna.Framework.Audio;
-using Microsoft.Devices.Sensors;
-using Microsoft.Phone.BackgroundAudio;
-using Microsoft.Phone.Net.NetworkInformation;
 using WP7Lib.Lib2D;
 namespace WP7Lib.Drawing
 {

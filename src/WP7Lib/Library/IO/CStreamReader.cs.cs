@@ -3,7 +3,7 @@ namespace WP7Lib.IO {
     using System;
     using WP7Lib;
 
-    public class CStreamReader {
+    public class CStreamReader : WP7Lib.Sound.ISoundReader {
         
         public const int NO_CACHE = -2;
         public const int FULL_CACHE = -1;

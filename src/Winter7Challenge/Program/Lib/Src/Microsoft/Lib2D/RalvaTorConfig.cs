@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework;
 using WP7Lib.IO;
 using WP7Lib.Lib2D;
-using WP7Lib.Norronor;
 
 namespace WP7Lib
 {
