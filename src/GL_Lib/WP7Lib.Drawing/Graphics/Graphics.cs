@@ -420,5 +420,15 @@ namespace WP7Lib.Lib2D
             img.Texture.Dispose();
         }
         #endregion
+
+        #region Called by ASprite (added with the ASprite pieces)
+        /// <summary>drawRegion on a bare texture, as ASprite's precomputed frames call it.</summary>
+        public void drawRegion(Texture2D src, int x_src, int y_src, int width, int height, int transform, int x_dest, int y_dest, int anchor)
+        {
+            Image img = new Image();
+            img.SetTexture(src);
+            drawRegion(img, x_src, y_src, width, height, transform, x_dest, y_dest, anchor);
+        }
+        #endregion
     }
 }

@@ -142,6 +142,7 @@ namespace WP7Lib
             RalvaTor.GraphicsDevice = GraphicsDevice;
             RalvaTor.Content = Content;
             RalvaTor.RM = RM;
+            RalvaTor.g = m_graphics;
         }
 
         protected override void UnloadContent()
