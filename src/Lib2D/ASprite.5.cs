@@ -241,7 +241,7 @@ namespace WP7Lib.Lib2D
         private static int _customGraphicsClipW;
         private static int _customGraphicsClipH;
 
-        //-------- Global scale (SetGlobalScale)
+        //-------- Global scale: SetGlobalScale stores it; no piece reads it
         private static int ScaleX;
         private static int ScaleY;
 
