@@ -4,6 +4,7 @@ using Microsoft;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Graphics.PackedVector;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input.Touch;
@@ -69,8 +70,24 @@ namespace WP7Lib.Drawing
             return img;
         }
 
+        /// <summary>
+        /// A new image holding the region (x, y, w, h) of img, transformed by flags (Sprite.TRANS_*:
+        /// bit 0 mirrors about the vertical axis, bit 1 about the horizontal one, then bit 2 turns 90 degrees clockwise).
+        /// </summary>
         public static Image createImage(Image img, int x, int y, int w, int h, int flags) {
-            throw new FunctionNotImplemented("createImage");
+            int[] src = new int[w * h];
+            img.getRGB(src, 0, w, x, y, w, h);
+            bool turn = (flags & 4) != 0;
+            int dw = turn ? h : w;
+            int[] dst = new int[w * h];
+            for (int j = 0; j < h; j++) {
+                for (int i = 0; i < w; i++) {
+                    int sx = (flags & 1) != 0 ? w - 1 - i : i;
+                    int sy = (flags & 2) != 0 ? h - 1 - j : j;
+                    dst[turn ? i * dw + (h - 1 - j) : j * dw + i] = src[sy * w + sx];
+                }
+            }
+            return createRGBImage(dst, dw, turn ? w : h, true);
         }
 
         public static Image createRGBImage(int[] data, int w, int h, bool alpha) {
@@ -91,8 +108,31 @@ namespace WP7Lib.Drawing
 		/**
 		 * Image management
 		 */
+		/// <summary>Copies the pixels of (x, y, w, h) as 0xAARRGGBB ints: data[offset + (a - x) + (b - y) * scanlength] = P(a, b).</summary>
 		public void getRGB( int[] data, int offset, int scanlength, int x, int y, int w, int h) {
-            throw new FunctionNotImplemented("getRGB");
+            Rectangle rect = new Rectangle(x, y, w, h);
+            Color[] colors = new Color[w * h];
+            switch (Texture.Format) {
+                case SurfaceFormat.Bgra4444: GetColors<Bgra4444>(rect, colors); break;
+                case SurfaceFormat.Bgra5551: GetColors<Bgra5551>(rect, colors); break;
+                case SurfaceFormat.Bgr565: GetColors<Bgr565>(rect, colors); break;
+                case SurfaceFormat.Alpha8: GetColors<Alpha8>(rect, colors); break;
+                default: Texture.GetData(0, rect, colors, 0, colors.Length); break;
+            }
+            for (int j = 0; j < h; j++) {
+                for (int i = 0; i < w; i++) {
+                    Color c = colors[j * w + i];
+                    data[offset + j * scanlength + i] = (c.A << 24) | (c.R << 16) | (c.G << 8) | c.B;
+                }
+            }
+        }
+
+        private void GetColors<T>(Rectangle rect, Color[] colors) where T : struct, IPackedVector {
+            T[] packed = new T[colors.Length];
+            Texture.GetData(0, rect, packed, 0, packed.Length);
+            for (int i = 0; i < packed.Length; i++) {
+                colors[i] = new Color(packed[i].ToVector4());
+            }
         }
         public int getWidth() {
             if(Texture == null)
