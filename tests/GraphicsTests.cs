@@ -216,12 +216,28 @@ namespace WP7Lib.Tests
             Pixels.Equal(pixels, expected);
         }
 
-        /// <summary>drawArc traces the ellipse inscribed in w + 1 by h + 1, counter-clockwise from 3 o'clock.</summary>
+        /// <summary>Colours carry alpha; a flat outline blends each of its pixels once, as the fill of the same pixels.</summary>
+        [Theory]
+        [InlineData(1, 1, 2, 0, 1, 1, 3, 1)]
+        [InlineData(1, 1, 0, 2, 1, 1, 1, 3)]
+        [InlineData(1, 1, 0, 0, 1, 1, 1, 1)]
+        public void TranslucentFlatOutlinesBlendOnce(int x, int y, int w, int h, int fx, int fy, int fw, int fh)
+        {
+            Color half = new Color(255, 0, 0, 128);
+            Color[] outline = m_fixture.Render(5, 5, g => { g.PushColor(half); g.drawRect(x, y, w, h); g.PopColor(); });
+            Color[] fill = m_fixture.Render(5, 5, g => { g.PushColor(half); g.fillRect(fx, fy, fw, fh); g.PopColor(); });
+            Assert.NotEqual(Color.Transparent, fill[fy * 5 + fx]);
+            Assert.Equal(fill, outline);
+        }
+
+        /// <summary>drawArc traces the ellipse inscribed in w + 1 by h + 1, counter-clockwise from 3 o'clock, each pixel once.</summary>
         [Fact]
         public void DrawArcTracesTheEllipseCounterClockwise()
         {
             Color[] circle = m_fixture.Render(10, 10, g => g.drawArc(0, 0, 8, 8, 0, 360));
             Color[] quarter = m_fixture.Render(10, 10, g => g.drawArc(0, 0, 8, 8, 0, 90));
+            Color[] half = m_fixture.Render(10, 10, g => { g.PushColor(new Color(255, 0, 0, 128)); g.drawArc(0, 0, 8, 8, 45, 360); g.PopColor(); });
+            Assert.Single(half.Distinct(), c => c != Color.Transparent);
 
             Assert.Equal(new[] { true, true, true, true, false }, Probe(circle, 10, 8, 4, 4, 0, 0, 4, 4, 8, 4, 4));
             Assert.Equal(new[] { true, true, false, false, false }, Probe(quarter, 10, 8, 4, 4, 0, 0, 4, 4, 8, 4, 4));

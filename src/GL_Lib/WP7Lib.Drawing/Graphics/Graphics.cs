@@ -172,9 +172,15 @@ namespace WP7Lib.Lib2D
                 return;
             }
             Span(x, y, width + 1, 1);
-            Span(x, y + height, width + 1, 1);
-            Span(x, y + 1, 1, height - 1);
-            Span(x + width, y + 1, 1, height - 1);
+            if (height > 0)
+            {
+                Span(x, y + height, width + 1, 1);
+                Span(x, y + 1, 1, height - 1);
+                if (width > 0)
+                {
+                    Span(x + width, y + 1, 1, height - 1);
+                }
+            }
             End();
             DebugInfo.Lib2DDrawPrimitiveCount++;
         }
@@ -272,12 +278,24 @@ namespace WP7Lib.Lib2D
             float rx = width / 2f, ry = height / 2f;
             float cx = x + rx, cy = y + ry;
             int steps = Math.Max(8, (int)(Math.Abs(arcAngle) * (rx + ry) / 90f) + 1);
+            int firstX = 0, firstY = 0, lastX = int.MinValue, lastY = 0;
             for (int i = 0; i <= steps; i++)
             {
                 double a = (startAngle + arcAngle * (double)i / steps) * Math.PI / 180.0;
-                int px = (int)Math.Round(cx + rx * Math.Cos(a));
-                int py = (int)Math.Round(cy - ry * Math.Sin(a));
-                Span(Math.Min(px, x + width), Math.Min(py, y + height), 1, 1);
+                int px = Math.Min((int)Math.Round(cx + rx * Math.Cos(a)), x + width);
+                int py = Math.Min((int)Math.Round(cy - ry * Math.Sin(a)), y + height);
+                // Each pixel once (colours may be translucent): skip repeats and the end of a closed ellipse.
+                if ((px != lastX || py != lastY) && (i == 0 || px != firstX || py != firstY))
+                {
+                    Span(px, py, 1, 1);
+                }
+                if (i == 0)
+                {
+                    firstX = px;
+                    firstY = py;
+                }
+                lastX = px;
+                lastY = py;
             }
             End();
             DebugInfo.Lib2DDrawPrimitiveCount++;
