@@ -28,6 +28,8 @@ namespace WP7Lib.Tests
         private int[][] m_palettes;
         private byte[][] m_moduleData;
         private short m_dataFormat;
+        private int[] m_raw;
+        private int m_rawW;
 
         /// <summary>An image module: the region x, y, w, h of the sprite's image.</summary>
         public int AddModule(int x, int y, int w, int h)
@@ -67,6 +69,15 @@ namespace WP7Lib.Tests
             m_palettes = palettes;
             m_dataFormat = dataFormat;
             m_moduleData = moduleData;
+            return this;
+        }
+
+        /// <summary>One RAW 8888 image (w x h pixels 0xAARRGGBB) for all modules (LoadData_useRAW, single image).</summary>
+        public BSpriteWriter WithRawImage(int w, int[] argb)
+        {
+            Flags |= 0x08 | ASprite.BS_SINGLE_IMAGE;
+            m_raw = argb;
+            m_rawW = w;
             return this;
         }
 
@@ -196,6 +207,18 @@ namespace WP7Lib.Tests
                         w.Write((short)data.Length);
                     }
                     w.Write(data);
+                }
+            }
+            if (m_raw != null)
+            {
+                w.Write(unchecked((short)0x8888));
+                w.Write((short)0);                                          // rgb_len, alpha_len
+                w.Write((byte)0);                                           // image index
+                w.Write((short)m_rawW);
+                w.Write((short)(m_raw.Length / m_rawW));
+                foreach (int c in m_raw)
+                {
+                    w.Write(new byte[] { (byte)(c >> 24), (byte)(c >> 16), (byte)(c >> 8), (byte)c });
                 }
             }
             w.Flush();

@@ -581,7 +581,7 @@ public partial class ASprite
 		{
 			if( ( _bs_flags & BS_FM_OFF_SHORT ) == 0 ) 
 			{
-				return _frames_rc[frame << 2];
+				return (sbyte)_frames_rc[frame << 2];
 			} 
 			else 
 			{
@@ -601,7 +601,7 @@ public partial class ASprite
 		{
 			if( ( _bs_flags & BS_FM_OFF_SHORT ) == 0 ) 
 			{
-				return _frames_rc[( frame << 2 ) + 1];
+				return (sbyte)_frames_rc[( frame << 2 ) + 1];
 			} 
 			else 
 			{

@@ -690,8 +690,8 @@ namespace WP7Lib.Lib2D
             {
                 if ((this._bs_flags & ASprite.BS_FM_OFF_SHORT) == 0)
                 {
-                    ASprite.s_rc[0] = this._frames_rc[frame << 2];
-                    ASprite.s_rc[1] = this._frames_rc[(frame << 2) + 1];
+                    ASprite.s_rc[0] = (sbyte)this._frames_rc[frame << 2];
+                    ASprite.s_rc[1] = (sbyte)this._frames_rc[(frame << 2) + 1];
                     ASprite.s_rc[2] = (this._frames_rc[(frame << 2) + 2] & 0xff) + ASprite.s_rc[0];
                     ASprite.s_rc[3] = (this._frames_rc[(frame << 2) + 3] & 0xff) + ASprite.s_rc[1];
                 }

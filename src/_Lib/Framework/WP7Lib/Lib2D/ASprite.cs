@@ -993,8 +993,8 @@ namespace WP7Lib.Lib2D
 
             rc.X = _rectX1;
             rc.Y = _rectY1;
-            rc.Width = _rectX2;
-            rc.Height = _rectY2;
+            rc.Width = _rectX2 - _rectX1;
+            rc.Height = _rectY2 - _rectY1;
         }
 
         public byte GetFrameModuleType(int frame, int fmodule)

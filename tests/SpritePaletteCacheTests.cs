@@ -1,0 +1,187 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using WP7Lib;
+using WP7Lib.Drawing;
+using WP7Lib.Lib2D;
+using Xunit;
+
+namespace WP7Lib.Tests
+{
+    /// <summary>
+    /// ASprite geometry (job 11), palettes (12), caches and encodings (13), scaled painting (part of 10).
+    /// Default RalvaTorConfig unless a test turns on the switch its path is compiled under (Config).
+    /// </summary>
+    [Collection("Game")]
+    public class SpritePaletteCacheTests
+    {
+        private const int Red = unchecked((int)0xFFFF0000), Green = unchecked((int)0xFF00FF00), Blue = unchecked((int)0xFF0000FF);
+        private const int Yellow = unchecked((int)0xFFFFFF00), Clear = 0x00FF00FF;
+        private readonly GameFixture m_fixture;
+
+        public SpritePaletteCacheTests(GameFixture fixture)
+        {
+            m_fixture = fixture;
+        }
+
+        /// <summary>Sets RalvaTorConfig switches (internal, as a game's build sets them) and puts them back on Dispose.</summary>
+        private sealed class Config : IDisposable
+        {
+            private static readonly Type s_type = typeof(RalvaTor).Assembly.GetType("WP7Lib.RalvaTorConfig");
+            private readonly List<KeyValuePair<FieldInfo, object>> m_old = new List<KeyValuePair<FieldInfo, object>>();
+
+            public Config(params string[] switches)
+            {
+                foreach (string name in switches)
+                {
+                    Set(s_type.GetField(name), true);
+                }
+            }
+
+            public Config Set(FieldInfo field, object value)
+            {
+                m_old.Add(new KeyValuePair<FieldInfo, object>(field, field.GetValue(null)));
+                field.SetValue(null, value);
+                return this;
+            }
+
+            public void Dispose()
+            {
+                for (int i = m_old.Count - 1; i >= 0; i--)
+                {
+                    m_old[i].Key.SetValue(null, m_old[i].Value);
+                }
+            }
+        }
+
+        private const string ModuleImages = "sprite_ModuleMapping_useModuleImages";
+
+        /// <summary>A sprite of indexed modules (I256, w x 1 each), one frame and one animation over module 0.</summary>
+        private static ASprite Indexed(int[][] palettes, params byte[][] modules)
+        {
+            BSpriteWriter w = new BSpriteWriter();
+            foreach (byte[] m in modules)
+            {
+                w.AddModule(0, 0, m.Length, 1);
+            }
+            w.AddFrame(0, 1, 0, 0);
+            w.AddAnim(0, 1, 0, 0, 0);
+            return w.WithModuleImages(palettes, ASprite.ENCODE_FORMAT_I256, modules).Load(null);
+        }
+
+        private static void AssertPixel(int argb, Color c)
+        {
+            if (((argb >> 24) & 0xFF) == 0)
+            {
+                Assert.Equal(0, c.A);
+                return;
+            }
+            Assert.Equal(Util.Converter.GetColor(argb | unchecked((int)0xFF000000)), c);
+        }
+
+        private void AssertRow(ASprite sprite, Action<Graphics> paint, params int[] expected)
+        {
+            Color[] px = m_fixture.Render(expected.Length, 1, paint);
+            for (int i = 0; i < expected.Length; i++)
+            {
+                AssertPixel(expected[i], px[i]);
+            }
+        }
+
+        //-------- Job 11: geometry
+
+        // Extern image 8 x 4, opaque, every pixel different
+        private static int Pix(int x, int y)
+        {
+            return unchecked((int)0xFF000080) | ((20 + x * 25) << 16) | ((20 + y * 50) << 8);
+        }
+
+        private static BSpriteWriter GeometrySprite()
+        {
+            BSpriteWriter w = new BSpriteWriter();
+            w.AddModule(0, 0, 4, 2);                                    // 0
+            w.AddModule(4, 0, 2, 3);                                    // 1
+            w.AddShape(BSpriteWriter.MD_MARKER, 0, 0, 0);               // 2
+            w.AddFrame(0, 1, 2, 0, 1, -3, 0, 0);                        // frame 0: rect (-3, 0)-(5, 4)
+            w.AddFrame(2, 5, 6, 0, 2, -1, 2, 0, 0, 0, 0, 0);            // frame 1: two markers
+            w.AddAnim(0, 3, 2, -1, 0, 0, 5, 0, 0, 1);                   // aframe 1 flipped in X
+            return w;
+        }
+
+        [Fact]
+        public void GeometryCountsSizesRectsMarkersAndTimes()
+        {
+            ASprite s = GeometrySprite().Load(BSpriteWriter.MakeImage(8, 4, Pix));
+            Assert.Equal(2, s.GetFrameCount());
+            Assert.Equal(2, s.GetFModules(0));
+            Assert.Equal(2, s.GetAFrames(0));
+            Assert.Equal(new[] { 4, 0, 2, 3 }, new[] { s.GetModuleX(1), s.GetModuleY(1), s.GetModuleWidth(1), s.GetModuleHeight(1) });
+            Assert.Equal(new[] { 1, -3, 0, 2, 3 }, new[] { s.GetFrameModule(0, 1), s.GetFrameModuleX(0, 1), s.GetFrameModuleY(0, 1),
+                s.GetFrameModuleWidth(0, 1), s.GetFrameModuleHeight(0, 1) });
+            Assert.Equal(new[] { 8, 4, -3, 0 }, new[] { s.GetFrameWidth(0), s.GetFrameHeight(0), s.GetFrameMinX(0), s.GetFrameMinY(0) });
+            Assert.Equal(new[] { 0, 3, 5 }, new[] { s.GetAnimFrame(0, 1), s.GetAFrameTime(0, 0), s.GetAFrameTime(0, 1) });
+
+            int[] rc = new int[4];
+            s.GetAFrameRect(rc, 0, 0, 10, 10, 0);
+            Assert.Equal(new[] { 9, 9, 17, 13 }, rc);                   // aframe offset (2, -1)
+            s.GetAFrameRect(rc, 0, 1, 10, 10, 0);
+            Assert.Equal(new[] { 5, 10, 13, 14 }, rc);                  // frame flipped by the aframe
+            Rectangle r = new Rectangle();
+            s.GetFrameRect(ref r, 0, 10, 20, 0);
+            Assert.Equal(new Rectangle(7, 20, 8, 4), r);
+
+            Assert.Equal(2, s.GetNumFrameMarkers(1, -1));
+            Assert.True(s.IsMarkerInFrame(1, 2));
+            Assert.False(s.IsMarkerInFrame(1, 0));
+            Assert.Equal(new[] { 5, 6, -1, 2 }, s.GetFrameMarkers(1));
+            Assert.Equal(new[] { 5, 6, 2, 0, -1, 2, 2, 1 }, s.GetFrameMarkers(1, null, 1, 2));
+        }
+
+        /// <summary>The rectangle of a frame painted with each flip/rotate flag is the box of the pixels it paints.</summary>
+        [Theory]
+        [InlineData(0)] [InlineData(1)] [InlineData(2)] [InlineData(3)]
+        [InlineData(4)] [InlineData(5)] [InlineData(6)] [InlineData(7)]
+        public void FrameRectOfFlippedFrameBoundsItsPixels(int flags)
+        {
+            ASprite s = GeometrySprite().Load(BSpriteWriter.MakeImage(8, 4, Pix));
+            int[] rc = new int[4];
+            s.GetFrameRect(rc, 0, 12, 12, flags);
+            Color[] px = m_fixture.Render(24, 24, g => s.PaintFrame(g, 0, 12, 12, flags));
+            Assert.Equal(rc, Box(px, 24));
+            Assert.Equal(4 * 2 + 2 * 3, Array.FindAll(px, c => c.A != 0).Length);
+        }
+
+        /// <summary>x1, y1, x2, y2 (exclusive) of the painted pixels.</summary>
+        private static int[] Box(Color[] px, int w)
+        {
+            int[] box = { 99, 99, -1, -1 };
+            for (int i = 0; i < px.Length; i++)
+            {
+                if (px[i].A != 0)
+                {
+                    box[0] = Math.Min(box[0], i % w);
+                    box[1] = Math.Min(box[1], i / w);
+                    box[2] = Math.Max(box[2], i % w + 1);
+                    box[3] = Math.Max(box[3], i / w + 1);
+                }
+            }
+            return box;
+        }
+
+        /// <summary>Precomputed frame rects (computed at load for BS_SKIP_FRAME_RC) with byte offsets keep their sign.</summary>
+        [Fact]
+        public void PrecomputedFrameRectsMatchComputedOnes()
+        {
+            using (new Config("sprite_usePrecomputedFrameRect"))
+            {
+                BSpriteWriter w = GeometrySprite();
+                w.Flags = (w.Flags & ~ASprite.BS_FM_OFF_SHORT) | ASprite.BS_SKIP_FRAME_RC;
+                ASprite s = w.Load(BSpriteWriter.MakeImage(8, 4, Pix));
+                Assert.Equal(new[] { -3, 0, 8, 4 }, new[] { s.GetFrameMinX(0), s.GetFrameMinY(0), s.GetFrameWidth(0), s.GetFrameHeight(0) });
+                Color[] px = m_fixture.Render(24, 24, g => s.PaintFrame(g, 0, 10, 10, 0, 0, 0, GRPH.LEFT | GRPH.TOP));
+                Assert.Equal(new[] { 10, 10, 18, 14 }, Box(px, 24));
+            }
+        }
+    }
+}
