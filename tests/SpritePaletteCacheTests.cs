@@ -80,7 +80,7 @@ namespace WP7Lib.Tests
             Assert.Equal(Util.Converter.GetColor(argb | unchecked((int)0xFF000000)), c);
         }
 
-        private void AssertRow(ASprite sprite, Action<Graphics> paint, params int[] expected)
+        private void AssertRow(Action<Graphics> paint, params int[] expected)
         {
             Color[] px = m_fixture.Render(expected.Length, 1, paint);
             for (int i = 0; i < expected.Length; i++)
@@ -181,6 +181,170 @@ namespace WP7Lib.Tests
                 Assert.Equal(new[] { -3, 0, 8, 4 }, new[] { s.GetFrameMinX(0), s.GetFrameMinY(0), s.GetFrameWidth(0), s.GetFrameHeight(0) });
                 Color[] px = m_fixture.Render(24, 24, g => s.PaintFrame(g, 0, 10, 10, 0, 0, 0, GRPH.LEFT | GRPH.TOP));
                 Assert.Equal(new[] { 10, 10, 18, 14 }, Box(px, 24));
+            }
+        }
+
+        //-------- Job 12: palettes
+
+        [Fact]
+        public void PaintingWithPaletteNGivesItsColours()
+        {
+            using (new Config(ModuleImages))
+            {
+                ASprite s = Indexed(new[] { new[] { Red, Green, Clear }, new[] { Blue, Yellow, Clear } }, new byte[] { 0, 1, 2 });
+                Assert.Equal(2, s.GetNumPalettes());
+                Assert.Equal(3, s.GetNumColors());
+                Action<Graphics> paint = g => s.PaintModule(g, 0, 0, 0, 0);
+                AssertRow(paint, Red, Green, 0);
+                s.SetCurrentPalette(1);
+                AssertRow(paint, Blue, Yellow, 0);
+                s.SetCurrentPalette(2);                                 // no such palette: kept
+                Assert.Equal(1, s.GetCurrentPalette(false));
+                s.InitPalTransparentIndex(1);
+                Assert.Equal(2, s.GetPalTransparentIndex());
+                s.CopyPalette(0, 1);
+                AssertRow(paint, Red, Green, 0);
+            }
+        }
+
+        /// <summary>Colour palettes (AddPalette, SetPalette) tint the extern image.</summary>
+        [Fact]
+        public void ColourPalettesTintTheModules()
+        {
+            BSpriteWriter w = new BSpriteWriter();
+            w.AddModule(0, 0, 2, 1);
+            ASprite s = w.Load(BSpriteWriter.MakeImage(2, 1, (x, y) => -1));
+            Action<Graphics> paint = g => s.PaintModule(g, 0, 0, 0, 0);
+            s.AddPalette(new Color(255, 0, 0));
+            s.SetCurrentPalette(1, true);
+            Assert.Equal(1, s.GetCurrentPalette(true));
+            AssertRow(paint, Red, Red);
+            s.SetPalette(1, Color.Blue);
+            AssertRow(paint, Blue, Blue);
+            s.UseOnlyColorPalettes = true;
+            s.SetCurrentPalette(0);
+            AssertRow(paint, -1, -1);
+        }
+
+        //-------- Job 13: caches
+
+        /// <summary>RAW single image (default configuration): the image cache is built, freed, and rebuilt by the next paint.</summary>
+        [Fact]
+        public void FreedSingleImageCacheIsRebuiltOnNextPaint()
+        {
+            BSpriteWriter w = new BSpriteWriter();
+            w.AddModule(0, 0, 2, 1);
+            w.AddModule(2, 0, 2, 1);
+            ASprite s = w.WithRawImage(4, new[] { Red, Green, Blue, Yellow }).Load(null);
+            Action<Graphics> paint = g => s.PaintModule(g, 1, 0, 0, 0);
+            s.BuildCacheImages(0, 0, -1, -1);
+            Assert.True(s.DoesPaletteHaveImageCache(0));
+            s.FreeModuleImage(0, -1);
+            Assert.False(s.DoesPaletteHaveImageCache(0));
+            AssertRow(paint, Blue, Yellow);
+            Assert.True(s.DoesPaletteHaveImageCache(0));
+            s.FreeCacheData();                                          // the pixel data; the cache stays
+            AssertRow(g => s.PaintModule(g, 0, 0, 0, 4), Red, 0);       // turned 90 degrees: one column
+            AssertRow(paint, Blue, Yellow);
+        }
+
+        /// <summary>BuildCacheImages of a module range, copied from another palette, SetCache, FreeModuleImage.</summary>
+        [Fact]
+        public void ModuleCachesKeepTheirPixelsUntilFreed()
+        {
+            using (new Config(ModuleImages))
+            {
+                ASprite s = Indexed(new[] { new[] { Red }, new[] { Blue } }, new byte[2], new byte[2]);
+                Action<Graphics> paint = g =>
+                {
+                    s.PaintModule(g, 0, 0, 0, 0);
+                    s.PaintModule(g, 1, 2, 0, 0);
+                };
+                s.BuildCacheImages(0, 0, 0, -1);                        // module 0 only
+                s.CopyPalette(1, 0);
+                AssertRow(paint, Red, Red, Blue, Blue);                 // module 0 cached, module 1 decoded
+                s.BuildCacheImages(1, 0, -1, 0);                        // palette 1 takes palette 0's images
+                s.SetCurrentPalette(1);
+                AssertRow(paint, Red, Red, Blue, Blue);
+                s.SetCurrentPalette(0);
+                s.FreeModuleImage(0, 0);
+                s.SetCache(new[] { Green, Yellow }, 2, 1, 0, 1);
+                AssertRow(paint, Blue, Blue, Green, Yellow);
+            }
+        }
+
+        /// <summary>A pool of 2 keeps the last 2 modules decoded; the oldest is freed for a new one.</summary>
+        [Fact]
+        public void CachePoolKeepsTheLastModules()
+        {
+            using (new Config(ModuleImages, "sprite_useCachePool"))
+            {
+                ASprite s = Indexed(new[] { new[] { Red }, new[] { Blue } }, new byte[1], new byte[1], new byte[1]);
+                ASprite.InitCachePool(1);
+                ASprite.InitPoolSize(0, 2);
+                s.SetPool(0);
+                int[] order = { 0, 1, 2 };
+                Action<Graphics> paint = g =>
+                {
+                    foreach (int m in order)
+                    {
+                        s.PaintModule(g, m, m, 0, 0);
+                    }
+                };
+                AssertRow(paint, Red, Red, Red);
+                s.CopyPalette(1, 0);
+                order = new[] { 1, 2, 0 };
+                AssertRow(paint, Blue, Red, Red);                       // module 0 had left the pool
+                ASprite.ResetCachePool(0);
+            }
+        }
+
+        /// <summary>The single frame-module cache reuses the last decoded module until reset (PaintFrame resets it).</summary>
+        [Fact]
+        public void SingleFrameModuleCacheReusesTheLastDecode()
+        {
+            using (new Config(ModuleImages, "sprite_useSingleFModuleCache"))
+            {
+                ASprite s = Indexed(new[] { new[] { Red }, new[] { Blue } }, new byte[1]);
+                ASprite.EnableSingleFModuleCache(true);
+                try
+                {
+                    Assert.True(ASprite.IsSingleFModuleCacheEnabled());
+                    Action<Graphics> paint = g => s.PaintModule(g, 0, 0, 0, 0);
+                    AssertRow(paint, Red);
+                    s.CopyPalette(1, 0);
+                    AssertRow(paint, Red);
+                    ASprite.ResetSingleFModuleCache();
+                    AssertRow(paint, Blue);
+                    s.CopyPalette(1, 0);
+                    AssertRow(g => s.PaintFrame(g, 0, -1, 0, 0), Blue);
+                }
+                finally
+                {
+                    ASprite.EnableSingleFModuleCache(false);
+                }
+            }
+        }
+
+        /// <summary>The reflection cache (BCI) is an extra cache of the modules with an alpha gradient.</summary>
+        [Fact]
+        public void ReflectionCacheFadesTheModules()
+        {
+            FieldInfo supports = typeof(ASprite).GetField("s_BCI_supportsCacheEffects", BindingFlags.NonPublic | BindingFlags.Static);
+            using (new Config(ModuleImages, "sprite_useCacheEffectReflection").Set(supports, true))
+            {
+                BSpriteWriter w = new BSpriteWriter();
+                w.AddModule(0, 0, 4, 1);
+                ASprite s = w.WithModuleImages(new[] { new[] { Red } }, ASprite.ENCODE_FORMAT_I256, new byte[4]).Load(null);
+                ASprite.BCI_EnableReflectionCache(true, -1, 2, 255, 0, 100, 0, -1);
+                s.BuildCacheImages(0, 0, -1, -1);
+                int id = ASprite.BCI_GetReflectionCacheID();
+                ASprite.BCI_DisableCacheParams();
+                Assert.Equal(1, id);
+                Assert.Equal(2, s.GetNumPalettes());
+                s.SetCurrentPalette(id);
+                Color[] px = m_fixture.Render(4, 1, g => s.PaintModule(g, 0, 0, 0, 0));
+                Assert.Equal(new[] { 255, 170, 85, 0 }, Array.ConvertAll(px, c => (int)c.R));    // red times alpha
             }
         }
     }

@@ -675,6 +675,7 @@ namespace WP7Lib.Lib2D
                 // Use external image files
                 if (RalvaTorConfig.sprite_useExternImage)
                 {
+                    img = null;     // the single image, if any, was drawn above
                     if (_main_image != null && _main_image[_crt_pal] != null) 
                         img = _main_image[_crt_pal];
                     

@@ -208,7 +208,7 @@ namespace WP7Lib.Lib2D
         private static int[] temp_int;
         private static short[] transform_short;
         private static int[] transform_int;
-        private static int s_moduleBufferState;
+        private static int s_moduleBufferState = MODULE_STATE_INIT_MASK;    // empty at start (0 would be module 0 of palette 0)
         private static int s_moduleMask;
 
         //-------- Cache pools
