@@ -347,5 +347,95 @@ namespace WP7Lib.Tests
                 Assert.Equal(new[] { 255, 170, 85, 0 }, Array.ConvertAll(px, c => (int)c.R));    // red times alpha
             }
         }
+
+        //-------- Job 13: encodings of module pixel data
+
+        // 4 x 2 module: index 1 red, index 0 transparent (palette alpha 0, or pixel alpha 0 in the A formats)
+        private static readonly int[] s_indices = { 1, 1, 1, 0, 0, 1, 0, 1 };
+        private static readonly byte[] s_alphaRle = { 254, 3, 255, 254, 2, 0, 255, 0, 255 };
+
+        /// <summary>Values of bits each, first value in the high bits, as the I2/I4/I16/A256_I64/A256_I128 decoders read them.</summary>
+        private static byte[] Pack(int bits, params byte[] tail)
+        {
+            byte[] data = new byte[(s_indices.Length * bits + 7) / 8 + tail.Length];
+            for (int i = 0; i < s_indices.Length * bits; i++)
+            {
+                data[i / 8] |= (byte)(((s_indices[i / bits] >> (bits - 1 - i % bits)) & 1) << (7 - i % 8));
+            }
+            tail.CopyTo(data, data.Length - tail.Length);
+            return data;
+        }
+
+        private static byte[] Cat(byte[] a, byte[] b)
+        {
+            byte[] c = new byte[a.Length + b.Length];
+            a.CopyTo(c, 0);
+            b.CopyTo(c, a.Length);
+            return c;
+        }
+
+        private static byte[] Encode(string format)
+        {
+            byte[] i256 = Array.ConvertAll(s_indices, v => (byte)v);
+            byte[] alpha = Array.ConvertAll(s_indices, v => (byte)(v * 255));
+            byte[] i64rle = { 5, 2, 1, 0, 1 }, i127rle = { 131, 1, 130, 0, 1, 0, 1 };
+            switch (format)
+            {
+                case "I2": return Pack(1);
+                case "I4": return Pack(2);
+                case "I16": return Pack(4);
+                case "I256": return i256;
+                case "I64RLE": return i64rle;
+                case "I127RLE": return i127rle;
+                case "I256RLE": return ASprite.ConvertEncoding_I256_I256RLE((byte[])i256.Clone());
+                case "A256_I64RLE": return Cat(i64rle, s_alphaRle);
+                case "A256_I127RLE": return Cat(i127rle, s_alphaRle);
+                case "A256_I256RLE": return Cat(new byte[] { 3, 1, 2, 0, 131, 1, 0, 1 }, s_alphaRle);
+                case "A256_I64": return Pack(6, alpha);
+                case "A256_I128": return Pack(7, alpha);
+                case "A256_I256":
+                    byte[] pairs = new byte[16];                        // alpha, index for each pixel
+                    for (int i = 0; i < 8; i++)
+                    {
+                        pairs[2 * i] = alpha[i];
+                        pairs[2 * i + 1] = i256[i];
+                    }
+                    return pairs;
+                default: return Array.ConvertAll(s_indices, v => (byte)(v * (format == "A8_I32" ? 0xE1 : 0xF9)));
+            }
+        }
+
+        /// <summary>Every encoding decodes to the same pixels (opaque is the most alpha the format holds).</summary>
+        [Theory]
+        [InlineData("I2", 255)] [InlineData("I4", 255)] [InlineData("I16", 255)] [InlineData("I256", 255)]
+        [InlineData("I64RLE", 255)] [InlineData("I127RLE", 255)] [InlineData("I256RLE", 255)]
+        [InlineData("A256_I64RLE", 255)] [InlineData("A256_I127RLE", 255)] [InlineData("A256_I256RLE", 255)]
+        [InlineData("A256_I64", 255)] [InlineData("A256_I128", 255)] [InlineData("A256_I256", 255)]
+        [InlineData("A8_I32", 0xE0)] [InlineData("A32_I8", 0xF8)]
+        public void EachEncodingDecodesToTheSamePixels(string format, int opaque)
+        {
+            using (new Config(ModuleImages))
+            {
+                short code = (short)typeof(ASprite).GetField("ENCODE_FORMAT_" + format).GetValue(null);
+                BSpriteWriter w = new BSpriteWriter();
+                w.AddModule(0, 0, 4, 2);
+                ASprite s = w.WithModuleImages(new[] { new[] { Clear, Red } }, code, Encode(format)).Load(null);
+                Action check = () =>
+                {
+                    Color[] px = m_fixture.Render(4, 2, g => s.PaintModule(g, 0, 0, 0, 0));
+                    for (int i = 0; i < px.Length; i++)
+                    {
+                        Assert.InRange(px[i].R, s_indices[i] * opaque - 1, s_indices[i] * opaque + 1);
+                        Assert.Equal(0, px[i].G + px[i].B + (1 - s_indices[i]) * px[i].A);
+                    }
+                };
+                check();
+                if (format == "I256")
+                {
+                    s.ConvertCompressedData_I256_I256RLE(false);        // the sprite's I256 data becomes I256RLE
+                    check();
+                }
+            }
+        }
     }
 }
