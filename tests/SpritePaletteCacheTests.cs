@@ -437,5 +437,57 @@ namespace WP7Lib.Tests
                 }
             }
         }
+
+        //-------- Job 10 (scaled part)
+
+        [Fact]
+        public void ScaledPaintModuleAndPaintAFrameScaled()
+        {
+            BSpriteWriter w = new BSpriteWriter();
+            w.AddModule(0, 0, 2, 1);
+            ASprite ext = w.Load(BSpriteWriter.MakeImage(2, 1, (x, y) => x == 0 ? Red : Blue));
+            AssertRow(g => ext.PaintModule(g, 0, 1, 0, 0, 2f, 2f), 0, Red, Red, Blue, Blue, 0);
+            using (new Config(ModuleImages, "pfx_useSpriteEffectScale"))
+            {
+                ASprite s = Indexed(new[] { new[] { Red, Blue } }, new byte[] { 0, 1 });
+                Color[] px = m_fixture.Render(6, 3, g => s.PaintAFrameScaled(g, 0, 0, 0, 0, 0, 200));
+                Assert.Equal(new[] { 2, 0, 6, 2 }, Box(px, 6));             // frame module offset 1 -> 2, module 2 x 1 -> 4 x 2
+                AssertPixel(Red, px[6 + 3]);
+                AssertPixel(Blue, px[6 + 4]);
+            }
+        }
+
+        /// <summary>Global scaling resizes the cached modules and their positions; scaleX/scaleY by shifts or by ratio.</summary>
+        [Fact]
+        public void GlobalScalingResizesModules()
+        {
+            using (new Config(ModuleImages, "sprite_useResize"))
+            {
+                ASprite.InitGlobalScaling(1, 1, 1, 1, true);
+                Assert.Equal(new[] { 6, 6 }, new[] { ASprite.scaleX(3), ASprite.scaleY(3) });
+                ASprite s = Indexed(new[] { new[] { Red, Blue } }, new byte[] { 0, 1 });
+                s.BuildCacheImages(0, 0, -1, -1);
+                Color[] px = m_fixture.Render(6, 3, g => s.PaintModule(g, 0, 1, 0, 0));
+                Assert.Equal(new[] { 2, 0, 6, 2 }, Box(px, 6));
+                AssertPixel(Blue, px[6 + 4]);
+                ASprite.InitGlobalScaling(2, 4, 6, 2, false);
+                Assert.Equal(new[] { 6, 1 }, new[] { ASprite.scaleX(2), ASprite.scaleY(2) });
+            }
+        }
+
+        /// <summary>The software double buffer is scaled up by shifts, or to a size, and drawn.</summary>
+        [Fact]
+        public void BufferScalingBlitsTheScaledBuffer()
+        {
+            using (new Config("useSoftwareDoubleBuffer", "useSoftwareDoubleBufferScaling"))
+            {
+                int sw = RalvaTor.GetScreenWidth(), sh = RalvaTor.GetScreenHeight();
+                Image buffer = BSpriteWriter.MakeImage(sw, sh, (x, y) => x == 0 ? Red : (x == 2 ? Green : Blue));
+                ASprite.InitBufferScaling(1, 1, true);
+                AssertRow(g => ASprite.ScaleAndBlitBuffer(g, buffer), Red, Red, Blue, Blue, Green);
+                ASprite.InitBufferScaling(sw / 2, sh / 2, false);
+                AssertRow(g => ASprite.ScaleAndBlitBuffer(g, buffer), Red, Green);
+            }
+        }
     }
 }

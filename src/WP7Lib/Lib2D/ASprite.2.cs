@@ -530,6 +530,7 @@ namespace WP7Lib.Lib2D
         }
         else
         {
+          s_resizeUseShifts = false;
           s_resizedWidth = targetW;
           s_resizedHeight = targetH;
         }
@@ -705,6 +706,7 @@ namespace WP7Lib.Lib2D
         }
         else
         {
+          s_resizeUseShifts = false;
           s_resizedWidth = targetW;
           s_resizedHeight = targetH;
         }
