@@ -130,6 +130,11 @@ namespace WP7Lib.Tests
             Rectangle r = new Rectangle();
             s.GetFrameRect(ref r, 0, 10, 20, 0);
             Assert.Equal(new Rectangle(7, 20, 8, 4), r);
+            s.UseDrawFunction = true;                                   // computing a rect queues nothing
+            int queued = WP7CGame.DrawFunctionList.Count;
+            s.GetFrameRect(rc, 0, 0, 0, 0);
+            Assert.Equal(new[] { -3, 0, 5, 4 }, rc);
+            Assert.Equal(queued, WP7CGame.DrawFunctionList.Count);
 
             Assert.Equal(2, s.GetNumFrameMarkers(1, -1));
             Assert.True(s.IsMarkerInFrame(1, 2));

@@ -19,7 +19,7 @@ namespace WP7Lib.Lib2D
     {
         public void PaintModule(Graphics g, int module, int posX, int posY, int flags, bool useDrawFunc)
 		{
-            if (useDrawFunc && m_useDrawFunction)
+            if (useDrawFunc && m_useDrawFunction && _operation == 0)    // rect/mark operations are not drawings
             {                
                 WP7CGame.DrawFunctionList.Add(new ModuleDrawFunction(g, this, module, posX, posY, flags));
                 return;
