@@ -122,6 +122,10 @@ namespace WP7Lib.Tests
                     }
                 }
             }
+            if (Has(ASprite.BS_MODULES_USAGE))
+            {
+                w.Write(new byte[m_modules.Count]);                         // module usage: none marked
+            }
 
             int nFModules = 0;
             foreach (int[] f in m_frames)

@@ -278,6 +278,36 @@ namespace WP7Lib.Tests
             }
         }
 
+        /// <summary>Modules marked by painting in OPERATION_MARK are the ones BuildCacheImages caches.</summary>
+        [Fact]
+        public void MarkedModulesAreTheCachedOnes()
+        {
+            using (new Config(ModuleImages, "sprite_useOperationMark", "sprite_useModuleUsageFromSprite"))
+            {
+                BSpriteWriter w = new BSpriteWriter();
+                w.Flags |= ASprite.BS_MODULES_USAGE;
+                for (int m = 0; m < 3; m++)
+                {
+                    w.AddModule(0, 0, 1, 1);
+                }
+                w.AddFrame(0, 0, 0, 0, 2, 0, 0, 0);
+                ASprite s = w.WithModuleImages(new[] { new[] { Red }, new[] { Blue } }, ASprite.ENCODE_FORMAT_I256,
+                    new byte[1], new byte[1], new byte[1]).Load(null);
+                ASprite.SetOperationMode(ASprite.OPERATION_MARK);
+                s.PaintFrame(null, 0, 0, 0, 0);
+                ASprite.SetOperationMode(0);
+                s.BuildCacheImages(0, 0, -1, -1);
+                s.CopyPalette(1, 0);
+                AssertRow(g =>
+                {
+                    for (int m = 0; m < 3; m++)
+                    {
+                        s.PaintModule(g, m, m, 0, 0);
+                    }
+                }, Red, Blue, Red);
+            }
+        }
+
         /// <summary>A pool of 2 keeps the last 2 modules decoded; the oldest is freed for a new one.</summary>
         [Fact]
         public void CachePoolKeepsTheLastModules()
