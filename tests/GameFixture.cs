@@ -19,6 +19,7 @@ namespace WP7Lib.Tests
         public override int BackbufferHeight { get { return 16; } }
         public override bool UsePendingDrawList { get { return true; } }
         public override Color GraphicsClearColor { get { return Color.Navy; } }
+        public override bool Debug_GCCalls { get { return true; } }
     }
 
     /// <summary>The real game; each frame draws into Target when one is set, so that its pixels can be read.</summary>

@@ -53,11 +53,13 @@ namespace WP7Lib
             int srcIndex = 0;
 
             int copyTo = buffLen - s_endIndex;
+            int free = (s_startIndex - s_endIndex - 1 + buffLen) % buffLen;
 
             if (strLen > buffLen)
             {
                 s_startIndex = s_endIndex;
-                srcIndex = strLen % buffLen;
+                srcIndex = strLen - buffLen;
+                strLen = buffLen;
             }
 
             int remain = strLen - copyTo;
@@ -82,6 +84,8 @@ namespace WP7Lib
             }
             else if (s_endIndex == buffLen)
                 s_endIndex = 0;
+            if (strLen > free)
+                s_startIndex = (s_endIndex + 1) % buffLen;
 
             s_update = true;
         }
@@ -105,7 +109,7 @@ namespace WP7Lib
                     int currentWidth = (int)font.MeasureString(s_char).X;
 
                     length += currentWidth;
-                    if (length > Width)
+                    if (length > Width || s_char[0] == '\n')
                     {
                         s_text.AppendLine();
                         length = currentWidth;
@@ -118,7 +122,8 @@ namespace WP7Lib
                             break;
                     }
 
-                    s_text.Append(s_char[0]);
+                    if (s_char[0] != '\n')
+                        s_text.Append(s_char[0]);
 
                     current += 1;
 

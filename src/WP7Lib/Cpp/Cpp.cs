@@ -26,7 +26,7 @@ namespace WP7Lib.Cpp
 
             T[] tmp = new T[size];
             int i = 0;
-            for ( i = 0; i < buff.Length; ++i )
+            for ( i = 0; i < buff.Length && i < size; ++i )
                 tmp[i] = buff[i];
 
             for ( ; i < size; ++i )

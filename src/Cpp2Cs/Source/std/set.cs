@@ -160,6 +160,8 @@ namespace WP7Lib.Cpp.std
         public void insert<I>(I first, I last)
             where I : WP7Lib.Cpp.std.iterator<T>
         {
+            if (first.CompareTo(last) == 0)
+                return;
             do
             {
                 insert(first.Value);

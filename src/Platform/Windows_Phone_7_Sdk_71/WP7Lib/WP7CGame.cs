@@ -155,6 +155,7 @@ namespace WP7Lib
             {
                 m_backButtonPressed = true;
             }
+            DebugInfo.UpdateCount++;
             
             if (s_libConfig.Debug_GCCalls && !m_weakReference.IsAlive)
             {
@@ -173,6 +174,7 @@ namespace WP7Lib
             }
 
             GameDraw(gameTime);
+            DebugInfo.DrawCount++;
 
             base.Draw(gameTime);
         }
