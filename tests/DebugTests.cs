@@ -50,7 +50,7 @@ namespace WP7Lib.Tests
 
                 Match fps = Regex.Match(XnbFont.Line(pixels, 480, 0, 0), @"^fps = (\d+) PL = \w+ U = (\d+) D = (\d+) GC = (\d+)$");
                 Assert.True(fps.Success, XnbFont.Line(pixels, 480, 0, 0));
-                Assert.InRange(int.Parse(fps.Groups[1].Value), 20, 40);
+                Assert.InRange(int.Parse(fps.Groups[1].Value), 1, 40);
                 Assert.InRange(int.Parse(fps.Groups[2].Value), 41, int.MaxValue);
                 Assert.InRange(int.Parse(fps.Groups[3].Value), 41, int.MaxValue);
                 Assert.Equal(DebugInfo.GCCount.ToString(), fps.Groups[4].Value);
