@@ -138,7 +138,7 @@ namespace WP7Lib.Sound
             {
                 if (s_sounds[i] != null && s_sounds[i].IsSoundUsed)
                 {
-                    LoadSound(s_sounds[i].SoundID, s_sounds[i].Type == SoundType.Music);
+                    LoadSound(s_sounds[i].SoundID, s_sounds[i].Type);
                 }
             }
         }
