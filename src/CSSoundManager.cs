@@ -608,6 +608,7 @@ namespace WP7Lib.Sound
             si.SetPitch(pitch);
 
             si.Play(loop, volume, fadeInTime);
+            si.SetPitch(pitch);
         }
 
         #endregion

@@ -267,6 +267,7 @@ namespace WP7Lib.Sound
         {
             if (IsPlaying())
                 return;
+            m_fading = 0;
             if (fadeInTime > 0)
             {
                 m_fading = 1;
@@ -390,7 +391,7 @@ namespace WP7Lib.Sound
                 {
                     if (m_soundEffectInstance.State == SoundState.Paused)
                     {
-                        m_soundEffectInstance.Volume = m_volume;
+                        m_soundEffectInstance.Volume = GetAbsoluteVolume();
                         m_soundEffectInstance.Resume();
                     }
                 }
