@@ -303,3 +303,149 @@ namespace WP7Lib.Tests
         }
     }
 }
+
+namespace WP7Lib.Tests
+{
+    /// <summary>Job 16: WAV files (PCM, IMA ADPCM) read through a stream become SoundEffects.</summary>
+    [Collection("Game")]
+    public class SoundDecoderTests
+    {
+        private const int RATE = 8000;
+
+        // One mono IMA ADPCM block: preamble sample 1000, step index 10 (step 19), then codes 7 0 F 4 3 8 2 1
+        // (low nibble first). By hand, diff = step/8 (+ step if bit 4, + step/2 if bit 2, + step/4 if bit 1),
+        // bit 8 the sign, then the index moves by -1 -1 -1 -1 2 4 6 8 and the step is looked up again:
+        //   7: 2+19+9+4 = 34   -> 1034, index 18 (41)   0: 5        -> 1039, index 17 (37)
+        //   F: 4+37+18+9 = 68  -> 971,  index 25 (80)   4: 10+80    -> 1061, index 27 (97)
+        //   3: 12+48+24 = 84   -> 1145, index 26 (88)   8: 11 down  -> 1134, index 25 (80)
+        //   2: 10+40 = 50      -> 1184, index 24 (73)   1: 9+18     -> 1211, index 23
+        private static readonly byte[] s_monoBlock = { 0xE8, 0x03, 10, 0, 0x07, 0x4F, 0x83, 0x12 };
+        private static readonly short[] s_monoSamples = { 1000, 1034, 1039, 971, 1061, 1145, 1134, 1184, 1211 };
+
+        // Stereo block: left as above; right starts at 32700 with index 88 (step 32767), codes 7 F 8 F 0 0 0 0:
+        //   7: 4095+32767+16383+8191 = 61436 -> clamped 32767     F: -61436 -> -28669
+        //   8: -4095 -> -32764, index 87 (29794)                  F: 3724+29794+14897+7448 -> clamped -32768, index 88
+        //   0: +4095 -> -28673, 87    0: +3724 -> -24949, 86 (27086)    0: +3385 -> -21564, 85 (24623)    0: +3077 -> -18487
+        private static readonly byte[] s_stereoBlock =
+            { 0xE8, 0x03, 10, 0, 0xBC, 0x7F, 88, 0, 0x07, 0x4F, 0x83, 0x12, 0xF7, 0xF8, 0x00, 0x00 };
+        private static readonly short[] s_rightSamples = { 32700, 32767, -28669, -32764, -32768, -28673, -24949, -21564, -18487 };
+
+        private static short[] Ramp(int count, int channels)
+        {
+            short[] samples = new short[count * channels];
+            for (int i = 0; i < samples.Length; i++)
+            {
+                samples[i] = (short)(i * 100 - 20000);
+            }
+            return samples;
+        }
+
+        private static CStreamReader Reader(byte[] wav)
+        {
+            CStreamReader reader = new CStreamReader();
+            reader.SetStream(new MemoryStream(wav), CStreamReader.NO_CACHE, 0);
+            return reader;
+        }
+
+        /// <summary>Decodes a whole file as CSoundDecoderMSWAV.LoadSound does and returns the 16-bit samples.</summary>
+        private static short[] Decode(byte[] wav)
+        {
+            CStreamReader reader = Reader(wav);
+            RiffHeader rh = RiffHeader.FromFile(reader);
+            FormatHeader fh = FormatHeader.FromFile(reader);
+            CSoundDecoder decoder = fh.compressionCode == 1
+                ? (CSoundDecoder)new CSoundDecoderPCM(reader, ref rh, ref fh)
+                : new CSoundDecoderADPCM(reader, ref rh, ref fh);
+            byte[] pcm = new byte[decoder.GetPCMSize()];
+            decoder.Decode(pcm, decoder.GetNumSamplesPerDecode(decoder.GetNbEffectiveSamples()), false);
+            short[] samples = new short[pcm.Length / 2];
+            Buffer.BlockCopy(pcm, 0, samples, 0, pcm.Length);
+            return samples;
+        }
+
+        private static short[] Stereo(short[] left, short[] right)
+        {
+            short[] both = new short[left.Length * 2];
+            for (int i = 0; i < left.Length; i++)
+            {
+                both[2 * i] = left[i];
+                both[2 * i + 1] = right[i];
+            }
+            return both;
+        }
+
+        [Fact]
+        public void WavFilesInContentBecomeSoundEffects()
+        {
+            byte[] pcm = SoundFiles.PcmWav(Ramp(400, 1), 1, RATE);
+            byte[] adpcm = SoundFiles.AdpcmWav(s_stereoBlock, 2, RATE, 16, 9, 9);
+            byte[] pack = new byte[16 + pcm.Length + adpcm.Length];
+            pcm.CopyTo(pack, 16);
+            adpcm.CopyTo(pack, 16 + pcm.Length);
+            using (SoundFiles files = new SoundFiles())
+            {
+                files.Write("snd_pack.bin", pack);
+                CReadFile file = new CReadFile("snd_pack.bin");
+                int bytes;
+                SoundEffect effect = new CSoundDecoderMSWAV().LoadSound(file, 16, out bytes);
+                Assert.Equal(800, bytes);
+                Assert.Equal(TimeSpan.FromMilliseconds(50), effect.Duration);
+
+                effect = new CSoundDecoderMSWAV().LoadSound(file, (uint)(16 + pcm.Length), out bytes);
+                Assert.Equal(36, bytes);
+                Assert.Equal(1.125, effect.Duration.TotalMilliseconds, 3);
+                file.Release();
+
+                SoundEffectInstance instance = effect.CreateInstance();
+                instance.IsLooped = true;
+                instance.Play();
+                Assert.Equal(SoundState.Playing, instance.State);
+                instance.Dispose();
+            }
+        }
+
+        [Fact]
+        public void PcmDecodesTheRampAndForcedStereoDoublesEachSample()
+        {
+            short[] mono = Ramp(300, 1);
+            short[] stereo = Ramp(300, 2);
+            Assert.Equal(mono, Decode(SoundFiles.PcmWav(mono, 1, RATE)));
+            Assert.Equal(stereo, Decode(SoundFiles.PcmWav(stereo, 2, RATE)));
+
+            using (new ConfigScope(new SoundConfig { ForceStereo = true }))
+            {
+                Assert.Equal(Stereo(mono, mono), Decode(SoundFiles.PcmWav(mono, 1, RATE)));
+                Assert.Equal(stereo, Decode(SoundFiles.PcmWav(stereo, 2, RATE)));
+
+                int bytes;
+                SoundEffect effect = new CSoundDecoderMSWAV().LoadSound(Reader(SoundFiles.PcmWav(mono, 1, RATE)), 0, out bytes);
+                Assert.Equal(1200, bytes);
+                Assert.Equal(TimeSpan.FromMilliseconds(37.5), effect.Duration);
+            }
+        }
+
+        [Fact]
+        public void AdpcmBlocksDecodeToTheSamplesWorkedOutByHand()
+        {
+            Assert.Equal(s_monoSamples, Decode(SoundFiles.AdpcmWav(s_monoBlock, 1, RATE, 8, 9, 9)));
+            Assert.Equal(Stereo(s_monoSamples, s_rightSamples), Decode(SoundFiles.AdpcmWav(s_stereoBlock, 2, RATE, 16, 9, 9)));
+
+            // a last block that is only partly used is decoded too
+            byte[] twoBlocks = new byte[16];
+            s_monoBlock.CopyTo(twoBlocks, 0);
+            s_monoBlock.CopyTo(twoBlocks, 8);
+            short[] decoded = Decode(SoundFiles.AdpcmWav(twoBlocks, 1, RATE, 8, 9, 12));
+            Assert.Equal(s_monoSamples, decoded[9..]);
+
+            using (new ConfigScope(new SoundConfig { ForceStereo = true }))
+            {
+                byte[] wav = SoundFiles.AdpcmWav(s_monoBlock, 1, RATE, 8, 9, 9);
+                Assert.Equal(Stereo(s_monoSamples, s_monoSamples), Decode(wav));
+                int bytes;
+                SoundEffect effect = new CSoundDecoderMSWAV().LoadSound(Reader(wav), 0, out bytes);
+                Assert.Equal(36, bytes);
+                Assert.Equal(1.125, effect.Duration.TotalMilliseconds, 3);
+            }
+        }
+    }
+}

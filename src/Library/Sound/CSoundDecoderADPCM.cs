@@ -85,7 +85,7 @@ namespace WP7Lib.Sound {
             }
 
 	        UInt32 blocks = (UInt32)(m_dh.chunkSize / m_formh.blockAlign);
-            m_pcmSize = (UInt32)(blocks * m_samplesPerBlock) * 2 * 2;
+            m_pcmSize = (UInt32)(blocks * m_samplesPerBlock) * 2 * m_formh.numChannels;
             m_effectiveNbSamples = m_facth.factData;
 	    }
 

@@ -135,10 +135,10 @@ namespace WP7Lib.Sound
 			
 			        nbSampleRead += totalSamples;
 
-	                for (int i = 0; i < totalSamples; i++)
-	                    _outbuf[j + (2 * i)] = _outbuf[j + (2 * i) + 1] = (byte)m_readBuffer[i];
+	                for (int i = 0; i < totalDataBytesRead; i++)
+	                    _outbuf[j + (2 * i) - i % m_formh.blockAlign] = _outbuf[j + (2 * i) - i % m_formh.blockAlign + m_formh.blockAlign] = (byte)m_readBuffer[i];
 
-	                j += 2 * totalSamples;
+	                j += 2 * totalDataBytesRead;
 	                loopCount--;
 			    }
 			}

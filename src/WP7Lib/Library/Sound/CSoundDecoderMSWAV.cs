@@ -27,9 +27,9 @@ namespace WP7Lib.Sound {
 
             ByteCount = decoder.GetPCMSize();
             compressedData = new byte[decoder.GetPCMSize()];
-            decoder.Decode(compressedData, decoder.GetNbEffectiveSamples(), false);
+            decoder.Decode(compressedData, decoder.GetNumSamplesPerDecode(decoder.GetNbEffectiveSamples()), false);
             
-            return new SoundEffect(compressedData, (int)mFmtHeader.sampleRate, mFmtHeader.numChannels == 1 ? AudioChannels.Mono : AudioChannels.Stereo);
+            return new SoundEffect(compressedData, (int)mFmtHeader.sampleRate, decoder.GetChannel() == 1 ? AudioChannels.Mono : AudioChannels.Stereo);
         }
     }
 }
