@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
+using Microsoft.Xna.Framework.Media;
 using WP7Lib;
 using WP7Lib.IO;
 using WP7Lib.Sound;
@@ -284,6 +285,38 @@ namespace WP7Lib.Tests
             Assert.Equal(0.4f, CSoundManager.getDistanceFromListener(HIT), 5);
             Assert.Equal(new Vector3(1, 0, 0), CSoundManager.s_listeners[0].Position);
             Assert.Equal(new Vector3(0, 0, -1), CSoundManager.s_listeners[0].Forward);
+        }
+
+        [Fact]
+        public void MusicPlaysThroughMediaPlayerWhenConfigured()
+        {
+            m_files.WriteSong("snd_song", 1000);
+            using (new ConfigScope(new SoundConfig { MediaPlayer = true }))
+            {
+                Restart("snd_song", "snd_hit");
+                Assert.True(CSoundManager.LoadSound(0, true));
+                CSound song = CSoundManager.GetSoundInfo(0);
+                Assert.NotNull(song.Song);
+                Assert.Null(song.SoundEffect);
+                Assert.Equal(1000.0, CSoundManager.GetDurationTime(0), 0);
+
+                CSoundManager.PlaySoundAsBG(0, true);
+                Assert.True(song.IsPlaying());
+                Assert.Same(song.Song, MediaPlayer.Queue.ActiveSong);
+                Assert.True(MediaPlayer.IsRepeating);
+                CSoundManager.SetBGMVolume(0.5f);
+                Assert.Equal(0.5f, MediaPlayer.Volume, 5);
+
+                CSoundManager.PauseSound(0);
+                Assert.Equal(MediaState.Paused, MediaPlayer.State);
+                CSoundManager.ResumeSound(0);
+                Assert.Equal(MediaState.Playing, MediaPlayer.State);
+                CSoundManager.StopSound(0);
+                Assert.Equal(MediaState.Stopped, MediaPlayer.State);
+                Assert.False(song.IsPlaying());
+                CSoundManager.UnloadSound(0);
+                Assert.True(song.Song.IsDisposed);
+            }
         }
 
         [Fact]
