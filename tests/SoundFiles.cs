@@ -108,31 +108,22 @@ namespace WP7Lib.Tests
             {
                 data[i] = (byte)i;
             }
-            MemoryStream ms = new MemoryStream();
-            BinaryWriter w = new BinaryWriter(ms);
-            w.Write(new byte[] { (byte)'X', (byte)'N', (byte)'B', (byte)'w', 5, 0 });
-            w.Write(0);
-            w.Write7BitEncodedInt(1);
-            w.Write("Microsoft.Xna.Framework.Content.SoundEffectReader");
-            w.Write(0);
-            w.Write7BitEncodedInt(0);
-            w.Write7BitEncodedInt(1);
-            w.Write(18);                                // WAVEFORMATEX
-            w.Write((short)1);
-            w.Write((short)channels);
-            w.Write(rate);
-            w.Write(rate * blockAlign);
-            w.Write((short)blockAlign);
-            w.Write((short)16);
-            w.Write((short)0);
-            w.Write(data.Length);
-            w.Write(data);
-            w.Write(0);                                 // loop start
-            w.Write(data.Length / blockAlign);          // loop length
-            w.Write(milliseconds);
-            w.Seek(6, SeekOrigin.Begin);
-            w.Write((int)ms.Length);
-            Write(asset + ".xnb", ms.ToArray());
+            WriteXnb(asset, new[] { "SoundEffectReader" }, w =>
+            {
+                w.Write(18);                                // WAVEFORMATEX
+                w.Write((short)1);
+                w.Write((short)channels);
+                w.Write(rate);
+                w.Write(rate * blockAlign);
+                w.Write((short)blockAlign);
+                w.Write((short)16);
+                w.Write((short)0);
+                w.Write(data.Length);
+                w.Write(data);
+                w.Write(0);                                 // loop start
+                w.Write(data.Length / blockAlign);          // loop length
+                w.Write(milliseconds);
+            });
         }
 
         /// <summary>One second of silence, Ogg Vorbis 8 kHz mono (oggenc -q -1), the format of Songs on DesktopGL.</summary>
@@ -172,20 +163,30 @@ namespace WP7Lib.Tests
         public void WriteSong(string asset, int milliseconds)
         {
             Write(asset + ".ogg", SilenceOgg);
+            WriteXnb(asset, new[] { "SongReader", "Int32Reader" }, w =>
+            {
+                w.Write(Path.GetFileName(asset) + ".ogg");
+                w.Write7BitEncodedInt(2);
+                w.Write(milliseconds);
+            });
+        }
+
+        /// <summary>Uncompressed .xnb: 'XNBw' version 5, the type readers, no shared resources, then one object of the first reader.</summary>
+        private void WriteXnb(string asset, string[] readers, Action<BinaryWriter> body)
+        {
             MemoryStream ms = new MemoryStream();
             BinaryWriter w = new BinaryWriter(ms);
             w.Write(new byte[] { (byte)'X', (byte)'N', (byte)'B', (byte)'w', 5, 0 });
             w.Write(0);
-            w.Write7BitEncodedInt(2);
-            w.Write("Microsoft.Xna.Framework.Content.SongReader");
-            w.Write(0);
-            w.Write("Microsoft.Xna.Framework.Content.Int32Reader");
-            w.Write(0);
+            w.Write7BitEncodedInt(readers.Length);
+            foreach (string reader in readers)
+            {
+                w.Write("Microsoft.Xna.Framework.Content." + reader);
+                w.Write(0);
+            }
             w.Write7BitEncodedInt(0);
             w.Write7BitEncodedInt(1);
-            w.Write(Path.GetFileName(asset) + ".ogg");
-            w.Write7BitEncodedInt(2);
-            w.Write(milliseconds);
+            body(w);
             w.Seek(6, SeekOrigin.Begin);
             w.Write((int)ms.Length);
             Write(asset + ".xnb", ms.ToArray());
