@@ -27,6 +27,7 @@ namespace WP7Lib.Tests
         public RenderTarget2D Target;
         public Action<GameTime> OnGameDraw;
         public int GameDrawCount;
+        public int TombstoneActivatedCount, TombstoneDeactivatedCount;
 
         public TestGame(WP7LibConfig config) : base(config)
         {
@@ -46,6 +47,9 @@ namespace WP7Lib.Tests
             GraphicsDevice.SetRenderTarget(null);
             base.EndDraw();
         }
+
+        public override void Tombstone_Activated() { TombstoneActivatedCount++; }
+        public override void Tombstone_Deactivated() { TombstoneDeactivatedCount++; }
 
         protected override void GameDraw(GameTime gameTime)
         {

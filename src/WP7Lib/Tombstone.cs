@@ -131,6 +131,7 @@ namespace WP7Lib
 		
 		public static void FAS_Activated()
 		{
+			s_deactivatedCalled = false;
 		}
 		
 		// Returns attached state dictionary associated with application

@@ -26,7 +26,7 @@ namespace WP7Lib.IO {
         public bool EndOfStream {
             get {
                 if (m_stream != null) {
-                    return m_stream.Position == m_stream.Length;
+                    return m_stream.Position == m_stream.Length && m_cacheAvailable <= 0;
                 } else if (m_cache != null && m_cacheAvailable != 0) {
                     return false;
                 } else {

@@ -18,7 +18,7 @@ namespace WP7Lib.IO {
         }
 
         public long Position {
-            get { return m_stream.Position; }
+            get { return m_stream.Position + m_bufferPos; }
         }
 
         public void SetStream(Stream s) {
@@ -82,6 +82,7 @@ namespace WP7Lib.IO {
             if (m_buffer != null && m_buffer.Length > length) {
                 this.Write(buffer, offset, length, sizeof(byte));
             } else if (m_stream != null) {
+                FlushBuffer();
                 m_stream.Write(buffer, offset, length);
             }
         }
@@ -128,6 +129,7 @@ namespace WP7Lib.IO {
                 Buffer.BlockCopy(array, (offset * typeSize), m_buffer, m_bufferPos, length);
                 m_bufferPos += length;
             } else if (m_stream != null) {
+                FlushBuffer();
                 byte[] bufferData = new byte[length];
                 Buffer.BlockCopy(array, (offset * typeSize), bufferData, 0, length);
                 m_stream.Write(bufferData, 0, bufferData.Length);
