@@ -182,6 +182,7 @@ namespace WP7Lib.Tests
                 CReadFile.Close(rf);
                 Assert.Null(CReadFile.Open("wp7lib_test_missing.bin"));
                 Assert.Null(CReadFile.Open("wp7lib_test_missing.bin", true));
+                Assert.Null(CWriteFile.Open(UserFile, false));     // only user files are written
 
                 CWriteFile wf = CWriteFile.Open(UserFile, true);
                 wf.WriteInt(11);

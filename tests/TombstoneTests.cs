@@ -33,12 +33,14 @@ namespace WP7Lib.Tests
                 Tombstone.Add("hero");
                 Tombstone.Add(9L);
                 Tombstone.Add((byte)3);
+                Tombstone.State["score"] = level * 10;
             };
             Tombstone.OnActivated load = () =>
             {
-                int i;
+                int i, score;
                 Tombstone.Get(out i);
-                restored = new object[] { i, Tombstone.GetFloat(), Tombstone.Get<string>(), Tombstone.GetInt64(), Tombstone.GetByte() };
+                Tombstone.Get("score", out score);
+                restored = new object[] { i, Tombstone.GetFloat(), Tombstone.Get<string>(), Tombstone.GetInt64(), Tombstone.GetByte(), score };
             };
             Tombstone.Deactivated += save;
             Tombstone.Activated += load;
@@ -47,10 +49,10 @@ namespace WP7Lib.Tests
                 int deactivated = game.TombstoneDeactivatedCount, activated = game.TombstoneActivatedCount;
                 phone.RaiseDeactivated();
                 Assert.Equal(deactivated + 1, game.TombstoneDeactivatedCount);
-                Assert.Single(phone.State);
+                Assert.Equal(2, phone.State.Count);
                 phone.RaiseActivated(false);
                 Assert.Equal(activated + 1, game.TombstoneActivatedCount);
-                Assert.Equal(new object[] { 7, 2.5f, "hero", 9L, (byte)3 }, restored);
+                Assert.Equal(new object[] { 7, 2.5f, "hero", 9L, (byte)3, 70 }, restored);
                 Assert.Empty(phone.State);
 
                 // instance preserved (fast application switch): nothing to restore; the next deactivation saves anew
@@ -61,7 +63,7 @@ namespace WP7Lib.Tests
                 level = 8;
                 phone.RaiseDeactivated();
                 phone.RaiseActivated(false);
-                Assert.Equal(new object[] { 8, 2.5f, "hero", 9L, (byte)3 }, restored);
+                Assert.Equal(new object[] { 8, 2.5f, "hero", 9L, (byte)3, 80 }, restored);
                 Assert.Equal(deactivated + 3, game.TombstoneDeactivatedCount);
                 Assert.Equal(activated + 2, game.TombstoneActivatedCount);
             }
