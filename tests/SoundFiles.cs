@@ -89,6 +89,13 @@ namespace WP7Lib.Tests
             return ms.ToArray();
         }
 
+        private void WriteXnb(string asset, string[] readers, Action<BinaryWriter> body)
+        {
+            string path = Path.Combine(ContentDir, asset + ".xnb");
+            m_paths.Add(path);
+            Xnb.Write(path, Array.ConvertAll(readers, r => "Microsoft.Xna.Framework.Content." + r), body);
+        }
+
         /// <summary>Writes bytes as Content/name; removed on Dispose.</summary>
         public string Write(string name, byte[] bytes)
         {
@@ -169,27 +176,6 @@ namespace WP7Lib.Tests
                 w.Write7BitEncodedInt(2);
                 w.Write(milliseconds);
             });
-        }
-
-        /// <summary>Uncompressed .xnb: 'XNBw' version 5, the type readers, no shared resources, then one object of the first reader.</summary>
-        private void WriteXnb(string asset, string[] readers, Action<BinaryWriter> body)
-        {
-            MemoryStream ms = new MemoryStream();
-            BinaryWriter w = new BinaryWriter(ms);
-            w.Write(new byte[] { (byte)'X', (byte)'N', (byte)'B', (byte)'w', 5, 0 });
-            w.Write(0);
-            w.Write7BitEncodedInt(readers.Length);
-            foreach (string reader in readers)
-            {
-                w.Write("Microsoft.Xna.Framework.Content." + reader);
-                w.Write(0);
-            }
-            w.Write7BitEncodedInt(0);
-            w.Write7BitEncodedInt(1);
-            body(w);
-            w.Seek(6, SeekOrigin.Begin);
-            w.Write((int)ms.Length);
-            Write(asset + ".xnb", ms.ToArray());
         }
 
         public void Dispose()
