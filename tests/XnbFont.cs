@@ -34,67 +34,49 @@ namespace WP7Lib.Tests
         /// <summary>Writes Content/name.xnb beside the test binary.</summary>
         public static void Write(string name)
         {
-            MemoryStream body = new MemoryStream();
-            BinaryWriter w = new BinaryWriter(body);
-            w.Write7BitEncodedInt(s_readers.Length);
-            foreach (string reader in s_readers)
+            Xnb.Write(PathOf(name), s_readers, w =>
             {
-                w.Write(reader);
+                w.Write7BitEncodedInt(2);
                 w.Write(0);
-            }
-            w.Write7BitEncodedInt(0);
-            w.Write7BitEncodedInt(1);
-            w.Write7BitEncodedInt(2);
-            w.Write(0);
-            w.Write(Count);
-            w.Write(1);
-            w.Write(1);
-            w.Write(Count * 4);
-            for (int i = 0; i < Count; i++)
-            {
-                w.Write(new byte[] { (byte)(First + i), 255, 0, 255 });
-            }
-            for (int pass = 0; pass < 2; pass++)
-            {
-                w.Write7BitEncodedInt(3);
+                w.Write(Count);
+                w.Write(1);
+                w.Write(1);
+                w.Write(Count * 4);
+                for (int i = 0; i < Count; i++)
+                {
+                    w.Write(new byte[] { (byte)(First + i), 255, 0, 255 });
+                }
+                for (int pass = 0; pass < 2; pass++)
+                {
+                    w.Write7BitEncodedInt(3);
+                    w.Write(Count);
+                    for (int i = 0; i < Count; i++)
+                    {
+                        w.Write(pass == 0 ? i : 0);
+                        w.Write(0);
+                        w.Write(1);
+                        w.Write(1);
+                    }
+                }
+                w.Write7BitEncodedInt(5);
                 w.Write(Count);
                 for (int i = 0; i < Count; i++)
                 {
-                    w.Write(pass == 0 ? i : 0);
-                    w.Write(0);
-                    w.Write(1);
-                    w.Write(1);
+                    w.Write((char)(First + i));
                 }
-            }
-            w.Write7BitEncodedInt(5);
-            w.Write(Count);
-            for (int i = 0; i < Count; i++)
-            {
-                w.Write((char)(First + i));
-            }
-            w.Write(LineSpacing);
-            w.Write(0f);
-            w.Write7BitEncodedInt(7);
-            w.Write(Count);
-            for (int i = 0; i < Count; i++)
-            {
+                w.Write(LineSpacing);
                 w.Write(0f);
-                w.Write(1f);
-                w.Write(0f);
-            }
-            w.Write(true);
-            w.Write('?');
-            w.Flush();
-
-            Directory.CreateDirectory(Path.GetDirectoryName(PathOf(name)));
-            using (BinaryWriter file = new BinaryWriter(File.Create(PathOf(name))))
-            {
-                file.Write(Encoding.ASCII.GetBytes("XNBd"));
-                file.Write((byte)5);
-                file.Write((byte)0);
-                file.Write((int)(10 + body.Length));
-                file.Write(body.ToArray());
-            }
+                w.Write7BitEncodedInt(7);
+                w.Write(Count);
+                for (int i = 0; i < Count; i++)
+                {
+                    w.Write(0f);
+                    w.Write(1f);
+                    w.Write(0f);
+                }
+                w.Write(true);
+                w.Write('?');
+            });
         }
 
         public static void Delete(string name)
