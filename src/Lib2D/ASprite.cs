@@ -438,8 +438,8 @@ namespace WP7Lib.Lib2D {
 						_aframes_time[i] = file[offset++];
 						if(RalvaTorConfig.sprite_useAfOffShort) {
 							if(RalvaTorConfig.sprite_useBSpriteFlags && (_bs_flags & BS_AF_OFF_SHORT) == 0) {
-								_aframes_ox_short[i] = file[offset++];
-								_aframes_oy_short[i] = file[offset++];
+								_aframes_ox_short[i] = (sbyte)file[offset++];
+								_aframes_oy_short[i] = (sbyte)file[offset++];
 							} else {
 								_aframes_ox_short[i] = (short)((file[offset++] & 0xff) + ((file[offset++] & 0xff) << 8));
 								_aframes_oy_short[i] = (short)((file[offset++] & 0xff) + ((file[offset++] & 0xff) << 8));
