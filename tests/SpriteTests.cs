@@ -115,5 +115,73 @@ namespace WP7Lib.Tests
             Assert.Equal(3, sprite.GetAFrameTime(0, 1));
             Assert.Equal(Expect(FModules, 0, new[] { 0, 2, 1, -2, 2 }), Render(g => sprite.PaintAFrame(g, 0, 0, At, At, 0)));
         }
+            /// <summary>One shape module painted by PaintModule at (4, 4) with the flags; the pixels of a 24 x 24 target.</summary>
+        private Color[] Shape(byte kind, int color, int w, int h, int flags, params int[] extra)
+        {
+            BSpriteWriter bs = new BSpriteWriter();
+            bs.AddShape(kind, color, w, h, extra);
+            ASprite sprite = bs.Load(null);
+            return m_fixture.Render(24, 24, g => sprite.PaintModule(g, 0, 4, 4, flags));
+        }
+
+        private static Color At24(Color[] px, int x, int y)
+        {
+            return px[y * 24 + x];
+        }
+
+        /// <summary>The pixels of colour c are exactly those of the rectangle (x, y, w, h), or of its outline.</summary>
+        private static void AssertRect(Color[] px, Color c, int x, int y, int w, int h, bool outline)
+        {
+            for (int i = 0; i < px.Length; i++)
+            {
+                int u = i % 24 - x, v = i / 24 - y;
+                bool inside = u >= 0 && v >= 0 && u < w && v < h;
+                bool edge = u == 0 || v == 0 || u == w - 1 || v == h - 1;
+                Assert.True((px[i] == c) == (inside && (!outline || edge)), "pixel " + (i % 24) + ", " + (i / 24));
+            }
+        }
+
+        [Fact]
+        public void PaintsEachModuleType()
+        {
+            // colour rectangle, turned 90 degrees by the flags
+            AssertRect(Shape(BSpriteWriter.MD_FILL_RECT, unchecked((int)0xFFFF0000), 4, 3, 0), Color.Red, 4, 4, 4, 3, false);
+            AssertRect(Shape(BSpriteWriter.MD_FILL_RECT, unchecked((int)0xFFFF0000), 4, 3, 4), Color.Red, 4, 4, 3, 4, false);
+            // rectangle outline of w x h pixels
+            AssertRect(Shape(BSpriteWriter.MD_RECT, unchecked((int)0xFF00FF00), 5, 4, 0), new Color(0, 255, 0), 4, 4, 5, 4, true);
+            // filled arc: a full disc inside its box; arc outline: the centre stays empty
+            Color[] disc = Shape(BSpriteWriter.MD_FILL_ARC, unchecked((int)0xFF0000FF), 8, 8, 0, 0, 360);
+            Assert.Equal(Color.Blue, At24(disc, 8, 8));
+            Assert.Equal(Color.Transparent, At24(disc, 4, 4));
+            Color[] arc = Shape(BSpriteWriter.MD_ARC, unchecked((int)0xFF0000FF), 8, 8, 0, 0, 360);
+            Assert.Equal(Color.Transparent, At24(arc, 8, 8));
+            Assert.Equal(Color.Blue, At24(arc, 12, 8));
+            Assert.Equal(Color.Blue, At24(arc, 8, 4));
+            // triangles from (4, 4) to (10, 4) and (4, 10)
+            Color[] tri = Shape(BSpriteWriter.MD_FILL_TRIANGLE, unchecked((int)0xFFFFFF00), 0, 0, 0, 6, 0, 0, 6);
+            Assert.Equal(Color.Yellow, At24(tri, 5, 5));
+            Assert.Equal(Color.Transparent, At24(tri, 9, 9));
+            Color[] edges = Shape(BSpriteWriter.MD_TRIANGLE, unchecked((int)0xFFFFFF00), 0, 0, 0, 6, 0, 0, 6);
+            Assert.Equal(Color.Yellow, At24(edges, 4, 4));
+            Assert.Equal(Color.Yellow, At24(edges, 10, 4));
+            Assert.Equal(Color.Yellow, At24(edges, 4, 10));
+            Assert.Equal(Color.Transparent, At24(edges, 6, 6));
+            // line across its box, from the other corner when flipped X
+            Color[] line = Shape(BSpriteWriter.MD_LINE, unchecked((int)0xFFFF00FF), 6, 3, 0);
+            Assert.Equal(Color.Magenta, At24(line, 4, 4));
+            Assert.Equal(Color.Magenta, At24(line, 10, 7));
+            line = Shape(BSpriteWriter.MD_LINE, unchecked((int)0xFFFF00FF), 6, 3, 1);
+            Assert.Equal(Color.Magenta, At24(line, 10, 4));
+            Assert.Equal(Color.Magenta, At24(line, 4, 7));
+            Assert.Equal(Color.Transparent, At24(line, 4, 4));
+            // gradient left to right (dir 0), its colours swapped when flipped X
+            Color[] grad = Shape(BSpriteWriter.MD_GRADIENT, unchecked((int)0xFF0000FF), 5, 2, 0, unchecked((int)0xFFFF0000), 0);
+            AssertRect(grad, Color.Blue, 4, 4, 1, 2, false);
+            Assert.Equal(Color.Red, At24(grad, 8, 5));
+            Assert.Equal(new Color(127, 0, 128), At24(grad, 6, 4));
+            grad = Shape(BSpriteWriter.MD_GRADIENT, unchecked((int)0xFF0000FF), 5, 2, 1, unchecked((int)0xFFFF0000), 0);
+            Assert.Equal(Color.Red, At24(grad, 4, 4));
+            Assert.Equal(Color.Blue, At24(grad, 8, 4));
+        }
     }
 }
