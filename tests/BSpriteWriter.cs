@@ -229,6 +229,22 @@ namespace WP7Lib.Tests
             return ms.ToArray();
         }
 
+        /// <summary>Sets a switch of the internal RalvaTorConfig until the result is disposed.</summary>
+        public static System.IDisposable Config(string field, object value)
+        {
+            System.Reflection.FieldInfo f = typeof(RalvaTor).Assembly.GetType("WP7Lib.RalvaTorConfig").GetField(field);
+            object old = f.GetValue(null);
+            f.SetValue(null, value);
+            return new Restore(() => f.SetValue(null, old));
+        }
+
+        private sealed class Restore : System.IDisposable
+        {
+            private readonly System.Action m_undo;
+            public Restore(System.Action undo) { m_undo = undo; }
+            public void Dispose() { m_undo(); }
+        }
+
         private bool Has(int flag)
         {
             return (Flags & flag) != 0;

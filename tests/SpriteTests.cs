@@ -183,5 +183,78 @@ namespace WP7Lib.Tests
             Assert.Equal(Color.Red, At24(grad, 4, 4));
             Assert.Equal(Color.Blue, At24(grad, 8, 4));
         }
+            [Fact]
+        public void UseDrawFunctionQueuesModulesThatDrawPendingDraws()
+        {
+            ASprite sprite = MakeSprite(BSpriteWriter.DefaultFlags);
+            sprite.UseDrawFunction = true;
+            WP7CGame.DrawFunctionList.Clear();
+            Color[] queued = Render(g =>
+            {
+                g.PushClip(new Rectangle(0, 0, At + 1, Size));    // kept with each queued module
+                sprite.PaintFrame(g, 0, At, At, 3);
+                g.PopClip();
+            });
+            Assert.Equal(2, WP7CGame.DrawFunctionList.Count);
+            Assert.All(queued, p => Assert.Equal(Color.Transparent, p));
+
+            Color[] drawn = Render(g => m_fixture.Game.DrawPending());
+            Color[] expected = Expect(FModules, 3, null);
+            for (int i = 0; i < expected.Length; i++)
+            {
+                Assert.Equal(i % Size <= At ? expected[i] : Color.Transparent, drawn[i]);
+            }
+            Assert.Empty(WP7CGame.DrawFunctionList);
+        }
+
+        [Fact]
+        public void LoadsModuleImagesWithPalettes()
+        {
+            int[][] palettes =
+            {
+                new[] { 0, unchecked((int)0xFFFF0000), unchecked((int)0xFF00FF00), unchecked((int)0xFF0000FF) },
+                new[] { 0, unchecked((int)0xFFFFFF00), unchecked((int)0xFF00FFFF), unchecked((int)0xFFFF00FF) },
+            };
+            byte[] indices = { 1, 2, 3, 0, 3, 1 };                       // module 0: 3 x 2 pixels, one index each
+            BSpriteWriter w = new BSpriteWriter().WithModuleImages(palettes, ASprite.ENCODE_FORMAT_I256, indices);
+            w.AddModule(0, 0, 3, 2);
+            using (BSpriteWriter.Config("sprite_ModuleMapping_useModuleImages", true))
+            {
+                ASprite sprite = w.Load(null);
+                for (int pal = 0; pal < 2; pal++)
+                {
+                    sprite.SetCurrentPalette(pal);
+                    foreach (int flags in new[] { 0, 5 })
+                    {
+                        Color[] px = Render(g => sprite.PaintModule(g, 0, At, At, flags));
+                        Color[] expected = new Color[Size * Size];
+                        for (int i = 0; i < indices.Length; i++)
+                        {
+                            int x = i % 3, y = i / 3;
+                            T(flags, ref x, ref y, 3, 2);
+                            expected[(At + y) * Size + At + x] = WP7Lib.Util.Converter.GetColor(palettes[pal][indices[i]]);
+                        }
+                        Assert.Equal(expected, px);
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void BadVersionAssertsAndEmptySpriteLoadsNothing()
+        {
+            BSpriteWriter bad = new BSpriteWriter();
+            bad.Version = 0x05DE;
+            bad.AddModule(0, 0, 1, 1);
+            using (BSpriteWriter.Config("exitOnFailedAssert", true))
+            {
+                Exception e = Assert.Throws<WP7Lib.Exceptions.AssertException>(() => bad.Load(null));
+                Assert.Contains("Invalid BSprite version", e.Message);
+                e = Assert.Throws<WP7Lib.Exceptions.AssertException>(() => new ASprite().Load(null, 0, 1, 1, null));
+                Assert.Contains("file[] is null", e.Message);
+                ASprite empty = new BSpriteWriter().Load(null);
+                Assert.Equal(0, empty.GetFrameCount());
+            }
+        }
     }
 }
