@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using Microsoft;
 
 using Microsoft.Xna.Framework;
@@ -66,7 +67,7 @@ namespace WP7Lib.Drawing
                 img.Texture = new Texture2D(WP7Lib.RalvaTor.GraphicsDevice, width,height, false, SurfaceFormat.Bgra4444);
             else
                 img.Texture = new Texture2D(WP7Lib.RalvaTor.GraphicsDevice, width,height, false, SurfaceFormat.Color);
-            img.Texture.SetData<T>(data);
+            SetPixels(img, data, 0, data.Length);
             return img;
         }
 
@@ -110,15 +111,8 @@ namespace WP7Lib.Drawing
 		 */
 		/// <summary>Copies the pixels of (x, y, w, h) as 0xAARRGGBB ints: data[offset + (a - x) + (b - y) * scanlength] = P(a, b).</summary>
 		public void getRGB( int[] data, int offset, int scanlength, int x, int y, int w, int h) {
-            Rectangle rect = new Rectangle(x, y, w, h);
             Color[] colors = new Color[w * h];
-            switch (Texture.Format) {
-                case SurfaceFormat.Bgra4444: GetColors<Bgra4444>(rect, colors); break;
-                case SurfaceFormat.Bgra5551: GetColors<Bgra5551>(rect, colors); break;
-                case SurfaceFormat.Bgr565: GetColors<Bgr565>(rect, colors); break;
-                case SurfaceFormat.Alpha8: GetColors<Alpha8>(rect, colors); break;
-                default: Texture.GetData(0, rect, colors, 0, colors.Length); break;
-            }
+            Texture.GetData(0, new Rectangle(x, y, w, h), colors, 0, colors.Length);
             for (int j = 0; j < h; j++) {
                 for (int i = 0; i < w; i++) {
                     Color c = colors[j * w + i];
@@ -127,13 +121,6 @@ namespace WP7Lib.Drawing
             }
         }
 
-        private void GetColors<T>(Rectangle rect, Color[] colors) where T : struct, IPackedVector {
-            T[] packed = new T[colors.Length];
-            Texture.GetData(0, rect, packed, 0, packed.Length);
-            for (int i = 0; i < packed.Length; i++) {
-                colors[i] = new Color(packed[i].ToVector4());
-            }
-        }
         public int getWidth() {
             if(Texture == null)
                 return 0;
@@ -188,7 +175,7 @@ namespace WP7Lib.Drawing
             else if (depth == 32) imageFormat = SurfaceFormat.Alpha8;
             Image image = new Image();
             image.SetTexture(new Texture2D(WP7Lib.RalvaTor.GraphicsDevice, width, height,false,imageFormat));
-            image.Texture.SetData(data, 5, data.Length - 5);
+            SetPixels(image, data, 5, data.Length - 5);
 
             cr.Release();
             cr = null;
@@ -214,6 +201,34 @@ namespace WP7Lib.Drawing
             return image;
 
         }
+        /// <summary>
+        /// Sets the pixels, packed as XNA packs the texture's format. MonoGame's OpenGL textures read Bgra4444 and
+        /// Bgra5551 with alpha in the lowest bits and Alpha8 as luminance, so packed pixels are unpacked into a Color
+        /// texture (which getRGB reads too).
+        /// </summary>
+        private static void SetPixels<T>(Image img, T[] data, int start, int count) where T : struct {
+            SurfaceFormat format = img.Texture.Format;
+            if (format == SurfaceFormat.Color) {
+                img.Texture.SetData(data, start, count);
+                return;
+            }
+            ReadOnlySpan<byte> bytes = MemoryMarshal.AsBytes(new ReadOnlySpan<T>(data, start, count));
+            Color[] colors = new Color[img.getWidth() * img.getHeight()];
+            for (int i = 0; i < colors.Length; i++) {
+                ushort packed = format == SurfaceFormat.Alpha8 ? bytes[i] : BitConverter.ToUInt16(bytes.Slice(2 * i, 2));
+                Vector4 v;
+                if (format == SurfaceFormat.Bgra4444) v = new Bgra4444 { PackedValue = packed }.ToVector4();
+                else if (format == SurfaceFormat.Bgra5551) v = new Bgra5551 { PackedValue = packed }.ToVector4();
+                else if (format == SurfaceFormat.Bgr565) v = new Bgr565 { PackedValue = packed }.ToVector4();
+                else v = new Alpha8 { PackedValue = (byte)packed }.ToVector4();
+                colors[i] = new Color((int)Math.Round(v.X * 255), (int)Math.Round(v.Y * 255), (int)Math.Round(v.Z * 255), (int)Math.Round(v.W * 255));
+            }
+            Texture2D texture = img.Texture;
+            img.Texture = new Texture2D(RalvaTor.GraphicsDevice, texture.Width, texture.Height, false, SurfaceFormat.Color);
+            texture.Dispose();
+            img.Texture.SetData(colors);
+        }
+
         public static void DisposeTexture2D(Texture2D tex)
         {
             RalvaTor.RM.Unload(tex);
