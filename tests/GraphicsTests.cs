@@ -123,6 +123,34 @@ namespace WP7Lib.Tests
             }
         }
 
+        /// <summary>Job 3: with UsePendingDrawList, DrawPending draws the RectDrawFunctions queued in DrawFunctionList in order, then empties it.</summary>
+        [Fact]
+        public void DrawPendingDrawsTheQueueInOrder()
+        {
+            TestGame game = m_fixture.Game;
+            Graphics g = game.Graphics;
+            WP7CGame.DrawFunctionList.Add(new RectDrawFunction(g, 0, 0, 3, 3, Color.Red));
+            WP7CGame.DrawFunctionList.Add(new RectDrawFunction(g, new Rectangle(1, 1, 3, 3), Color.Lime));
+            WP7CGame.DrawFunctionList.Add(new RectDrawFunction(g, 3, 0, 2, 2, Color.Blue, false));
+            game.OnGameDraw = t => game.DrawPending();
+            try
+            {
+                Color[] pixels = m_fixture.RunFrame(6, 5);
+                Pixels.Equal(pixels.Select(p => p == Color.Navy ? Color.Transparent : p).ToArray(),
+                    "RRRBBB",
+                    "RGGB.B",
+                    "RGGBBB",
+                    ".GGG..",
+                    "......");
+            }
+            finally
+            {
+                game.OnGameDraw = null;
+            }
+            Assert.Empty(WP7CGame.DrawFunctionList);
+            Assert.Equal(Color.Red, g.Color);
+        }
+
         /// <summary>J2ME transforms: MIRROR flips about the vertical axis, ROTn turns clockwise, MIRROR_ROTn mirrors then turns.</summary>
         [Theory]
         [InlineData(Sprite.TRANS_NONE, ".....", ".RGB.", ".YMC.", ".....", ".....")]
@@ -183,7 +211,7 @@ namespace WP7Lib.Tests
             }
         }
 
-        /// <summary>J2ME outlines cover w + 1 by h + 1, lines include both ends, fills cover w by h.</summary>
+        /// <summary>J2ME outlines cover w + 1 by h + 1, lines include both ends, fills cover w by h; 45 degrees points to the corner.</summary>
         [Theory]
         [InlineData("fillRect", "......", ".RRR..", ".RRR..", "......")]
         [InlineData("drawRect", ".....", ".RRRR", ".R..R", ".RRRR")]
@@ -194,6 +222,7 @@ namespace WP7Lib.Tests
         [InlineData("fillTriangle", "........", ".R......", ".RRR....", ".RRRRR..", ".RRRRR..", ".RRR....", ".R......", "........")]
         [InlineData("fillArc", "..RRRR..", ".RRRRRR.", "RRRRRRRR", "RRRRRRRR", "RRRRRRRR", "RRRRRRRR", ".RRRRRR.", "..RRRR..")]
         [InlineData("fillArcQuarter", "....RR..", "....RRR.", "....RRRR", "....RRRR", "........", "........", "........", "........")]
+        [InlineData("fillArcWide", "................", "..........RRRRRR", "................", "................")]
         [InlineData("fillArcBack", "....RR..", "....RRR.", "....RRRR", "....RRRR", "........", "........", "........", "........")]
         public void PrimitivesCoverJ2mePixels(string shape, params string[] expected)
         {
@@ -210,6 +239,7 @@ namespace WP7Lib.Tests
                     case "fillTriangle": g.fillTriangle(1, 1, 7, 4, 1, 7); break;
                     case "fillArc": g.fillArc(0, 0, 8, 8, 0, 360); break;
                     case "fillArcQuarter": g.fillArc(0, 0, 8, 8, 0, 90); break;
+                    case "fillArcWide": g.fillArc(0, 0, 16, 4, 0, 45); break;
                     case "fillArcBack": g.fillArc(0, 0, 8, 8, 90, -90); break;
                 }
             });

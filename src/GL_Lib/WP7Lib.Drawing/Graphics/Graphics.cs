@@ -323,7 +323,7 @@ namespace WP7Lib.Lib2D
                         double nx = (px + 0.5f - rx) / rx, ny = (ry - py - 0.5f) / ry;
                         if (nx * nx + ny * ny <= 1.0)
                         {
-                            double angle = Math.Atan2(ny * ry, nx * rx) * 180.0 / Math.PI;
+                            double angle = Math.Atan2(ny, nx) * 180.0 / Math.PI; // J2ME: 45 degrees points to the corner
                             inside = full || (((angle - start) % 360.0 + 360.0) % 360.0) <= sweep;
                         }
                     }

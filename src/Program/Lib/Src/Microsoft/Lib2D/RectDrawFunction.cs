@@ -3,7 +3,7 @@ namespace WP7Lib.Lib2D
     using Microsoft.Xna.Framework;
     using WP7Lib.Drawing;
 
-    class RectDrawFunction : IDrawFunction
+    public class RectDrawFunction : IDrawFunction
     {
         Graphics m_graphics;
         int m_x;
