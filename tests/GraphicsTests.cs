@@ -304,7 +304,7 @@ namespace WP7Lib.Tests
             Pixels.Equal(pixels, expected);
         }
 
-        /// <summary>Nothing is drawn outside the clip; PushClip/PopClip and clipRect change it as J2ME's setClip/clipRect.</summary>
+        /// <summary>Nothing is drawn outside the clip (nor counted in an empty one); PushClip/PopClip and clipRect change it as J2ME's setClip/clipRect.</summary>
         [Fact]
         public void ClipLimitsEveryDrawing()
         {
@@ -322,6 +322,11 @@ namespace WP7Lib.Tests
                     Assert.Equal(new Rectangle(1, 1, 3, 2), g.Clip);
                     g.clipRect(3, 0, 5, 5);
                     g.drawLine(0, 2, 5, 2);
+                    int regions = DebugInfo.Lib2DDrawRegionCount, images = DebugInfo.Lib2DDrawImageCount;
+                    g.PushClip(Rectangle.Empty);
+                    g.drawImage(img, 0, 0, 0);
+                    g.PopClip();
+                    Assert.Equal(new[] { regions, images }, new[] { DebugInfo.Lib2DDrawRegionCount, DebugInfo.Lib2DDrawImageCount });
                 });
                 Pixels.Equal(pixels,
                     ".....R",

@@ -370,9 +370,13 @@ namespace WP7Lib.Lib2D
             {
                 return;
             }
+            int regions = DebugInfo.Lib2DDrawRegionCount;
             drawRegion(img, 0, 0, img.getWidth(), img.getHeight(), TRANS_NONE, x, y, anchor, Color.White);
-            DebugInfo.Lib2DDrawRegionCount--;
-            DebugInfo.Lib2DDrawImageCount++;
+            if (DebugInfo.Lib2DDrawRegionCount != regions)
+            {
+                DebugInfo.Lib2DDrawRegionCount--;
+                DebugInfo.Lib2DDrawImageCount++;
+            }
         }
 
         public void drawRegion(Image src, int x_src, int y_src, int width, int height, int transform, int x_dest, int y_dest, int anchor)
