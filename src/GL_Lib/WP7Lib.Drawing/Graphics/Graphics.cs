@@ -172,9 +172,15 @@ namespace WP7Lib.Lib2D
                 return;
             }
             Span(x, y, width + 1, 1);
-            Span(x, y + height, width + 1, 1);
-            Span(x, y + 1, 1, height - 1);
-            Span(x + width, y + 1, 1, height - 1);
+            if (height > 0)
+            {
+                Span(x, y + height, width + 1, 1);
+                Span(x, y + 1, 1, height - 1);
+                if (width > 0)
+                {
+                    Span(x + width, y + 1, 1, height - 1);
+                }
+            }
             End();
             DebugInfo.Lib2DDrawPrimitiveCount++;
         }
@@ -272,12 +278,24 @@ namespace WP7Lib.Lib2D
             float rx = width / 2f, ry = height / 2f;
             float cx = x + rx, cy = y + ry;
             int steps = Math.Max(8, (int)(Math.Abs(arcAngle) * (rx + ry) / 90f) + 1);
+            int firstX = 0, firstY = 0, lastX = int.MinValue, lastY = 0;
             for (int i = 0; i <= steps; i++)
             {
                 double a = (startAngle + arcAngle * (double)i / steps) * Math.PI / 180.0;
-                int px = (int)Math.Round(cx + rx * Math.Cos(a));
-                int py = (int)Math.Round(cy - ry * Math.Sin(a));
-                Span(Math.Min(px, x + width), Math.Min(py, y + height), 1, 1);
+                int px = Math.Min((int)Math.Round(cx + rx * Math.Cos(a)), x + width);
+                int py = Math.Min((int)Math.Round(cy - ry * Math.Sin(a)), y + height);
+                // Each pixel once (colours may be translucent): skip repeats and the end of a closed ellipse.
+                if ((px != lastX || py != lastY) && (i == 0 || px != firstX || py != firstY))
+                {
+                    Span(px, py, 1, 1);
+                }
+                if (i == 0)
+                {
+                    firstX = px;
+                    firstY = py;
+                }
+                lastX = px;
+                lastY = py;
             }
             End();
             DebugInfo.Lib2DDrawPrimitiveCount++;
@@ -305,7 +323,7 @@ namespace WP7Lib.Lib2D
                         double nx = (px + 0.5f - rx) / rx, ny = (ry - py - 0.5f) / ry;
                         if (nx * nx + ny * ny <= 1.0)
                         {
-                            double angle = Math.Atan2(ny * ry, nx * rx) * 180.0 / Math.PI;
+                            double angle = Math.Atan2(ny, nx) * 180.0 / Math.PI; // J2ME: 45 degrees points to the corner
                             inside = full || (((angle - start) % 360.0 + 360.0) % 360.0) <= sweep;
                         }
                     }
@@ -352,9 +370,13 @@ namespace WP7Lib.Lib2D
             {
                 return;
             }
+            int regions = DebugInfo.Lib2DDrawRegionCount;
             drawRegion(img, 0, 0, img.getWidth(), img.getHeight(), TRANS_NONE, x, y, anchor, Color.White);
-            DebugInfo.Lib2DDrawRegionCount--;
-            DebugInfo.Lib2DDrawImageCount++;
+            if (DebugInfo.Lib2DDrawRegionCount != regions)
+            {
+                DebugInfo.Lib2DDrawRegionCount--;
+                DebugInfo.Lib2DDrawImageCount++;
+            }
         }
 
         public void drawRegion(Image src, int x_src, int y_src, int width, int height, int transform, int x_dest, int y_dest, int anchor)

@@ -1,9 +1,11 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using Microsoft;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Graphics.PackedVector;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input.Touch;
@@ -65,12 +67,28 @@ namespace WP7Lib.Drawing
                 img.Texture = new Texture2D(WP7Lib.RalvaTor.GraphicsDevice, width,height, false, SurfaceFormat.Bgra4444);
             else
                 img.Texture = new Texture2D(WP7Lib.RalvaTor.GraphicsDevice, width,height, false, SurfaceFormat.Color);
-            img.Texture.SetData<T>(data);
+            SetPixels(img, data, 0, data.Length);
             return img;
         }
 
+        /// <summary>
+        /// A new image holding the region (x, y, w, h) of img, transformed by flags (Sprite.TRANS_*:
+        /// bit 0 mirrors about the vertical axis, bit 1 about the horizontal one, then bit 2 turns 90 degrees clockwise).
+        /// </summary>
         public static Image createImage(Image img, int x, int y, int w, int h, int flags) {
-            throw new FunctionNotImplemented("createImage");
+            int[] src = new int[w * h];
+            img.getRGB(src, 0, w, x, y, w, h);
+            bool turn = (flags & 4) != 0;
+            int dw = turn ? h : w;
+            int[] dst = new int[w * h];
+            for (int j = 0; j < h; j++) {
+                for (int i = 0; i < w; i++) {
+                    int sx = (flags & 1) != 0 ? w - 1 - i : i;
+                    int sy = (flags & 2) != 0 ? h - 1 - j : j;
+                    dst[turn ? i * dw + (h - 1 - j) : j * dw + i] = src[sy * w + sx];
+                }
+            }
+            return createRGBImage(dst, dw, turn ? w : h, true);
         }
 
         public static Image createRGBImage(int[] data, int w, int h, bool alpha) {
@@ -91,9 +109,18 @@ namespace WP7Lib.Drawing
 		/**
 		 * Image management
 		 */
+		/// <summary>Copies the pixels of (x, y, w, h) as 0xAARRGGBB ints: data[offset + (a - x) + (b - y) * scanlength] = P(a, b).</summary>
 		public void getRGB( int[] data, int offset, int scanlength, int x, int y, int w, int h) {
-            throw new FunctionNotImplemented("getRGB");
+            Color[] colors = new Color[w * h];
+            Texture.GetData(0, new Rectangle(x, y, w, h), colors, 0, colors.Length);
+            for (int j = 0; j < h; j++) {
+                for (int i = 0; i < w; i++) {
+                    Color c = colors[j * w + i];
+                    data[offset + j * scanlength + i] = (c.A << 24) | (c.R << 16) | (c.G << 8) | c.B;
+                }
+            }
         }
+
         public int getWidth() {
             if(Texture == null)
                 return 0;
@@ -148,7 +175,7 @@ namespace WP7Lib.Drawing
             else if (depth == 32) imageFormat = SurfaceFormat.Alpha8;
             Image image = new Image();
             image.SetTexture(new Texture2D(WP7Lib.RalvaTor.GraphicsDevice, width, height,false,imageFormat));
-            image.Texture.SetData(data, 5, data.Length - 5);
+            SetPixels(image, data, 5, data.Length - 5);
 
             cr.Release();
             cr = null;
@@ -174,6 +201,34 @@ namespace WP7Lib.Drawing
             return image;
 
         }
+        /// <summary>
+        /// Sets the pixels, packed as XNA packs the texture's format. MonoGame's OpenGL textures read Bgra4444 and
+        /// Bgra5551 with alpha in the lowest bits and Alpha8 as luminance, so packed pixels are unpacked into a Color
+        /// texture (which getRGB reads too).
+        /// </summary>
+        private static void SetPixels<T>(Image img, T[] data, int start, int count) where T : struct {
+            SurfaceFormat format = img.Texture.Format;
+            if (format == SurfaceFormat.Color) {
+                img.Texture.SetData(data, start, count);
+                return;
+            }
+            ReadOnlySpan<byte> bytes = MemoryMarshal.AsBytes(new ReadOnlySpan<T>(data, start, count));
+            Color[] colors = new Color[img.getWidth() * img.getHeight()];
+            for (int i = 0; i < colors.Length; i++) {
+                ushort packed = format == SurfaceFormat.Alpha8 ? bytes[i] : BitConverter.ToUInt16(bytes.Slice(2 * i, 2));
+                Vector4 v;
+                if (format == SurfaceFormat.Bgra4444) v = new Bgra4444 { PackedValue = packed }.ToVector4();
+                else if (format == SurfaceFormat.Bgra5551) v = new Bgra5551 { PackedValue = packed }.ToVector4();
+                else if (format == SurfaceFormat.Bgr565) v = new Bgr565 { PackedValue = packed }.ToVector4();
+                else v = new Alpha8 { PackedValue = (byte)packed }.ToVector4();
+                colors[i] = new Color((int)Math.Round(v.X * 255), (int)Math.Round(v.Y * 255), (int)Math.Round(v.Z * 255), (int)Math.Round(v.W * 255));
+            }
+            Texture2D texture = img.Texture;
+            img.Texture = new Texture2D(RalvaTor.GraphicsDevice, texture.Width, texture.Height, false, SurfaceFormat.Color);
+            texture.Dispose();
+            img.Texture.SetData(colors);
+        }
+
         public static void DisposeTexture2D(Texture2D tex)
         {
             RalvaTor.RM.Unload(tex);
