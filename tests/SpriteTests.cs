@@ -41,6 +41,7 @@ namespace WP7Lib.Tests
                 w.AddModule(m[0], m[1], m[2], m[3]);
             }
             w.AddFrame(FModules);
+            w.AddFrame(0, 3, 1, 0x10 | 2);                        // frame 1: frame 0 as a hyper frame module, flipped Y
             w.AddAnim(AFrames);
             return w.Load(BSpriteWriter.MakeImage(8, 4, Argb));
         }
@@ -99,6 +100,7 @@ namespace WP7Lib.Tests
             Assert.Equal(expected, module);
             Assert.Equal(Expect(new[] { 1, 2, 0, 5 }, flags, null), Render(g => sprite.PaintFModule(g, 0, 1, At, At, flags)));
             Assert.Equal(Expect(FModules, flags, null), Render(g => sprite.PaintFrame(g, 0, At, At, flags)));
+            Assert.Equal(Expect(FModules, flags, new[] { 0, 0, 3, 1, 2 }), Render(g => sprite.PaintFrame(g, 1, At, At, flags)));
             Assert.Equal(Expect(FModules, flags, new[] { 0, 2, 1, -2, 2 }), Render(g => sprite.PaintAFrame(g, 0, 0, At, At, flags)));
             Assert.Equal(Expect(FModules, flags, new[] { 0, 3, 0, 0, 0 }), Render(g => sprite.PaintAFrame(g, 0, 1, At, At, flags)));
         }
