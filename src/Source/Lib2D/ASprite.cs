@@ -248,7 +248,7 @@ namespace WP7Lib.Lib2D
                     continue;
                 }
                 
-                if( c > 32 )
+                if( c > 32 && !( RalvaTorConfig.sprite_useCanBreakLine && c == k_cCanBreakLine ) )
                 {
                     if( !RalvaTorConfig.sprite_useBitmapFont && _useLineBreakChar && c == _lineBreakChar )
                     {
@@ -339,7 +339,7 @@ namespace WP7Lib.Lib2D
                     }
                     else
                     {
-                        w += GetCharWidth( c );
+                        w += GetCharWidth( c ) + GetCharSpacing();
                     }
                 }
                 else if( RalvaTorConfig.sprite_fontUseOneFramePerLetter )
@@ -656,7 +656,7 @@ namespace WP7Lib.Lib2D
                         }
                         continue;
                     }
-                    else if( c > 32)
+                    else if( c > 32 && !( RalvaTorConfig.sprite_useCanBreakLine && c == k_cCanBreakLine ) )
                     {
                         if( !RalvaTorConfig.sprite_useBitmapFont && _useLineBreakChar && c == _lineBreakChar )
                         {
