@@ -71,7 +71,6 @@ namespace WP7Lib.Tests
                         : p == Color.Blue ? 'C' : p == Color.Yellow ? '_' : '?';
                 }
                 rows[y] = new string(row);
-                Console.WriteLine(rows[y]);
             }
             return rows;
         }
@@ -94,14 +93,15 @@ namespace WP7Lib.Tests
             Assert.Equal(3 + 1 + 4, ASprite.GetCurrentStringWidth());
             Assert.Equal(font.GetTextHeight(2), ASprite.GetCurrentStringHeight());
 
-            string[] rows = Draw(12, 16, g => font.DrawString(g, "AB\nC", 1, 1, TOP | LEFT));
+            font.SetLineSpacing(4);
+            string[] rows = Draw(12, 17, g => font.DrawString(g, "AB\nC", 1, 1, TOP | LEFT));
             Assert.Equal("............", rows[0]);
             Assert.Equal(".AA..BBB....", rows[1]);
             Assert.Equal(".AA..BBB....", rows[5]);
-            Assert.Equal("............", rows[6]);
-            Assert.Equal(".CCCC.......", rows[9]);               // next line: line height 6 + spacing 2
-            Assert.Equal(".CCCC.......", rows[13]);
-            Assert.Equal("............", rows[14]);
+            Assert.Equal("............", rows[10]);
+            Assert.Equal(".CCCC.......", rows[11]);              // next line: line height 6 + spacing 4
+            Assert.Equal(".CCCC.......", rows[15]);
+            Assert.Equal("............", rows[16]);
         }
 
         [Fact]
@@ -191,6 +191,10 @@ namespace WP7Lib.Tests
             Assert.Equal("AA.BBB..", rows[0]);
             Assert.Equal("........", rows[8]);
             Assert.Equal("CCCC....", rows[16]);
+
+            // a word wider than the line after a new line stays whole; the space before the new line is not reused
+            info = font.WraptextB("A B\nCCC", 12, 0);
+            Assert.Equal(new short[] { 2, 3, 9, 7, 15 }, Sub(info, 5));
 
             // DrawPage without width: lines at '\n', each anchored by its own size
             rows = Draw(20, 20, g => font.DrawPage(g, "AB\nC", 20, 20, RIGHT | BOTTOM));

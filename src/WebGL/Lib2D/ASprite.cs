@@ -743,6 +743,7 @@ namespace WP7Lib.Lib2D
                             _warpTextInfo[i++] = wline_w;
                             wline_w = 0;	/* take next bold up from this point */
                             last_wline_w = 0;
+                            soft_mode = false;   /* no wrapping back to a space of the line before */
                             if (RalvaTorConfig.sprite_bufferTextPageFormatting)
                             {
                                 _warpTextInfo[i++] = (short)currentPageFormatting;
