@@ -198,6 +198,31 @@ namespace WP7Lib.Tests
             }
         }
 
+        /// <summary>A mutable image (createImage(w, h)) is drawn into through getGraphics (as ASprite builds cached frames); others refuse.</summary>
+        [Fact]
+        public void MutableImageDrawsThroughItsGraphics()
+        {
+            Image img = Image.createImage(4, 3);
+            Image fixedImage = Pixels.Make("R");
+            try
+            {
+                Graphics g = img.getGraphics();
+                Assert.Equal(new[] { 4, 3 }, new[] { g.getClipWidth(), g.getClipHeight() });
+                g.setColor(unchecked((int)0xFFFF00FF));
+                g.fillRect(0, 0, 4, 3);
+                g.setColor(0x00FF00);
+                g.fillRect(1, 1, 2, 1);
+                Assert.Equal("MMMM|MGGM|MMMM", Rgb(img));
+                Assert.Equal("MMMM|MGGM|MMMM", Drawn(img));
+                Assert.Throws<InvalidCastException>(() => fixedImage.getGraphics());
+            }
+            finally
+            {
+                img.Texture.Dispose();
+                fixedImage.Texture.Dispose();
+            }
+        }
+
         /// <summary>Images of one content asset share its texture through RalvaTor.RM; Release frees it with the last image.</summary>
         [Fact]
         public void ReleaseFreesASharedAssetWithTheLastImage()

@@ -21,6 +21,8 @@ namespace WP7Lib.Lib2D
         private GraphicsDevice m_device;
         private SpriteBatch m_spriteBatch;
         private Texture2D m_pixel;
+        private RenderTarget2D m_target;
+        private RenderTargetBinding[] m_savedTargets;
 
         private Color m_color = Color.Black;
         private Rectangle m_clip;
@@ -37,6 +39,13 @@ namespace WP7Lib.Lib2D
             m_pixel = new Texture2D(device, 1, 1);
             m_pixel.SetData(new Color[] { Color.White });
             m_clip = new Rectangle(0, 0, device.PresentationParameters.BackBufferWidth, device.PresentationParameters.BackBufferHeight);
+        }
+
+        /// <summary>Graphics drawing into a mutable image (Image.getGraphics): each drawing goes to target, then the device's targets come back.</summary>
+        public Graphics(GraphicsDevice device, SpriteBatch spriteBatch, RenderTarget2D target) : this(device, spriteBatch)
+        {
+            m_target = target;
+            m_clip = new Rectangle(0, 0, target.Width, target.Height);
         }
 
         #region Colour, clip and scale
@@ -126,10 +135,16 @@ namespace WP7Lib.Lib2D
         #region Batch
         private bool Begin()
         {
+            if (m_target != null)
+            {
+                m_savedTargets = m_device.GetRenderTargets();
+                m_device.SetRenderTarget(m_target);
+            }
             Viewport viewport = m_device.Viewport;
             Rectangle scissor = Rectangle.Intersect(m_clip, new Rectangle(0, 0, viewport.Width, viewport.Height));
             if (scissor.Width <= 0 || scissor.Height <= 0)
             {
+                RestoreTarget();
                 return false;
             }
             m_device.ScissorRectangle = scissor;
@@ -140,6 +155,15 @@ namespace WP7Lib.Lib2D
         private void End()
         {
             m_spriteBatch.End();
+            RestoreTarget();
+        }
+
+        private void RestoreTarget()
+        {
+            if (m_target != null)
+            {
+                m_device.SetRenderTargets(m_savedTargets);
+            }
         }
 
         private void Span(int x, int y, int width, int height)

@@ -34,7 +34,8 @@ namespace WP7Lib.Drawing
          * Getting graphics
          */
         public Graphics getGraphics() {
-            throw new FunctionNotImplemented(this, "getGraphics");
+            // Mutable images (createImage(w, h)) hold a render target; drawing into others throws, as J2ME refuses immutable ones.
+            return new Graphics(RalvaTor.GraphicsDevice, new SpriteBatch(RalvaTor.GraphicsDevice), (RenderTarget2D)Texture);
         }
 
 		/**
@@ -43,7 +44,7 @@ namespace WP7Lib.Drawing
         public static Image createImage(int w, int h)
         {
             Image img = new Image();
-            img.SetTexture(new Texture2D(WP7Lib.RalvaTor.GraphicsDevice,w,h));
+            img.SetTexture(new RenderTarget2D(WP7Lib.RalvaTor.GraphicsDevice, w, h, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.PreserveContents));
             return img;
         }
 		
