@@ -32,34 +32,25 @@ namespace WP7Lib.Tests
             File.WriteAllBytes(m_paths[m_paths.Count - 1], bytes);
         }
 
-        /// <summary>Content/name.xnb: an uncompressed Texture2D asset (SurfaceFormat.Color, one level).</summary>
+        /// <summary>Content/name.xnb: a Texture2D asset (SurfaceFormat.Color, one level) of the rows' pixels.</summary>
         public void WriteTexture(string name, params string[] rows)
         {
-            MemoryStream body = new MemoryStream();
-            BinaryWriter w = new BinaryWriter(body);
-            w.Write((byte)1);
-            w.Write("Microsoft.Xna.Framework.Content.Texture2DReader");
-            w.Write(0);
-            w.Write((byte)0);
-            w.Write((byte)1);
-            w.Write((int)SurfaceFormat.Color);
-            w.Write(rows[0].Length);
-            w.Write(rows.Length);
-            w.Write(1);
-            w.Write(rows.Length * rows[0].Length * 4);
-            foreach (string row in rows)
+            m_paths.Add(Path.Combine(Folder, name + ".xnb"));
+            Xnb.Write(m_paths[m_paths.Count - 1], new[] { "Microsoft.Xna.Framework.Content.Texture2DReader" }, w =>
             {
-                foreach (char c in row)
+                w.Write((int)SurfaceFormat.Color);
+                w.Write(rows[0].Length);
+                w.Write(rows.Length);
+                w.Write(1);
+                w.Write(rows.Length * rows[0].Length * 4);
+                foreach (string row in rows)
                 {
-                    w.Write(Pixels.ColorOf(c).PackedValue);
+                    foreach (char c in row)
+                    {
+                        w.Write(Pixels.ColorOf(c).PackedValue);
+                    }
                 }
-            }
-            MemoryStream file = new MemoryStream();
-            BinaryWriter h = new BinaryWriter(file);
-            h.Write(new byte[] { (byte)'X', (byte)'N', (byte)'B', (byte)'w', 5, 0 });
-            h.Write((int)(10 + body.Length));
-            h.Write(body.ToArray());
-            Write(name + ".xnb", file.ToArray());
+            });
         }
     }
 
