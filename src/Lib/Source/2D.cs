@@ -1109,9 +1109,17 @@ namespace WP7Lib.Lib2D
                 if (RalvaTorConfig.sprite_useAfOffShort) {
                     _aframes_ox_short = new short[nAFrames];
                     _aframes_oy_short = new short[nAFrames];
-                    bool bByte = RalvaTorConfig.sprite_useBSpriteFlags && (_bs_flags & BS_AF_OFF_SHORT) == 0;
-                    offset = readArray2Short(file, offset, _aframes_ox_short, 0, nAFrames, bByte, bByte);
-                    offset = readArray2Short(file, offset, _aframes_oy_short, 0, nAFrames, bByte, bByte);
+                    if (RalvaTorConfig.sprite_useBSpriteFlags && (_bs_flags & BS_AF_OFF_SHORT) == 0) {
+                        for (int i = 0; i < nAFrames; i++) {
+                            _aframes_ox_short[i] = (sbyte) file[offset++];
+                        }
+                        for (int i = 0; i < nAFrames; i++) {
+                            _aframes_oy_short[i] = (sbyte) file[offset++];
+                        }
+                    } else {
+                        offset = readArray2Short(file, offset, _aframes_ox_short, 0, nAFrames, false, false);
+                        offset = readArray2Short(file, offset, _aframes_oy_short, 0, nAFrames, false, false);
+                    }
                 } else {
                     _aframes_ox_byte = new byte[nAFrames];
                     _aframes_oy_byte = new byte[nAFrames];
