@@ -19,6 +19,7 @@ namespace WP7Lib.Tests
         public override int BackbufferHeight { get { return 16; } }
         public override bool UsePendingDrawList { get { return true; } }
         public override Color GraphicsClearColor { get { return Color.Navy; } }
+        public override bool Debug_GCCalls { get { return true; } }
     }
 
     /// <summary>The real game; each frame draws into Target when one is set, so that its pixels can be read.</summary>
@@ -27,6 +28,7 @@ namespace WP7Lib.Tests
         public RenderTarget2D Target;
         public Action<GameTime> OnGameDraw;
         public int GameDrawCount;
+        public int TombstoneActivatedCount, TombstoneDeactivatedCount;
 
         public TestGame(WP7LibConfig config) : base(config)
         {
@@ -46,6 +48,9 @@ namespace WP7Lib.Tests
             GraphicsDevice.SetRenderTarget(null);
             base.EndDraw();
         }
+
+        public override void Tombstone_Activated() { TombstoneActivatedCount++; }
+        public override void Tombstone_Deactivated() { TombstoneDeactivatedCount++; }
 
         protected override void GameDraw(GameTime gameTime)
         {

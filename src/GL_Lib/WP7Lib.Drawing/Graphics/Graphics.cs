@@ -21,6 +21,8 @@ namespace WP7Lib.Lib2D
         private GraphicsDevice m_device;
         private SpriteBatch m_spriteBatch;
         private Texture2D m_pixel;
+        private RenderTarget2D m_target;
+        private RenderTargetBinding[] m_savedTargets;
 
         private Color m_color = Color.Black;
         private Rectangle m_clip;
@@ -37,6 +39,13 @@ namespace WP7Lib.Lib2D
             m_pixel = new Texture2D(device, 1, 1);
             m_pixel.SetData(new Color[] { Color.White });
             m_clip = new Rectangle(0, 0, device.PresentationParameters.BackBufferWidth, device.PresentationParameters.BackBufferHeight);
+        }
+
+        /// <summary>Graphics drawing into a mutable image (Image.getGraphics): each drawing goes to target, then the device's targets come back.</summary>
+        public Graphics(GraphicsDevice device, SpriteBatch spriteBatch, RenderTarget2D target) : this(device, spriteBatch)
+        {
+            m_target = target;
+            m_clip = new Rectangle(0, 0, target.Width, target.Height);
         }
 
         #region Colour, clip and scale
@@ -126,10 +135,16 @@ namespace WP7Lib.Lib2D
         #region Batch
         private bool Begin()
         {
+            if (m_target != null)
+            {
+                m_savedTargets = m_device.GetRenderTargets();
+                m_device.SetRenderTarget(m_target);
+            }
             Viewport viewport = m_device.Viewport;
             Rectangle scissor = Rectangle.Intersect(m_clip, new Rectangle(0, 0, viewport.Width, viewport.Height));
             if (scissor.Width <= 0 || scissor.Height <= 0)
             {
+                RestoreTarget();
                 return false;
             }
             m_device.ScissorRectangle = scissor;
@@ -140,6 +155,15 @@ namespace WP7Lib.Lib2D
         private void End()
         {
             m_spriteBatch.End();
+            RestoreTarget();
+        }
+
+        private void RestoreTarget()
+        {
+            if (m_target != null)
+            {
+                m_device.SetRenderTargets(m_savedTargets);
+            }
         }
 
         private void Span(int x, int y, int width, int height)
@@ -323,7 +347,7 @@ namespace WP7Lib.Lib2D
                         double nx = (px + 0.5f - rx) / rx, ny = (ry - py - 0.5f) / ry;
                         if (nx * nx + ny * ny <= 1.0)
                         {
-                            double angle = Math.Atan2(ny * ry, nx * rx) * 180.0 / Math.PI;
+                            double angle = Math.Atan2(ny, nx) * 180.0 / Math.PI; // J2ME: 45 degrees points to the corner
                             inside = full || (((angle - start) % 360.0 + 360.0) % 360.0) <= sweep;
                         }
                     }
@@ -370,9 +394,13 @@ namespace WP7Lib.Lib2D
             {
                 return;
             }
+            int regions = DebugInfo.Lib2DDrawRegionCount;
             drawRegion(img, 0, 0, img.getWidth(), img.getHeight(), TRANS_NONE, x, y, anchor, Color.White);
-            DebugInfo.Lib2DDrawRegionCount--;
-            DebugInfo.Lib2DDrawImageCount++;
+            if (DebugInfo.Lib2DDrawRegionCount != regions)
+            {
+                DebugInfo.Lib2DDrawRegionCount--;
+                DebugInfo.Lib2DDrawImageCount++;
+            }
         }
 
         public void drawRegion(Image src, int x_src, int y_src, int width, int height, int transform, int x_dest, int y_dest, int anchor)

@@ -156,6 +156,7 @@ namespace WP7Lib
             {
                 m_backButtonPressed = true;
             }
+            DebugInfo.UpdateCount++;
             
             if (s_libConfig.Debug_GCCalls && !m_weakReference.IsAlive)
             {
@@ -174,6 +175,7 @@ namespace WP7Lib
             }
 
             GameDraw(gameTime);
+            DebugInfo.DrawCount++;
 
             base.Draw(gameTime);
         }
