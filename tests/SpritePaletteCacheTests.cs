@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Reflection;
 using Microsoft.Xna.Framework;
 using WP7Lib;
@@ -25,34 +24,10 @@ namespace WP7Lib.Tests
             m_fixture = fixture;
         }
 
-        /// <summary>Sets RalvaTorConfig switches (internal, as a game's build sets them) and puts them back on Dispose.</summary>
-        private sealed class Config : IDisposable
+        /// <summary>Turns on a RalvaTorConfig switch (internal, set by a game's build) until disposed.</summary>
+        private static IDisposable On(string name)
         {
-            private static readonly Type s_type = typeof(RalvaTor).Assembly.GetType("WP7Lib.RalvaTorConfig");
-            private readonly List<KeyValuePair<FieldInfo, object>> m_old = new List<KeyValuePair<FieldInfo, object>>();
-
-            public Config(params string[] switches)
-            {
-                foreach (string name in switches)
-                {
-                    Set(s_type.GetField(name), true);
-                }
-            }
-
-            public Config Set(FieldInfo field, object value)
-            {
-                m_old.Add(new KeyValuePair<FieldInfo, object>(field, field.GetValue(null)));
-                field.SetValue(null, value);
-                return this;
-            }
-
-            public void Dispose()
-            {
-                for (int i = m_old.Count - 1; i >= 0; i--)
-                {
-                    m_old[i].Key.SetValue(null, m_old[i].Value);
-                }
-            }
+            return BSpriteWriter.Config(name, true);
         }
 
         private const string ModuleImages = "sprite_ModuleMapping_useModuleImages";
@@ -178,7 +153,7 @@ namespace WP7Lib.Tests
         [Fact]
         public void PrecomputedFrameRectsMatchComputedOnes()
         {
-            using (new Config("sprite_usePrecomputedFrameRect"))
+            using (On("sprite_usePrecomputedFrameRect"))
             {
                 BSpriteWriter w = GeometrySprite();
                 w.Flags = (w.Flags & ~ASprite.BS_FM_OFF_SHORT) | ASprite.BS_SKIP_FRAME_RC;
@@ -194,7 +169,7 @@ namespace WP7Lib.Tests
         [Fact]
         public void PaintingWithPaletteNGivesItsColours()
         {
-            using (new Config(ModuleImages))
+            using (On(ModuleImages))
             {
                 ASprite s = Indexed(new[] { new[] { Red, Green, Clear }, new[] { Blue, Yellow, Clear } }, new byte[] { 0, 1, 2 });
                 Assert.Equal(2, s.GetNumPalettes());
@@ -257,7 +232,7 @@ namespace WP7Lib.Tests
         [Fact]
         public void ModuleCachesKeepTheirPixelsUntilFreed()
         {
-            using (new Config(ModuleImages))
+            using (On(ModuleImages))
             {
                 ASprite s = Indexed(new[] { new[] { Red }, new[] { Blue } }, new byte[2], new byte[2]);
                 Action<Graphics> paint = g =>
@@ -282,7 +257,9 @@ namespace WP7Lib.Tests
         [Fact]
         public void MarkedModulesAreTheCachedOnes()
         {
-            using (new Config(ModuleImages, "sprite_useOperationMark", "sprite_useModuleUsageFromSprite"))
+            using (On(ModuleImages))
+            using (On("sprite_useOperationMark"))
+            using (On("sprite_useModuleUsageFromSprite"))
             {
                 BSpriteWriter w = new BSpriteWriter();
                 w.Flags |= ASprite.BS_MODULES_USAGE;
@@ -312,7 +289,8 @@ namespace WP7Lib.Tests
         [Fact]
         public void CachePoolKeepsTheLastModules()
         {
-            using (new Config(ModuleImages, "sprite_useCachePool"))
+            using (On(ModuleImages))
+            using (On("sprite_useCachePool"))
             {
                 ASprite s = Indexed(new[] { new[] { Red }, new[] { Blue } }, new byte[1], new byte[1], new byte[1]);
                 ASprite.InitCachePool(1);
@@ -338,7 +316,8 @@ namespace WP7Lib.Tests
         [Fact]
         public void SingleFrameModuleCacheReusesTheLastDecode()
         {
-            using (new Config(ModuleImages, "sprite_useSingleFModuleCache"))
+            using (On(ModuleImages))
+            using (On("sprite_useSingleFModuleCache"))
             {
                 ASprite s = Indexed(new[] { new[] { Red }, new[] { Blue } }, new byte[1]);
                 ASprite.EnableSingleFModuleCache(true);
@@ -365,9 +344,14 @@ namespace WP7Lib.Tests
         [Fact]
         public void ReflectionCacheFadesTheModules()
         {
+            // ASprite copies this switch once, when the class is first used; a game's build has it on from the start.
             FieldInfo supports = typeof(ASprite).GetField("s_BCI_supportsCacheEffects", BindingFlags.NonPublic | BindingFlags.Static);
-            using (new Config(ModuleImages, "sprite_useCacheEffectReflection").Set(supports, true))
+            object old = supports.GetValue(null);
+            using (On(ModuleImages))
+            using (On("sprite_useCacheEffectReflection"))
+            try
             {
+                supports.SetValue(null, true);
                 BSpriteWriter w = new BSpriteWriter();
                 w.AddModule(0, 0, 4, 1);
                 ASprite s = w.WithModuleImages(new[] { new[] { Red } }, ASprite.ENCODE_FORMAT_I256, new byte[4]).Load(null);
@@ -380,6 +364,10 @@ namespace WP7Lib.Tests
                 s.SetCurrentPalette(id);
                 Color[] px = m_fixture.Render(4, 1, g => s.PaintModule(g, 0, 0, 0, 0));
                 Assert.Equal(new[] { 255, 170, 85, 0 }, Array.ConvertAll(px, c => (int)c.R));    // red times alpha
+            }
+            finally
+            {
+                supports.SetValue(null, old);
             }
         }
 
@@ -449,7 +437,7 @@ namespace WP7Lib.Tests
         [InlineData("A8_I32", 0xE0)] [InlineData("A32_I8", 0xF8)]
         public void EachEncodingDecodesToTheSamePixels(string format, int opaque)
         {
-            using (new Config(ModuleImages))
+            using (On(ModuleImages))
             {
                 short code = (short)typeof(ASprite).GetField("ENCODE_FORMAT_" + format).GetValue(null);
                 BSpriteWriter w = new BSpriteWriter();
@@ -482,7 +470,8 @@ namespace WP7Lib.Tests
             w.AddModule(0, 0, 2, 1);
             ASprite ext = w.Load(BSpriteWriter.MakeImage(2, 1, (x, y) => x == 0 ? Red : Blue));
             AssertRow(g => ext.PaintModule(g, 0, 1, 0, 0, 2f, 2f), 0, Red, Red, Blue, Blue, 0);
-            using (new Config(ModuleImages, "pfx_useSpriteEffectScale"))
+            using (On(ModuleImages))
+            using (On("pfx_useSpriteEffectScale"))
             {
                 ASprite s = Indexed(new[] { new[] { Red, Blue } }, new byte[] { 0, 1 });
                 Color[] px = m_fixture.Render(6, 3, g => s.PaintAFrameScaled(g, 0, 0, 0, 0, 0, 200));
@@ -496,7 +485,8 @@ namespace WP7Lib.Tests
         [Fact]
         public void GlobalScalingResizesModules()
         {
-            using (new Config(ModuleImages, "sprite_useResize"))
+            using (On(ModuleImages))
+            using (On("sprite_useResize"))
             {
                 ASprite.InitGlobalScaling(1, 1, 1, 1, true);
                 Assert.Equal(new[] { 6, 6 }, new[] { ASprite.scaleX(3), ASprite.scaleY(3) });
@@ -514,7 +504,8 @@ namespace WP7Lib.Tests
         [Fact]
         public void BufferScalingBlitsTheScaledBuffer()
         {
-            using (new Config("useSoftwareDoubleBuffer", "useSoftwareDoubleBufferScaling"))
+            using (On("useSoftwareDoubleBuffer"))
+            using (On("useSoftwareDoubleBufferScaling"))
             {
                 int sw = RalvaTor.GetScreenWidth(), sh = RalvaTor.GetScreenHeight();
                 Image buffer = BSpriteWriter.MakeImage(sw, sh, (x, y) => x == 0 ? Red : (x == 2 ? Green : Blue));
