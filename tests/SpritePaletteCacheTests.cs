@@ -481,6 +481,34 @@ namespace WP7Lib.Tests
             }
         }
 
+        /// <summary>
+        /// DrawYPerspective stretches a frame over x1..x2, its top edge from y1 to y2, its bottom edge from y4 to y3, through
+        /// the frame's index table (built by the first paint): transparent colours and holes stay clear; flags 1 flips it.
+        /// </summary>
+        [Fact]
+        public void DrawYPerspectiveStretchesTheFrameBetweenItsEdges()
+        {
+            using (On(ModuleImages))
+            {
+                BSpriteWriter w = new BSpriteWriter();
+                w.AddModule(0, 0, 2, 1);
+                w.AddModule(0, 0, 1, 1);
+                w.AddFrame(0, 0, 0, 0, 1, 1, 1, 0);                     // 2 x 2: red, clear / hole, blue
+                ASprite s = w.WithModuleImages(new[] { new[] { Red, Clear, Blue } }, ASprite.ENCODE_FORMAT_I256,
+                    new byte[] { 0, 1 }, new byte[] { 2 }).Load(null);
+                m_fixture.Render(1, 1, g => s.DrawYPerspective(g, 0, 0, 4, 0, 2, 6, 8, 0));   // drawing into an image clears this target
+                string[] expected = { "RR..RR..RR..RR.....B..BB..B.....", "......RR..RR..RRBBR.BB..BB..B..." };
+                for (int flags = 0; flags < 2; flags++)
+                {
+                    Color[] px = m_fixture.Render(4, 8, g => s.DrawYPerspective(g, 0, 0, 4, 0, 2, 6, 8, flags));
+                    for (int i = 0; i < px.Length; i++)
+                    {
+                        AssertPixel(expected[flags][i] == 'R' ? Red : (expected[flags][i] == 'B' ? Blue : 0), px[i]);
+                    }
+                }
+            }
+        }
+
         /// <summary>Global scaling resizes the cached modules and their positions; scaleX/scaleY by shifts or by ratio.</summary>
         [Fact]
         public void GlobalScalingResizesModules()

@@ -216,7 +216,7 @@ namespace WP7Lib.Lib2D
             {
                 Image image = RalvaTor.CreateImage(w, h);
                 Graphics g2 = RalvaTor.GetGraphics(image);
-                g2.setColor(unchecked((int)0xFFFF00FF));
+                g2.setColor(_isExtraPaletteExist && pal == _palettes - 1 ? _palTransparencyIndex : unchecked((int)0xFFFF00FF));
                 g2.fillRect(0, 0, w, h);
                 PaintFrame(g2, frame, min_x, min_y, 0);
                 RalvaTor.GetRGB(image, pix, 0, w, 0, 0, w, h);

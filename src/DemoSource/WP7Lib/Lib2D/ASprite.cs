@@ -309,7 +309,7 @@ namespace WP7Lib.Lib2D
 				}
 				else
 				{
-					_pal_int[pal][i] = i;
+					_pal_int[pal][i] = unchecked((int)0xFF000000) | i;
 				}
 			}
 			return pal;

@@ -671,6 +671,10 @@ namespace WP7Lib.Lib2D
 			    }));
                 return;
             }
+            if (!IsFrameIndexTableBuild(frame))
+            {
+                BuildFrameIndexTable(frame);
+            }
             int[] palette = null;
             byte[] indexData = null;
             int[] rgbData = null;

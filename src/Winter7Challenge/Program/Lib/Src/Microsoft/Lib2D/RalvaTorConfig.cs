@@ -12,8 +12,8 @@ namespace WP7Lib
         {
         }
     
-        public static int screenWidth = 0;
-        public static int screenHeight = 0;
+        public static int screenWidth = WP7CGame.LibConfig.ScreenWidth;
+        public static int screenHeight = WP7CGame.LibConfig.ScreenHeight;
         public static bool useSystemGc = true;
         public static int lowMemoryLimit = 0;
         public static int highMemoryLimit = 0;
