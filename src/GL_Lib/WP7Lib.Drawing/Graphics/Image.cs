@@ -79,17 +79,9 @@ namespace WP7Lib.Drawing
         public static Image createImage(Image img, int x, int y, int w, int h, int flags) {
             int[] src = new int[w * h];
             img.getRGB(src, 0, w, x, y, w, h);
-            bool turn = (flags & 4) != 0;
-            int dw = turn ? h : w;
-            int[] dst = new int[w * h];
-            for (int j = 0; j < h; j++) {
-                for (int i = 0; i < w; i++) {
-                    int sx = (flags & 1) != 0 ? w - 1 - i : i;
-                    int sy = (flags & 2) != 0 ? h - 1 - j : j;
-                    dst[turn ? i * dw + (h - 1 - j) : j * dw + i] = src[sy * w + sx];
-                }
-            }
-            return createRGBImage(dst, dw, turn ? w : h, true);
+            int dw, dh;
+            int[] dst = RalvaTor.TransformRGB(src, 0, w, w, h, flags, out dw, out dh);
+            return createRGBImage(dst, dw, dh, true);
         }
 
         public static Image createRGBImage(int[] data, int w, int h, bool alpha) {

@@ -263,7 +263,7 @@ namespace WP7Lib
         /// w x h source pixels, flipped (flags 1: X, 2: Y) and then turned 90 degrees clockwise (flags 4),
         /// as the sprite module flags ask.
         /// </summary>
-        private static int[] TransformRGB(int[] rgb, int offset, int scanlength, int w, int h, int flags, out int tw, out int th)
+        internal static int[] TransformRGB(int[] rgb, int offset, int scanlength, int w, int h, int flags, out int tw, out int th)
         {
             bool rot = (flags & 4) != 0;
             tw = rot ? h : w;
