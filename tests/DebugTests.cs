@@ -44,8 +44,10 @@ namespace WP7Lib.Tests
                 game.RunOneFrame();
                 Assert.Equal(gcCount + 1, DebugInfo.GCCount);
 
-                DebugInfo.ResetCounters();
-                m_fixture.Render(1, 1, g => { g.fillRect(0, 0, 1, 1); g.fillRect(0, 0, 1, 1); });
+                // the 2D counters hold the last frame's draws
+                game.OnGameDraw = t => { game.Graphics.fillRect(0, 700, 1, 1); game.Graphics.fillRect(0, 700, 1, 1); };
+                game.RunOneFrame();
+                game.RunOneFrame();
                 Color[] pixels = m_fixture.RunFrame(480, 800);
 
                 Match fps = Regex.Match(XnbFont.Line(pixels, 480, 0, 0), @"^fps = (\d+) PL = \w+ U = (\d+) D = (\d+) GC = (\d+)$");
@@ -66,6 +68,7 @@ namespace WP7Lib.Tests
             }
             finally
             {
+                game.OnGameDraw = null;
                 game.SetDebugInfo(false);
                 XnbFont.Delete("DebugInfoFont");
             }

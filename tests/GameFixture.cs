@@ -28,7 +28,7 @@ namespace WP7Lib.Tests
         public RenderTarget2D Target;
         public Action<GameTime> OnGameDraw;
         public int GameDrawCount;
-        public int TombstoneActivatedCount, TombstoneDeactivatedCount;
+        public int TombstoneActivatedCount, TombstoneDeactivatedCount, FASActivatedCount;
 
         public TestGame(WP7LibConfig config) : base(config)
         {
@@ -51,6 +51,7 @@ namespace WP7Lib.Tests
 
         public override void Tombstone_Activated() { TombstoneActivatedCount++; }
         public override void Tombstone_Deactivated() { TombstoneDeactivatedCount++; }
+        public override void FAS_Activated() { FASActivatedCount++; }
 
         protected override void GameDraw(GameTime gameTime)
         {

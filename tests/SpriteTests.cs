@@ -113,6 +113,7 @@ namespace WP7Lib.Tests
         {
             ASprite sprite = MakeSprite(flags);
             Assert.Equal(2, sprite.GetFModules(0));
+            Assert.Equal(2, sprite.GetFrameModulesCount(0));
             Assert.Equal(2, sprite.GetAFrames(0));
             Assert.Equal(3, sprite.GetAFrameTime(0, 1));
             Assert.Equal(Expect(FModules, 0, new[] { 0, 2, 1, -2, 2 }), Render(g => sprite.PaintAFrame(g, 0, 0, At, At, 0)));

@@ -46,7 +46,7 @@ namespace WP7Lib.Tests
             Tombstone.Activated += load;
             try
             {
-                int deactivated = game.TombstoneDeactivatedCount, activated = game.TombstoneActivatedCount;
+                int deactivated = game.TombstoneDeactivatedCount, activated = game.TombstoneActivatedCount, switched = game.FASActivatedCount;
                 phone.RaiseDeactivated();
                 Assert.Equal(deactivated + 1, game.TombstoneDeactivatedCount);
                 Assert.Equal(2, phone.State.Count);
@@ -54,18 +54,21 @@ namespace WP7Lib.Tests
                 Assert.Equal(activated + 1, game.TombstoneActivatedCount);
                 Assert.Equal(new object[] { 7, 2.5f, "hero", 9L, (byte)3, 70 }, restored);
                 Assert.Empty(phone.State);
+                Assert.Equal(switched, game.FASActivatedCount);
 
                 // instance preserved (fast application switch): nothing to restore; the next deactivation saves anew
                 restored = null;
                 phone.RaiseDeactivated();
                 phone.RaiseActivated(true);
                 Assert.Null(restored);
+                Assert.Equal(switched + 1, game.FASActivatedCount);
                 level = 8;
                 phone.RaiseDeactivated();
                 phone.RaiseActivated(false);
                 Assert.Equal(new object[] { 8, 2.5f, "hero", 9L, (byte)3, 80 }, restored);
                 Assert.Equal(deactivated + 3, game.TombstoneDeactivatedCount);
                 Assert.Equal(activated + 2, game.TombstoneActivatedCount);
+                Assert.Equal(switched + 1, game.FASActivatedCount);
             }
             finally
             {

@@ -14,6 +14,7 @@ namespace WP7Lib
 		
 		public static event OnDeactivated Deactivated;
 		public static event OnActivated Activated;
+		public static event OnActivated FASActivated;
 		
 		static Tombstone()
 		{			
@@ -22,7 +23,7 @@ namespace WP7Lib
 			PhoneApplicationService.Current.Deactivated += Current_Deactivated;
 			PhoneApplicationService.Current.Activated += Current_Activated;
 			
-			IsRehydrated = PhoneApplicationService.Current.StartupMode == StartupMode.Launch;
+			IsRehydrated = PhoneApplicationService.Current.StartupMode == StartupMode.Activate;
 
 			s_internalList = new List<object>();
 
@@ -132,6 +133,9 @@ namespace WP7Lib
 		public static void FAS_Activated()
 		{
 			s_deactivatedCalled = false;
+			
+			if (FASActivated != null)
+				FASActivated();
 		}
 		
 		// Returns attached state dictionary associated with application

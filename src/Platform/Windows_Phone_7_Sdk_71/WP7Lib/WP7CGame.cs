@@ -105,6 +105,7 @@ namespace WP7Lib
 
             Tombstone.Activated += Tombstone_Activated;
             Tombstone.Deactivated += Tombstone_Deactivated;
+            Tombstone.FASActivated += FAS_Activated;
         }
         
         protected virtual void InitializeGraphicsDM()
@@ -174,6 +175,7 @@ namespace WP7Lib
                 GraphicsDevice.Clear(LibConfig.GraphicsClearColor);
             }
 
+            DebugInfo.ResetCounters();
             GameDraw(gameTime);
             DebugInfo.DrawCount++;
 

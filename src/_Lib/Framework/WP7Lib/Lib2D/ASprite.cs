@@ -833,7 +833,7 @@ namespace WP7Lib.Lib2D
 
         public int GetFrameModulesCount(int frame)
         {
-            if (RalvaTorConfig.sprite_forceShortIndexForFModules || (RalvaTorConfig.sprite_allowShortIndexForFModules && (this._bs_flags & 1048576) != 0))
+            if (RalvaTorConfig.sprite_forceShortNumOfFModules || (RalvaTorConfig.sprite_allowShortNumOfFModules && (this._bs_flags & BS_NFM_SHORT) != 0))
             {
                 return this._frames_nfm_short[frame];
             }
