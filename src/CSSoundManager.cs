@@ -328,6 +328,11 @@ namespace WP7Lib.Sound
         {
             CSound si = s_sounds[index];
             s_sounds[index] = null;
+            for (int i = 0; i < s_currentBGM.Length; i++)
+            {
+                if (s_currentBGM[i] == si)
+                    s_currentBGM[i] = null;
+            }
 
             si.Release();
             s_sounds.RemoveAt(index);
@@ -589,7 +594,7 @@ namespace WP7Lib.Sound
                         added = true;
                         break;
                     }
-                    else if (emptyIndex == -1 && s_currentBGM[i] == null)
+                    else if (emptyIndex == -1 && (s_currentBGM[i] == null || !(s_currentBGM[i].IsPlaying() || s_currentBGM[i].IsPaused())))
                     {
                         emptyIndex = i;
                     }

@@ -75,6 +75,12 @@ namespace WP7Lib.Tests
             Assert.False(CSoundManager.IsPlaying(HIT));
             CSoundManager.ResumeSound("snd_hit");
             Assert.Equal(SoundState.Playing, hit.SoundEffectInstance.State);
+            // a stop ends a paused sound: resuming it does not play it again
+            CSoundManager.PauseSound(HIT);
+            CSoundManager.StopSound(HIT);
+            CSoundManager.ResumeSound(HIT);
+            Assert.False(hit.IsPlaying());
+            CSoundManager.PlaySound(HIT, true);
             CSoundManager.PauseSoundAll();
             Assert.False(music.IsPlaying() || voice.IsPlaying());
             CSoundManager.ResumeSoundAll();
@@ -240,6 +246,34 @@ namespace WP7Lib.Tests
                 Assert.Equal(0.2f, third.SoundEffectInstance.Volume, 5);
                 Restart();
             }
+        }
+
+        [Fact]
+        public void MusicThatEndedOrWasUnloadedLeavesItsSlotAndPausedMusicKeepsIt()
+        {
+            m_files.WriteSoundEffect("snd_jingle", 100);
+            Restart("snd_jingle", "snd_music");
+            CSoundManager.LoadSound(0, true);
+            CSoundManager.LoadSound(1, true);
+            CSound jingle = CSoundManager.PlaySoundAsBG(0, false);
+            for (int i = 0; i < 100 && jingle.IsPlaying(); i++)
+            {
+                System.Threading.Thread.Sleep(20);
+            }
+            Assert.False(jingle.IsPlaying());
+            CSoundManager.PlaySoundAsBG(1, true);
+            CSoundManager.SetBGMVolume(0.35f);
+            Assert.Equal(0.35f, CSoundManager.GetSoundInfo(1).SoundEffectInstance.Volume, 5);
+
+            CSoundManager.PauseSound(1);
+            CSoundManager.PlaySoundAsBG(0, true);
+            CSoundManager.SetBGMVolume(0.5f);
+            Assert.Equal(0.35f, jingle.SoundEffectInstance.Volume, 5);
+            CSoundManager.StopSound(0);
+            CSoundManager.UnloadSound(1);
+            CSoundManager.PlaySoundAsBG(0, true);
+            CSoundManager.SetBGMVolume(0.2f);
+            Assert.Equal(0.2f, jingle.SoundEffectInstance.Volume, 5);
         }
 
         [Fact]

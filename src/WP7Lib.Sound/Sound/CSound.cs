@@ -321,7 +321,7 @@ namespace WP7Lib.Sound
             }
             else if (m_soundEffectInstance != null)
             {
-                if (m_soundEffectInstance.State == SoundState.Playing)
+                if (m_soundEffectInstance.State != SoundState.Stopped)
                 {
                     m_soundEffectInstance.Stop();
                     m_soundEffectInstance.Dispose();
@@ -541,6 +541,13 @@ namespace WP7Lib.Sound
                 }
             }
             return (m_status == SoundStatus.Playing);
+        }
+        /// <summary>
+        /// True while the sound is paused (a paused music keeps its slot in the SoundManager)
+        /// </summary>
+        public bool IsPaused()
+        {
+            return (m_status == SoundStatus.Paused);
         }
         /// <summary>
         /// Give the final actual volume of the sound (micro mode volume * master volume)
