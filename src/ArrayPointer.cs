@@ -87,14 +87,12 @@ namespace WP7Lib
         /// <returns></returns>
         public static ArrayPointer<T> operator +(ArrayPointer<T> obj, int index)
         {
-            obj.m_index += index;
-            return obj;
+            return new ArrayPointer<T>(obj.m_array, obj.m_index + index);
         }
 
         public static ArrayPointer<T> operator ++(ArrayPointer<T> obj)
         {
-            obj.m_index++;
-            return obj;
+            return new ArrayPointer<T>(obj.m_array, obj.m_index + 1);
         }
 
         /// <summary>

@@ -31,17 +31,18 @@ namespace WP7Lib.Tests
             vector<int> v = Vector(5, 1, 4, 1, 3);
             algorithm.sort<vector<int>.iterator, int>(v.begin(), v.end(), (a, b) => a - b);
             Assert.Equal(" 1 1 3 4 5", v.ToString());
-            // the bool comparer answers "comes after": a > b sorts ascending, a < b descending
+            // the bool comparer is C++'s "comes before": a < b sorts ascending, a > b descending
             vector<int> w = Vector(2, 9, 2, 7);
             algorithm.sort<vector<int>.iterator, int>(w.begin(), w.end(), (a, b) => a < b);
-            Assert.Equal(" 9 7 2 2", w.ToString());
-            algorithm.sort<vector<int>.iterator, int>(w.begin(), w.end(), (a, b) => a > b);
             Assert.Equal(" 2 2 7 9", w.ToString());
+            algorithm.sort<vector<int>.iterator, int>(w.begin(), w.end(), (a, b) => a > b);
+            Assert.Equal(" 9 7 2 2", w.ToString());
 
             Assert.Equal(2, algorithm.lower_bound(v.begin(), v.end(), 3, Comparer<int>.Default) - v.begin());
             Assert.Equal(2, algorithm.lower_bound<vector<int>.iterator, int>(v.begin(), v.end(), 2, (a, b) => a - b) - v.begin());
-            Assert.Equal(0, algorithm.lower_bound<vector<int>.iterator, int>(v.begin(), v.end(), 1, (a, b) => a > b) - v.begin());
-            Assert.Equal(5, algorithm.lower_bound<vector<int>.iterator, int>(v.begin(), v.end(), 6, (a, b) => a > b) - v.begin());
+            Assert.Equal(0, algorithm.lower_bound<vector<int>.iterator, int>(v.begin(), v.end(), 1, (a, b) => a < b) - v.begin());
+            Assert.Equal(2, algorithm.lower_bound<vector<int>.iterator, int>(v.begin(), v.end(), 3, (a, b) => a < b) - v.begin());
+            Assert.Equal(5, algorithm.lower_bound<vector<int>.iterator, int>(v.begin(), v.end(), 6, (a, b) => a < b) - v.begin());
 
             Assert.Equal(3, algorithm.find(v.begin(), v.end(), 4, Comparer<int>.Default) - v.begin());
             Assert.Equal(2, algorithm.find<vector<int>.iterator, int, string>(v.begin(), v.end(), "3", (a, s) => a.ToString() == s) - v.begin());
@@ -111,8 +112,11 @@ namespace WP7Lib.Tests
             ArrayPointer<int> p = new ArrayPointer<int>(array, 1);
             p[1] = 7;
             p = p + 2;
-            p++;
+            ArrayPointer<int> old = p++;
             p[1] = 9;
+            Assert.Equal(3, old.Index);
+            Assert.Equal(4, p.Index);
+            Assert.Equal(9, (p + 1)[0]);
             Assert.Equal(4, p.Index);
             Assert.Equal(new[] { 0, 0, 7, 0, 0, 9 }, array);
         }
@@ -157,7 +161,7 @@ namespace WP7Lib.Tests
 
             Assert.Equal(3, StringEx.GetBytes("é!").Length);
             Assert.Equal("é€", StringEx.GetString(StringEx.GetBytes("é€")));
-            Assert.Equal("000000FF", Integer.toHexString(255));
+            Assert.Equal("ff", Integer.toHexString(255));
             Assert.Equal(int.MinValue, Integer.MIN_VALUE);
             Assert.Same(Singleton<StringBuilder>.Instance, Singleton<StringBuilder>.GetInstance());
             FloatInt bits = new FloatInt();

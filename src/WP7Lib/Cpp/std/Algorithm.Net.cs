@@ -71,7 +71,7 @@ namespace WP7Lib.Cpp.std
             {
             while ( first.CompareTo(last) != 0 )
                 {
-                if ( !compare(value, first.Value) )
+                if ( !compare(first.Value, value) )
                     break;
                 first.advance(1);
                 }
@@ -147,7 +147,7 @@ namespace WP7Lib.Cpp.std
                 while ( second.CompareTo(last) != 0 )
                     {
                     tmp = second.Value;
-                    if ( !compare(tmp, smallest) )
+                    if ( compare(tmp, smallest) )
                         {
                         first.Value = tmp;
                         second.Value = smallest;

@@ -9,7 +9,7 @@ namespace WP7Lib.Util
 
         public static String toHexString(int value)
         {
-            return value.ToString("X8");
+            return value.ToString("x");
         }
     }
 }
