@@ -162,8 +162,8 @@ namespace WP7Lib.Tests
             png.Write(new byte[3], 0, 3);
             rgb.Texture.SaveAsPng(png, 2, 2);
             Image fromPng = Image.createImage(png.ToArray(), 3, (int)png.Length - 3);
-            Image colors = Image.createImage(new[] { Color.Red, Color.Lime, Color.Blue, Color.Transparent }, 0, 4, 2, 2, GLImageFormat.RGBA8888);
-            Image nibbles = Image.createImage(new ushort[] { 0xFF00, 0xF0F0, 0xF00F, 0x0000 }, 0, 4, 2, 2, GLImageFormat.RGBA4444);
+            Image colors = Image.createImage(new[] { Color.White, Color.Red, Color.Lime, Color.Blue, Color.Transparent, Color.White }, 1, 4, 2, 2, GLImageFormat.RGBA8888);
+            Image nibbles = Image.createImage(new ushort[] { 0xFFFF, 0xFF00, 0xF0F0, 0xF00F, 0x0000, 0xFFFF }, 1, 4, 2, 2, GLImageFormat.RGBA4444);
             Image blank = Image.createImage(3, 5);
             try
             {
@@ -254,6 +254,43 @@ namespace WP7Lib.Tests
             Assert.False(again.IsDisposed);
             rm.Unload(again);
             Assert.True(again.IsDisposed);
+        }
+
+        /// <summary>The first read of an asset is slow, so that a second Load of the same name reads it meanwhile.</summary>
+        private class SlowFirstReadManager : ResourceManager
+        {
+            public int Opens;
+
+            public SlowFirstReadManager(IServiceProvider services, string root) : base(services, root) { }
+
+            protected override Stream OpenStream(string assetName)
+            {
+                if (System.Threading.Interlocked.Increment(ref Opens) == 1)
+                    System.Threading.Thread.Sleep(300);
+                return base.OpenStream(assetName);
+            }
+        }
+
+        /// <summary>Two threads loading the same new asset get one asset, counted twice.</summary>
+        [Fact]
+        public void ResourceManagerLoadsAnAssetOnceForTwoThreads()
+        {
+            string path = Path.Combine(ContentFiles.Folder, "rm_list.xnb");
+            Xnb.WriteStringList(path, new[] { "a" });
+            try
+            {
+                SlowFirstReadManager rm = new SlowFirstReadManager(m_fixture.Game.Content.ServiceProvider, m_fixture.Game.Content.RootDirectory);
+                var first = System.Threading.Tasks.Task.Factory.StartNew(() => rm.Load<List<string>>("rm_list"), System.Threading.Tasks.TaskCreationOptions.LongRunning);
+                System.Threading.Thread.Sleep(50);
+                List<string> second = rm.Load<List<string>>("rm_list");
+                Assert.Same(first.Result, second);
+                rm.Unload(second);
+                Assert.Same(second, rm.Load<List<string>>("rm_list"));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
 
         /// <summary>Unload() frees every asset whatever its count (on a manager like the sound ones WP7CGame makes).</summary>

@@ -56,6 +56,13 @@ namespace WP7Lib.IO
 
             lock (m_lockObj)
             {
+                //another thread may have loaded the same asset meanwhile: share its one
+                RMItem loadedItem;
+                if (m_loadedAssets.TryGetValue(assetName, out loadedItem))
+                {
+                    loadedItem.RefCount++;
+                    return (T)loadedItem.Asset;
+                }
                 m_loadedAssets.Add(assetName, foundItem);
             }
 
@@ -85,23 +92,23 @@ namespace WP7Lib.IO
         public void Unload(object asset, int refValue = 0)
         {
             String key = null;
-            RMItem item = Find(asset, ref key);
-
-            if (item != null)
+            lock (m_lockObj)
             {
-                item.RefCount--;
+                RMItem item = Find(asset, ref key);
 
-                if (item.RefCount <= refValue)
+                if (item != null)
                 {
-                    if (asset is IDisposable)
-                    {
-                        (asset as IDisposable).Dispose();
-                        m_disposableAssets.Remove(asset as IDisposable);
-                    }
-                    asset = null;
+                    item.RefCount--;
 
-                    lock(m_lockObj)
+                    if (item.RefCount <= refValue)
                     {
+                        if (asset is IDisposable)
+                        {
+                            (asset as IDisposable).Dispose();
+                            m_disposableAssets.Remove(asset as IDisposable);
+                        }
+                        asset = null;
+
                         m_loadedAssets.Remove(key);
                     }
                 }
@@ -114,11 +121,14 @@ namespace WP7Lib.IO
         public void IncreaseRefCount(object asset)
         {
             String key = null;
-            RMItem item = Find(asset, ref key);
-
-            if (item != null)
+            lock (m_lockObj)
             {
-                item.RefCount++;
+                RMItem item = Find(asset, ref key);
+
+                if (item != null)
+                {
+                    item.RefCount++;
+                }
             }
         }
 
@@ -143,7 +153,10 @@ namespace WP7Lib.IO
 
         private void RecordDisposableAsset(IDisposable disposable)
         {
-            m_disposableAssets.Add(disposable);
+            lock (m_lockObj)
+            {
+                m_disposableAssets.Add(disposable);
+            }
         }
 
         private RMItem Find(object asset)

@@ -68,7 +68,7 @@ namespace WP7Lib.Drawing
                 img.Texture = new Texture2D(WP7Lib.RalvaTor.GraphicsDevice, width,height, false, SurfaceFormat.Bgra4444);
             else
                 img.Texture = new Texture2D(WP7Lib.RalvaTor.GraphicsDevice, width,height, false, SurfaceFormat.Color);
-            SetPixels(img, data, 0, data.Length);
+            SetPixels(img, data, offset, length);
             return img;
         }
 
