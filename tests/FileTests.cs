@@ -17,6 +17,11 @@ namespace WP7Lib.Tests
         const string SaveFile = "wp7lib_test_save.dat";
         const string ObjectFile = "wp7lib_test_object.xml";
 
+        class NoCacheConfig : TestConfig
+        {
+            public override int IO_StreamReaderCacheSize { get { return 0; } }
+        }
+
         public FileTests(GameFixture fixture)
         {
         }
@@ -86,6 +91,18 @@ namespace WP7Lib.Tests
             Assert.Equal(4, w.Position);
             w.CloseStream();
             Assert.Equal(new byte[] { 1, 0, 255, 255, 2, 0, 0, 0 }, ms.ToArray());
+
+            byte[] data = new byte[6];      // a buffer and no stream: what does not fit throws, what is there stays
+            w = new CStreamWriter();
+            w.SetBuffer(data);
+            w.WriteInt(-1);
+            w.WriteShort(3);
+            Assert.Equal(6, w.Position);
+            Assert.ThrowsAny<ArgumentException>(() => w.WriteByte(1));
+            Assert.Equal(new byte[] { 255, 255, 255, 255, 3, 0 }, data);
+            w.SetBuffer(data);
+            w.Write(new byte[6]);           // as long as the buffer
+            Assert.Equal(new byte[6], data);
         }
 
         [Theory]
@@ -180,6 +197,13 @@ namespace WP7Lib.Tests
                 rf = CReadFile.Open("wp7lib_test_file.bin", CStreamReader.NO_CACHE, 2);
                 Assert.Equal(7, rf.ReadByte());
                 CReadFile.Close(rf);
+                using (new ConfigScope(new NoCacheConfig()))
+                {
+                    rf = CReadFile.Open("wp7lib_test_file.bin");    // DEFAULT_CACHE with a cache size of 0: no cache
+                    Assert.Equal(9, rf.ReadByte());
+                    Assert.Equal(new byte[] { 8, 7 }, rf.Read(2));
+                    CReadFile.Close(rf);
+                }
                 Assert.Null(CReadFile.Open("wp7lib_test_missing.bin"));
                 Assert.Null(CReadFile.Open("wp7lib_test_missing.bin", true));
                 Assert.Null(CWriteFile.Open(UserFile, false));     // only user files are written

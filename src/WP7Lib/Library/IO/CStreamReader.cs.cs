@@ -59,6 +59,8 @@ namespace WP7Lib.IO {
 
             if (WP7CGame.LibConfig.IO_StreamReaderCacheSize != 0 && cacheSize == DEFAULT_CACHE) {
                 cacheSize = WP7CGame.LibConfig.IO_StreamReaderCacheSize;
+            } else if (cacheSize == DEFAULT_CACHE) {
+                cacheSize = NO_CACHE;
             }
 
             if (cacheSize != NO_CACHE) {

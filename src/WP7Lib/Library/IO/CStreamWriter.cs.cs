@@ -18,7 +18,7 @@ namespace WP7Lib.IO {
         }
 
         public long Position {
-            get { return m_stream.Position + m_bufferPos; }
+            get { return (m_stream != null ? m_stream.Position : 0) + m_bufferPos; }
         }
 
         public void SetStream(Stream s) {
@@ -79,7 +79,7 @@ namespace WP7Lib.IO {
             this.Write(buffer, 0, buffer.Length);
         }
         public void Write(byte[] buffer, int offset, int length) {
-            if (m_buffer != null && m_buffer.Length > length) {
+            if (m_buffer != null && (m_buffer.Length > length || m_stream == null)) {
                 this.Write(buffer, offset, length, sizeof(byte));
             } else if (m_stream != null) {
                 FlushBuffer();
@@ -122,7 +122,7 @@ namespace WP7Lib.IO {
             int typeSize = typeSizeInBytes;
             length = typeSize * length;
 
-            if (m_buffer != null && m_buffer.Length > length) {
+            if (m_buffer != null && (m_buffer.Length > length || m_stream == null)) {
                 if (m_buffer.Length - m_bufferPos < length) {
                     FlushBuffer();
                 }
@@ -140,8 +140,8 @@ namespace WP7Lib.IO {
         public void FlushBuffer() {
             if (m_buffer != null && m_bufferPos > 0 && m_stream != null) {
                 m_stream.Write(m_buffer, 0, m_bufferPos);
+                m_bufferPos = 0;
             }
-            m_bufferPos = 0;
         }
         public void CloseStream() {
             CloseStream(true);
