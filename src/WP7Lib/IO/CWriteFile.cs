@@ -80,6 +80,7 @@ namespace WP7Lib.IO
 
             if (file.Stream == null)
             {
+                file.Release();
                 return null;
             }
 

@@ -79,6 +79,7 @@ namespace WP7Lib.IO {
             if (file.Cache != null || file.Stream != null) {
                 return file;
             }
+            file.Release();
             return null;
         }
 
@@ -90,7 +91,9 @@ namespace WP7Lib.IO {
 
         public static bool UserFileExists(string fileName) {
             try {
-                return IsolatedStorageFile.GetUserStoreForApplication().FileExists(fileName);
+                using (IsolatedStorageFile storage = IsolatedStorageFile.GetUserStoreForApplication()) {
+                    return storage.FileExists(fileName);
+                }
             } catch (System.Exception) { }
             return false;
         }

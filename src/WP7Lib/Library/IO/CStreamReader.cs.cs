@@ -187,6 +187,7 @@ namespace WP7Lib.IO {
             if (m_cache != null) {
                 if (m_cacheAvailable <= 0) {
 			        FillCache(); 
+			        if (m_cacheAvailable <= 0) return 0;
 		        }
 		        m_cacheAvailable--;
 		        return m_cache[m_cachePos++];
@@ -198,6 +199,7 @@ namespace WP7Lib.IO {
             if (m_cache != null) {
                 if (m_cacheAvailable <= 0) {
                     FillCache(); 
+                    if (m_cacheAvailable <= 0) return 0;
                 }
                 m_cacheAvailable--;
                 return m_cache[m_cachePos++];
@@ -209,6 +211,7 @@ namespace WP7Lib.IO {
             if (m_cache != null) {
                 if (m_cacheAvailable <= 0) {
 			        FillCache(); 
+			        if (m_cacheAvailable <= 0) { value = 0; return; }
 		        }
 		        m_cacheAvailable--;
 		        value = m_cache[m_cachePos++];
@@ -221,6 +224,7 @@ namespace WP7Lib.IO {
             if (m_cache != null) {
                 if (m_cacheAvailable <= 0) {
                     FillCache();
+                    if (m_cacheAvailable <= 0) { value = 0; return; }
                 }
                 m_cacheAvailable--;
                 value = (sbyte)m_cache[m_cachePos++];
@@ -397,9 +401,8 @@ namespace WP7Lib.IO {
             long size = m_length - (this.FTell());
             long amount = Math.Min(m_cache.Length, size);
 
-            m_cachePos = 0;
-
             if (m_stream != null && m_stream.Position != m_length) {
+                m_cachePos = 0;
                 m_cacheAvailable = m_stream.Read(m_cache, 0, (int)amount);
             } else {
                 m_cacheAvailable = 0;
