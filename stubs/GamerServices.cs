@@ -22,10 +22,14 @@ namespace Microsoft.Xna.Framework.GamerServices
 
         public string Gamertag { get; protected set; }
 
+        /// <summary>While set (only by a test), the gamer's calls to Xbox LIVE fail, as without a network.</summary>
+        public bool Offline { get; set; }
+
         // The asynchronous calls of Xbox LIVE: the work runs on the thread pool, then the callback.
-        internal static IAsyncResult BeginCall<T>(Func<T> work, AsyncCallback callback, object state)
+        internal static IAsyncResult BeginCall<T>(Gamer gamer, Func<T> work, AsyncCallback callback, object state)
         {
-            Task<T> task = Task.Factory.StartNew(s => work(), state);
+            bool offline = gamer.Offline;
+            Task<T> task = Task.Factory.StartNew(s => offline ? throw new InvalidOperationException("Xbox LIVE is not reachable") : work(), state);
             if (callback != null)
             {
                 task.ContinueWith(t => callback(t));
@@ -105,7 +109,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 
         public IAsyncResult BeginGetAchievements(AsyncCallback callback, object state)
         {
-            return BeginCall(() => { lock (m_lock) { return new AchievementCollection(m_achievements.ConvertAll(a => a.Clone())); } }, callback, state);
+            return BeginCall(this, () => { lock (m_lock) { return new AchievementCollection(m_achievements.ConvertAll(a => a.Clone())); } }, callback, state);
         }
 
         public AchievementCollection EndGetAchievements(IAsyncResult result)
@@ -115,7 +119,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 
         public IAsyncResult BeginAwardAchievement(string achievementKey, AsyncCallback callback, object state)
         {
-            return BeginCall(() =>
+            return BeginCall(this, () =>
             {
                 lock (m_lock)
                 {
@@ -233,7 +237,7 @@ namespace Microsoft.Xna.Framework.GamerServices
 
         public static IAsyncResult BeginRead(LeaderboardIdentity identity, Gamer pivotGamer, int pageSize, AsyncCallback callback, object state)
         {
-            return Gamer.BeginCall(() => new LeaderboardReader(identity, pivotGamer, pageSize), callback, state);
+            return Gamer.BeginCall(pivotGamer, () => new LeaderboardReader(identity, pivotGamer, pageSize), callback, state);
         }
 
         public static LeaderboardReader EndRead(IAsyncResult result)

@@ -46,6 +46,13 @@ namespace WP7Lib.Tests
             return items.Length == 2 && items[0] != null && items[1] != null && items[0].InnerAchievement.IsEarned == firstEarned;
         }
 
+        // Signs the gamer in again (a read that failed before may then start once more).
+        static bool SignedInAgain(PlayerIndex index, SignedInGamer gamer)
+        {
+            SignedInGamer.SignIn(index, gamer);
+            return true;
+        }
+
         [Fact]
         public void HandlersRegisteredTwiceFireOnceAndStopWhenUnregistered()
         {
@@ -116,6 +123,21 @@ namespace WP7Lib.Tests
             manager.AwardAchievement("second");
             WaitFor(() => false, 15);
             Assert.False(second.IsEarned);
+
+            // a read that fails keeps the list, and the next sign-in reads again
+            SignedInGamer offline = new SignedInGamer("offline") { Offline = true };
+            SignedInGamer.SignIn(PlayerIndex.One, offline);
+            try
+            {
+                WaitFor(() => false, 15);
+                Assert.Equal(2, manager.AchievementList.Count);
+                offline.Offline = false;
+                Assert.True(WaitFor(() => SignedInAgain(PlayerIndex.One, offline) && manager.AchievementList.Count == 0));
+            }
+            finally
+            {
+                SignedInGamer.SignOut(PlayerIndex.One);
+            }
         }
 
         [Fact]
@@ -123,13 +145,14 @@ namespace WP7Lib.Tests
         {
             LeaderboardManager manager = Singleton<LeaderboardManager>.Instance;
             manager.Initialize();
-            SignedInGamer gamer = new SignedInGamer("board");
+            SignedInGamer gamer = new SignedInGamer("board") { Offline = true };
 
+            // a read that fails lets the next sign-in read again
             SignedInGamer.SignIn(PlayerIndex.Three, gamer);
+            gamer.Offline = false;
+            Assert.True(WaitFor(() => SignedInAgain(PlayerIndex.Three, gamer) && manager.LeaderboardReader != null && manager.LeaderboardReader.PivotGamer == gamer));
             SignedInGamer.SignOut(PlayerIndex.Three);
-
             Assert.Same(gamer.LeaderboardWriter, manager.LeaderboardWriter);
-            Assert.True(WaitFor(() => manager.LeaderboardReader != null && manager.LeaderboardReader.PivotGamer == gamer));
             Assert.Equal(LeaderboardKey.BestScoreRecent, manager.LeaderboardReader.LeaderboardIdentity.Key);
         }
     }

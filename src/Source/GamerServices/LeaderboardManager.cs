@@ -31,8 +31,8 @@ namespace WP7Lib.GamerServices
                 if(!m_getLeaderboardsStarted)
                 {
                     Microsoft.Xna.Framework.GamerServices.LeaderboardIdentity LeaderboardIdentity = Microsoft.Xna.Framework.GamerServices.LeaderboardIdentity.Create(Microsoft.Xna.Framework.GamerServices.LeaderboardKey.BestScoreRecent);
-                    LeaderboardReader.BeginRead(LeaderboardIdentity, Gamer, 0, ReadLeaderboardsCallback, Gamer);
                     m_getLeaderboardsStarted = true;
+                    LeaderboardReader.BeginRead(LeaderboardIdentity, Gamer, 0, ReadLeaderboardsCallback, Gamer);
                 }
             }
         }
@@ -45,7 +45,11 @@ namespace WP7Lib.GamerServices
             }
             lock (m_leaderboardsLock)
             {
-                m_reader = LeaderboardReader.EndRead(Result);
+                try
+                {
+                    m_reader = LeaderboardReader.EndRead(Result);
+                }
+                catch (Exception) { }
                 m_getLeaderboardsStarted = false;
                 return;
             }

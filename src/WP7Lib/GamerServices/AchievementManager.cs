@@ -38,8 +38,8 @@ namespace WP7Lib.GamerServices
 
             if ((gamer != null) && !m_getAchievementsStarted )
             {
-                gamer.BeginGetAchievements(GetAchievementsCallback, gamer);
                 m_getAchievementsStarted = true;
+                gamer.BeginGetAchievements(GetAchievementsCallback, gamer);
             }
         }
 
@@ -52,10 +52,20 @@ namespace WP7Lib.GamerServices
 
             lock (m_achievementsLock)
             {
+                m_getAchievementsStarted = false;
+                AchievementCollection achievements;
+                try
+                {
+                    achievements = gamer.EndGetAchievements(result);
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+
                 AchievementList.Clear();
 
-                m_userAchievements = gamer.EndGetAchievements(result);
-                m_getAchievementsStarted = false;
+                m_userAchievements = achievements;
 
                 int count = m_userAchievements.Count;
                 for (int i = 0; i < count; i++)
@@ -73,7 +83,14 @@ namespace WP7Lib.GamerServices
                 result.AsyncState as SignedInGamer;
             if (gamer != null)
             {
-                gamer.EndAwardAchievement(result);
+                try
+                {
+                    gamer.EndAwardAchievement(result);
+                }
+                catch (Exception)
+                {
+                    return;
+                }
                 gamer.BeginGetAchievements(GetAchievementsCallback, gamer);
             }
         }
