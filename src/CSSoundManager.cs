@@ -134,11 +134,12 @@ namespace WP7Lib.Sound
             if (s_sounds == null)
                 return;
 
-            for (int i = 0; i < s_sounds.Count; i++)
+            List<CSound> sounds = new List<CSound>(s_sounds);
+            for (int i = 0; i < sounds.Count; i++)
             {
-                if (s_sounds[i] != null && s_sounds[i].IsSoundUsed)
+                if (sounds[i] != null && sounds[i].IsSoundUsed)
                 {
-                    LoadSound(s_sounds[i].SoundID, s_sounds[i].Type);
+                    LoadSound(sounds[i].SoundID, sounds[i].Type);
                 }
             }
         }
@@ -175,6 +176,8 @@ namespace WP7Lib.Sound
         public static bool LoadSound(int soundFileIndex, SoundType type)
         {
             if (!s_soundOn)
+                return false;
+            if (soundFileIndex < 0)
                 return false;
 
             string fullName = null;
@@ -259,6 +262,7 @@ namespace WP7Lib.Sound
                 }
             }
 
+            index = s_loadedSoundsIndices.IndexOf(soundFileIndex);
             if (index == -1)
             {
                 s_sounds.Add(new CSound(se, s, soundFileIndex, type));

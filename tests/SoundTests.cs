@@ -92,9 +92,11 @@ namespace WP7Lib.Tests
             Assert.False(voice.IsPlaying());
             CSoundManager.StopSFXAll(hit);
             Assert.True(hit.IsPlaying());
+            hit.KeepInMemory = true;
             CSoundManager.StopSFXAll();
             Assert.False(hit.IsPlaying());
             Assert.Null(hit.SoundEffectInstance);
+            Assert.True(hit.KeepInMemory);
 
             SoundEffect effect = hit.SoundEffect;
             Assert.True(CSoundManager.UnloadSound("snd_hit"));
@@ -124,12 +126,22 @@ namespace WP7Lib.Tests
                 Assert.Equal(900.0, CSoundManager.GetDurationTime("a"));
                 Assert.False(CSoundManager.LoadSound(2));
                 Assert.Null(CSoundManager.PlaySound(SoundType.Sfx, 2, false));
+                // a name that is not in the list
+                Assert.False(CSoundManager.LoadSound("c"));
+                Assert.Null(CSoundManager.PlaySound(false, "c", false));
 
                 // one music loaded: loading another music unloads the first
                 CSoundManager.UnloadAll();
                 Assert.True(CSoundManager.LoadSound(0, true));
                 Assert.True(CSoundManager.LoadSound(1, true));
                 Assert.Null(CSoundManager.GetSoundInfo(0));
+                Assert.Equal(300.0, CSoundManager.GetDurationTime(1));
+                // marked earlier, a music then a sound: the music unloads its own mark first, and both load
+                CSoundManager.UnloadAll();
+                CSoundManager.MarkSoundForLoading(0, true);
+                CSoundManager.MarkSoundForLoading(1, false);
+                CSoundManager.LoadAllMarkedSounds();
+                Assert.Equal(700.0, CSoundManager.GetDurationTime(0));
                 Assert.Equal(300.0, CSoundManager.GetDurationTime(1));
 
                 // load on play
@@ -319,6 +331,9 @@ namespace WP7Lib.Tests
             Assert.Equal(0.4f, CSoundManager.getDistanceFromListener(HIT), 5);
             Assert.Equal(new Vector3(1, 0, 0), CSoundManager.s_listeners[0].Position);
             Assert.Equal(new Vector3(0, 0, -1), CSoundManager.s_listeners[0].Forward);
+            // a source right at the listener sits there
+            CSoundManager.SetSourcePos(HIT, new float[] { 1, 0, 0 });
+            Assert.Equal(new Vector3(1, 0, 0), hit.GetPosition());
         }
 
         [Fact]
@@ -503,6 +518,15 @@ namespace WP7Lib.Tests
             s_monoBlock.CopyTo(twoBlocks, 8);
             short[] decoded = Decode(SoundFiles.AdpcmWav(twoBlocks, 1, RATE, 8, 9, 12));
             Assert.Equal(s_monoSamples, decoded[9..]);
+
+            // blocks of 12 bytes, which do not divide the 4096-byte read buffer: the last decodes as the first
+            byte[] blocks = new byte[12 * 400];
+            for (int i = 0; i < 400; i++)
+            {
+                s_monoBlock.CopyTo(blocks, 12 * i);
+            }
+            decoded = Decode(SoundFiles.AdpcmWav(blocks, 1, RATE, 12, 17, 17 * 400));
+            Assert.Equal(decoded[..17], decoded[(17 * 399)..]);
 
             using (new ConfigScope(new SoundConfig { ForceStereo = true }))
             {

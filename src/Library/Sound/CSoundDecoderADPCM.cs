@@ -63,7 +63,7 @@ namespace WP7Lib.Sound {
             m_flags = ProcessControl.k_needToProcessPreamble;
             m_totalDataBytesRead = 0;
 
-		    m_readBufferSize = 4096;
+		    m_readBufferSize = Math.Max(1, 4096 / m_formh.blockAlign) * m_formh.blockAlign;
             m_readBuffer = new SByte[m_readBufferSize];
 
             m_baseOffset = (int)m_file.FTell();

@@ -332,7 +332,7 @@ namespace WP7Lib.Sound
                         m_emitter.Position = Vector3.Zero;
                         m_emitter = null;
                     }
-                    m_flags = 0;
+                    m_flags &= FLAG_KEEP_IN_MEMORY;
                     m_is3DSound = false;
                 }
             }
@@ -431,7 +431,7 @@ namespace WP7Lib.Sound
                 m_currentPos = pos;
                 var distance = distanceVec.Length();
                 var distanceFraction = 2.0f * distance / m_far; ;
-                distanceVec.Normalize();
+                if (distance > 0) distanceVec.Normalize();
                 distanceVec *= distanceFraction;
                 
                 m_emitter.Position = m_listenerPos+distanceVec;
