@@ -506,6 +506,12 @@ namespace WP7Lib.Tests
                         AssertPixel(expected[flags][i] == 'R' ? Red : (expected[flags][i] == 'B' ? Blue : 0), px[i]);
                     }
                 }
+                // columns 0 and 1 lie wholly above the target: they stay clear, and the edges still step on to columns 2 and 3
+                Color[] above = m_fixture.Render(4, 8, g => s.DrawYPerspective(g, 0, 0, 4, -8, 0, 8, -4, 0));
+                for (int i = 0; i < above.Length; i++)
+                {
+                    AssertPixel("..B...B....B...B...B............"[i] == 'B' ? Blue : 0, above[i]);
+                }
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using WP7Lib;
 using WP7Lib.Drawing;
@@ -15,8 +16,8 @@ namespace WP7Lib.Tests
         private const int Size = 32, At = 16;
         // frame 0: module 0 at (-2, -1), module 1 at (2, 0) turned 90 degrees and flipped X (flags 5)
         private static readonly int[] FModules = { 0, -2, -1, 0, 1, 2, 0, 5 };
-        // animation 0: frame 0 flipped Y and moved by (1, -2) for 2 ticks, then frame 0 as it is for 3
-        private static readonly int[] AFrames = { 0, 2, 1, -2, 2, 0, 3, 0, 0, 0 };
+        // animation 0: frame 0 flipped Y and moved by (1, -2) for 2 ticks, then frame 0 moved by (-1, -2) for 3
+        private static readonly int[] AFrames = { 0, 2, 1, -2, 2, 0, 3, -1, -2, 0 };
         private static readonly int[][] Modules = { new[] { 0, 0, 3, 2 }, new[] { 4, 1, 2, 3 } };
 
         private readonly GameFixture m_fixture;
@@ -102,7 +103,7 @@ namespace WP7Lib.Tests
             Assert.Equal(Expect(FModules, flags, null), Render(g => sprite.PaintFrame(g, 0, At, At, flags)));
             Assert.Equal(Expect(FModules, flags, new[] { 0, 0, 3, 1, 2 }), Render(g => sprite.PaintFrame(g, 1, At, At, flags)));
             Assert.Equal(Expect(FModules, flags, new[] { 0, 2, 1, -2, 2 }), Render(g => sprite.PaintAFrame(g, 0, 0, At, At, flags)));
-            Assert.Equal(Expect(FModules, flags, new[] { 0, 3, 0, 0, 0 }), Render(g => sprite.PaintAFrame(g, 0, 1, At, At, flags)));
+            Assert.Equal(Expect(FModules, flags, new[] { 0, 3, -1, -2, 0 }), Render(g => sprite.PaintAFrame(g, 0, 1, At, At, flags)));
         }
 
         [Theory]
@@ -117,6 +118,21 @@ namespace WP7Lib.Tests
             Assert.Equal(2, sprite.GetAFrames(0));
             Assert.Equal(3, sprite.GetAFrameTime(0, 1));
             Assert.Equal(Expect(FModules, 0, new[] { 0, 2, 1, -2, 2 }), Render(g => sprite.PaintAFrame(g, 0, 0, At, At, 0)));
+            if (flags == 0x02)
+            {
+                // byte offsets kept as bytes, or all in one array, are read back signed
+                using (BSpriteWriter.Config("sprite_useAfOffShort", false))
+                {
+                    ASprite bytes = MakeSprite(flags);
+                    Assert.Equal(Expect(FModules, 0, new[] { 0, 3, -1, -2, 0 }), Render(g => bytes.PaintAFrame(g, 0, 1, At, At, 0)));
+                }
+                using (BSpriteWriter.Config("sprite_useSingleArrayForFMAF", true))
+                using (BSpriteWriter.Config("sprite_useTransMappings", false))
+                {
+                    ASprite single = MakeSprite(flags);
+                    Assert.Equal(Expect(FModules, 0, new[] { 0, 3, -1, -2, 0 }), Render(g => single.PaintAFrame(g, 0, 1, At, At, 0)));
+                }
+            }
         }
             /// <summary>One shape module painted by PaintModule at (4, 4) with the flags; the pixels of a 24 x 24 target.</summary>
         private Color[] Shape(byte kind, int color, int w, int h, int flags, params int[] extra)
@@ -160,6 +176,10 @@ namespace WP7Lib.Tests
             Assert.Equal(Color.Transparent, At24(arc, 8, 8));
             Assert.Equal(Color.Blue, At24(arc, 12, 8));
             Assert.Equal(Color.Blue, At24(arc, 8, 4));
+            // a 45-degree pie from 3 o'clock, mirrored by flip X: it ends at 9 o'clock
+            Color[] pie = Shape(BSpriteWriter.MD_FILL_ARC, unchecked((int)0xFF0000FF), 8, 8, 1, 0, 45);
+            Assert.Equal(Color.Blue, At24(pie, 4, 6));
+            Assert.Equal(Color.Transparent, At24(pie, 6, 4));
             // triangles from (4, 4) to (10, 4) and (4, 10)
             Color[] tri = Shape(BSpriteWriter.MD_FILL_TRIANGLE, unchecked((int)0xFFFFFF00), 0, 0, 0, 6, 0, 0, 6);
             Assert.Equal(Color.Yellow, At24(tri, 5, 5));
@@ -208,6 +228,16 @@ namespace WP7Lib.Tests
                 Assert.Equal(i % Size <= At ? expected[i] : Color.Transparent, drawn[i]);
             }
             Assert.Empty(WP7CGame.DrawFunctionList);
+        }
+
+        /// <summary>CopyArea (tileset pixels) copies the part of the area inside the source to its place in the target.</summary>
+        [Fact]
+        public void CopyAreaClipsAtTheRightAndBottom()
+        {
+            MethodInfo copy = typeof(ASprite).GetMethod("CopyArea", BindingFlags.NonPublic | BindingFlags.Static);
+            int[] dst = new int[6];
+            copy.Invoke(null, new object[] { new[] { 1, 2, 3, 4, 5, 6 }, 3, 2, dst, 0, 3, 1, 1, 3, 2 });
+            Assert.Equal(new[] { 5, 6, 0, 0, 0, 0 }, dst);
         }
 
         [Fact]

@@ -150,7 +150,10 @@ namespace WP7Lib.Lib2D
                         int startAngle = _modules_extra_info[pos];
                         int arcAngle = _modules_extra_info[pos + 1];
                         if ((flags & 1) != 0)
-                            startAngle = 90 - startAngle;
+                        {
+                            startAngle = 180 - startAngle;
+                            arcAngle = -arcAngle;
+                        }
                         if ((flags & 2) != 0)
                         {
                             startAngle = -startAngle;

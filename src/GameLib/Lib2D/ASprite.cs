@@ -425,7 +425,7 @@ public partial class ASprite
 		} 
 		else 
 		{
-			return _aframes_ox_byte[v];
+			return (sbyte)_aframes_ox_byte[v];
 		}
 	}
 
@@ -434,7 +434,7 @@ public partial class ASprite
 		if( RalvaTorConfig.sprite_useSingleArrayForFMAF ) 
 		{
 			int afoff = ( _anims_af_start[anim] + aframe ) * 5;
-			return _aframes[afoff+2];
+			return (sbyte)_aframes[afoff+2];
 		}
 		else 
 		{
@@ -472,7 +472,7 @@ public partial class ASprite
 		} 
 		else 
 		{
-			return _aframes_oy_byte[v];
+			return (sbyte)_aframes_oy_byte[v];
 		}
 	}
 
@@ -481,7 +481,7 @@ public partial class ASprite
 		if( RalvaTorConfig.sprite_useSingleArrayForFMAF ) 
 		{
 			int afoff = ( _anims_af_start[ anim ] + aframe ) * 5;
-			return _aframes[afoff + 3 ];
+			return (sbyte)_aframes[afoff + 3 ];
 		}
 		else 
 		{
@@ -718,7 +718,7 @@ public partial class ASprite
 		if( RalvaTorConfig.sprite_useSingleArrayForFMAF) 
 		{
 			int off = ( _frames_fm_start[frame] + fmodule ) << 2;
-			return _fmodules[off + 1];		
+			return (sbyte)_fmodules[off + 1];		
 		} 
 		else 
 		{
@@ -731,7 +731,7 @@ public partial class ASprite
 		if( RalvaTorConfig.sprite_useSingleArrayForFMAF) 
 		{
 			int off = ( _frames_fm_start[frame] + fmodule ) << 2;
-			return _fmodules[off + 2];		
+			return (sbyte)_fmodules[off + 2];		
 		} 
 		else 
 		{

@@ -16,10 +16,12 @@ namespace WP7Lib.Lib2D
 
                 if (_module_image_intAAA == null || _module_image_intAAA[0] == null) {
                     System.Console.WriteLine("RenderTilesetEffect: Alpha Module " + moduleID + " does not have an int cache!!");
+                    return;
                 }
                 int[] source = _module_image_intAAA[0][moduleID];
                 if (source == null) {
                     System.Console.WriteLine("RenderTilesetEffect: Alpha Module " + moduleID + " does not have an int cache!!");
+                    return;
                 }
 
                 int[] process = RalvaTor.PFX_ProcessPixelEffect(g, source, buffer, posX, posY, w, h, flag, (effectType == RalvaTorPlayer.TILESET_EFFECT_ADDITIVE), (effectType == RalvaTorPlayer.TILESET_EFFECT_MULTIPLICATIVE), false);
@@ -580,8 +582,8 @@ namespace WP7Lib.Lib2D
                 return;
             }
 
-            int i = dstW - (x1 - x0) + (dstH - (y1 - y0)) * scanlength - 1 + offset;
-            int j = x + dstW - (x1 - x0) + (y + dstH - (y1 - y0)) * srcW - 1;
+            int i = x0 - x + (y0 - y) * scanlength - 1 + offset;
+            int j = x0 + y0 * srcW - 1;
 
             dstW = x1 - x0;
             dstH = y1 - y0;

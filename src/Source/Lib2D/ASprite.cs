@@ -327,7 +327,7 @@ namespace WP7Lib.Lib2D
                 // XX Computer text length...
                 if( RalvaTorConfig.sprite_newTextRendering )
                 {
-                    if( RalvaTorConfig.sprite_debugErrors && c > GetFrameCount() )
+                    if( RalvaTorConfig.sprite_debugErrors && c >= GetFrameCount() )
                     {
                         Console.WriteLine("Character not available: c = " + (int) c);
                         c = 0;
@@ -412,7 +412,7 @@ namespace WP7Lib.Lib2D
             
                 if( RalvaTorConfig.sprite_useSingleArrayForFMAF && _text_w > 0 )
                 {
-                    _text_w -= _fmodules[ 1 ];
+                    _text_w -= (sbyte)_fmodules[ 1 ];
                 }
                 else 
                 { 
@@ -501,6 +501,7 @@ namespace WP7Lib.Lib2D
             
             if( null == s && null == charBuff )
             {
+                RalvaTor.Profiler_EndNamedEvent( );
                 return;
             }
             
@@ -529,7 +530,7 @@ namespace WP7Lib.Lib2D
                 }
                 if( RalvaTorConfig.sprite_useSingleArrayForFMAF ) 
                 {
-                    y -= _fmodules[ 2 ];
+                    y -= (sbyte)_fmodules[ 2 ];
                 }
                 else
                 {
@@ -753,7 +754,7 @@ namespace WP7Lib.Lib2D
                     {
                         if( RalvaTorConfig.sprite_newTextRendering )
                         {
-                            if( c > GetFrameCount() )
+                            if( c >= GetFrameCount() )
                             {
                                 Console.WriteLine("Character not available: c = " + (int) c);
                                 c = 0;
@@ -794,7 +795,7 @@ namespace WP7Lib.Lib2D
                         if( _bUnderline && RalvaTorConfig.sprite_fontUseOneFramePerLetter )
                         {
                             z = _pMapChar[ (int) '_' ] & 0xFF;
-                            id = ox + (( GetSpaceWidth() - GetCharWidth( z ) ) >> 1);
+                            id = ox + (( GetCharWidth( c ) - GetCharWidth( z ) ) >> 1);
                             PaintFrame( g, z, id, oy, 0, 0, 0 );
                         }
                         PaintFrame( g, c, ox, oy, 0, 0, 0 );
@@ -931,7 +932,7 @@ namespace WP7Lib.Lib2D
             if(_pMapChar != null && c > ' ' && c < _pMapChar.Length)
             {
                 var z = _pMapChar[(int) c] & 0xFF;
-                return (GetModuleWidth(_fmodules[z << 2] & 0xFF) & 0xFF) + _fmodules[(z << 2) + 1] + _fmodules[1];
+                return (GetModuleWidth(_fmodules[z << 2] & 0xFF) & 0xFF) + (sbyte)_fmodules[(z << 2) + 1] + (sbyte)_fmodules[1];
             }
             return 0;
         }
@@ -1028,9 +1029,9 @@ namespace WP7Lib.Lib2D
             {
                 if( RalvaTorConfig.pfx_useSpriteEffectScale && m_scaleAccelerator >= 0 )
                 {
-                    return ( ( GetModuleWidth( module ) - _fmodules[ ( k << 2 ) + 1 ] ) * m_scaleAccelerator ) >> 8;
+                    return ( ( GetModuleWidth( module ) - (sbyte)_fmodules[ ( k << 2 ) + 1 ] ) * m_scaleAccelerator ) >> 8;
                 }
-                return GetModuleWidth( module ) - _fmodules[ ( k << 2 ) + 1 ];
+                return GetModuleWidth( module ) - (sbyte)_fmodules[ ( k << 2 ) + 1 ];
             }
             
             if( RalvaTorConfig.pfx_useSpriteEffectScale && m_scaleAccelerator >= 0 )

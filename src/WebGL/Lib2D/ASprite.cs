@@ -555,7 +555,7 @@ namespace WP7Lib.Lib2D
             {
                 if (RalvaTorConfig.sprite_useSingleArrayForFMAF)
                 {
-                    _nCharSpacing = (_fmodules[1]);
+                    _nCharSpacing = ((sbyte)_fmodules[1]);
                 }
                 else
                 {
@@ -778,7 +778,7 @@ namespace WP7Lib.Lib2D
                     int char_w;
                     if (RalvaTorConfig.sprite_newTextRendering)
                     {
-                        if (c > GetFrameCount())
+                        if (c >= GetFrameCount())
                         {
                             if (RalvaTorConfig.sprite_debugErrors)
                                 Console.WriteLine("Character not available: c = " + c);
@@ -830,7 +830,7 @@ namespace WP7Lib.Lib2D
 
                             soft_mode = false;
                             /* eat back the pre space(s) on the current line */
-                            for (int ls = last_space; ls >= 0 && (s[ls] == ' ' || (RalvaTorConfig.sprite_useCanBreakLine && c == k_cCanBreakLine)); ls--)
+                            for (int ls = last_space; ls >= 0 && (s[ls] == ' ' || (RalvaTorConfig.sprite_useCanBreakLine && s[ls] == k_cCanBreakLine)); ls--)
                             {
                                 if (!RalvaTorConfig.sprite_useCanBreakLine || s[ls] == ' ')
                                     wline_w -= (short)GetSpaceWidth();

@@ -217,8 +217,8 @@ namespace WP7Lib.Lib2D
 
                     if (useAFrameOffsets)
                     {
-                        rect[0] += this._aframes[aframeAddr + 2];
-                        rect[1] += this._aframes[aframeAddr + 3];
+                        rect[0] += (sbyte)this._aframes[aframeAddr + 2];
+                        rect[1] += (sbyte)this._aframes[aframeAddr + 3];
                     }
                 }
                 else
@@ -609,25 +609,25 @@ namespace WP7Lib.Lib2D
                     {
                         if ((flags & 1) != 0)
                         {
-                            hx += this._aframes[trans + 2];
+                            hx += (sbyte)this._aframes[trans + 2];
                         }
                         else
                         {
-                            hx -= this._aframes[trans + 2];
+                            hx -= (sbyte)this._aframes[trans + 2];
                         }
                         if ((flags & 2) != 0)
                         {
-                            hy += this._aframes[trans + 3];
+                            hy += (sbyte)this._aframes[trans + 3];
                         }
                         else
                         {
-                            hy -= this._aframes[trans + 3];
+                            hy -= (sbyte)this._aframes[trans + 3];
                         }
                     }
                     else
                     {
-                        hx -= this._aframes[trans + 2];
-                        hy -= this._aframes[trans + 3];
+                        hx -= (sbyte)this._aframes[trans + 2];
+                        hy -= (sbyte)this._aframes[trans + 3];
                     }
                     this.PaintFrame(g, frame, posX - hx, posY - hy, flags ^ (this._aframes[trans + 4] & 15), hx, hy);
                     return;
@@ -775,7 +775,7 @@ namespace WP7Lib.Lib2D
         {
             int[] rect = new int[4];
             this.GetFrameRect(frame, rectIndex, rect, 0);
-            if (rect[2] - rect[0] != 0 && rect[3] - rect[1] != 0)
+            if (rect[2] != 0 && rect[3] != 0)
             {
                 if ((anchor & 4) != 0)
                 {
@@ -783,11 +783,11 @@ namespace WP7Lib.Lib2D
                 }
                 else if ((anchor & 1) != 0)
                 {
-                    posX -= rect[0] + (rect[2] - rect[0] >> 1);
+                    posX -= rect[0] + (rect[2] >> 1);
                 }
                 else if ((anchor & 8) != 0)
                 {
-                    posX -= rect[2];
+                    posX -= rect[0] + rect[2];
                 }
                 if ((anchor & ASprite.BS_MODULES_WH_SHORT) != 0)
                 {
@@ -795,11 +795,11 @@ namespace WP7Lib.Lib2D
                 }
                 else if ((anchor & 2) != 0)
                 {
-                    posY -= rect[1] + (rect[3] - rect[1] >> 1);
+                    posY -= rect[1] + (rect[3] >> 1);
                 }
                 else if ((anchor & ASprite.BS_MODULES_XY_SHORT) != 0)
                 {
-                    posY -= rect[3];
+                    posY -= rect[1] + rect[3];
                 }
             }
             rect = null;
@@ -920,8 +920,8 @@ namespace WP7Lib.Lib2D
             {
                 if (RalvaTorConfig.sprite_useSingleArrayForFMAF)
                 {
-                    posAdjustX = this._fmodules[modulePtr + 1];
-                    posAdjustY = this._fmodules[modulePtr + 2];
+                    posAdjustX = (sbyte)this._fmodules[modulePtr + 1];
+                    posAdjustY = (sbyte)this._fmodules[modulePtr + 2];
                 }
                 else
                 {
@@ -973,25 +973,25 @@ namespace WP7Lib.Lib2D
                         {
                             if ((flags & 1) != 0)
                             {
-                                posAdjustY = -(this._fmodules[modulePtr + 1] + dimY);
+                                posAdjustY = -((sbyte)this._fmodules[modulePtr + 1] + dimY);
                             }
                             else
                             {
-                                posAdjustY = this._fmodules[modulePtr + 1];
+                                posAdjustY = (sbyte)this._fmodules[modulePtr + 1];
                             }
                             if ((flags & 2) != 0)
                             {
-                                posAdjustX = (this._fmodules[modulePtr + 2] + dimX);
+                                posAdjustX = ((sbyte)this._fmodules[modulePtr + 2] + dimX);
                             }
                             else
                             {
-                                posAdjustX = -(this._fmodules[modulePtr + 2] + dimX);
+                                posAdjustX = -((sbyte)this._fmodules[modulePtr + 2] + dimX);
                             }
                         }
                         else
                         {
-                            posAdjustY = this._fmodules[modulePtr + 1];
-                            posAdjustX = -(this._fmodules[modulePtr + 2] + dimX);
+                            posAdjustY = (sbyte)this._fmodules[modulePtr + 1];
+                            posAdjustX = -((sbyte)this._fmodules[modulePtr + 2] + dimX);
                         }
                     }
                     else
@@ -1000,25 +1000,25 @@ namespace WP7Lib.Lib2D
                         {
                             if ((flags & 1) != 0)
                             {
-                                posAdjustX = -(this._fmodules[modulePtr + 1] + dimX);
+                                posAdjustX = -((sbyte)this._fmodules[modulePtr + 1] + dimX);
                             }
                             else
                             {
-                                posAdjustX = this._fmodules[modulePtr + 1];
+                                posAdjustX = (sbyte)this._fmodules[modulePtr + 1];
                             }
                             if ((flags & 2) != 0)
                             {
-                                posAdjustY = -(this._fmodules[modulePtr + 2] + dimY);
+                                posAdjustY = -((sbyte)this._fmodules[modulePtr + 2] + dimY);
                             }
                             else
                             {
-                                posAdjustY = this._fmodules[modulePtr + 2];
+                                posAdjustY = (sbyte)this._fmodules[modulePtr + 2];
                             }
                         }
                         else
                         {
-                            posAdjustX = this._fmodules[modulePtr + 1];
-                            posAdjustY = this._fmodules[modulePtr + 2];
+                            posAdjustX = (sbyte)this._fmodules[modulePtr + 1];
+                            posAdjustY = (sbyte)this._fmodules[modulePtr + 2];
                         }
                     }
                 }

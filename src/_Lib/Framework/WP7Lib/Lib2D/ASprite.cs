@@ -690,6 +690,7 @@ namespace WP7Lib.Lib2D
             }
             int top = RalvaTor.Math_FixedPointToInt(topY);
             int bottom = RalvaTor.Math_FixedPointToInt(bottomY);
+            Array.Clear(buffer, 0, width * height);     // columns wholly above or below the visible rows stay clear
             if (hasIndexTable)
             {
                 for (int i = x1; i < x2; i++)
@@ -751,13 +752,13 @@ namespace WP7Lib.Lib2D
                                 top++;
                             }
                         }
-                        topY += topStep;
-                        bottomY += bottomStep;
-                        srcX += srcStep;
-                        top = topY >> RalvaTorConfig.math_fixedPointBase;
-                        bottom = bottomY >> RalvaTorConfig.math_fixedPointBase;
-                        srcColumn = srcX >> RalvaTorConfig.math_fixedPointBase;
                     }
+                    topY += topStep;
+                    bottomY += bottomStep;
+                    srcX += srcStep;
+                    top = topY >> RalvaTorConfig.math_fixedPointBase;
+                    bottom = bottomY >> RalvaTorConfig.math_fixedPointBase;
+                    srcColumn = srcX >> RalvaTorConfig.math_fixedPointBase;
                 }
             }
             else
@@ -819,13 +820,13 @@ namespace WP7Lib.Lib2D
                                 top++;
                             }
                         }
-                        topY += topStep;
-                        bottomY += bottomStep;
-                        srcX += srcStep;
-                        top = topY >> RalvaTorConfig.math_fixedPointBase;
-                        bottom = bottomY >> RalvaTorConfig.math_fixedPointBase;
-                        srcColumn = srcX >> RalvaTorConfig.math_fixedPointBase;
                     }
+                    topY += topStep;
+                    bottomY += bottomStep;
+                    srcX += srcStep;
+                    top = topY >> RalvaTorConfig.math_fixedPointBase;
+                    bottom = bottomY >> RalvaTorConfig.math_fixedPointBase;
+                    srcColumn = srcX >> RalvaTorConfig.math_fixedPointBase;
                 }
             }
             RalvaTor.DrawRGB(g, buffer, 0, width, x1, minY, width, height, true);
