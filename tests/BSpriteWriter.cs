@@ -21,6 +21,10 @@ namespace WP7Lib.Tests
 
         public short Version = 0x05DF;
         public int Flags = DefaultFlags;
+        /// <summary>Palette pixel format: 0x8888 (4 bytes a colour) or 0x8808 (0888, 3 bytes).</summary>
+        public short PixelFormat = unchecked((short)0x8888);
+        /// <summary>With BS_PNG_CRC: the packed CRCs written after the module data (PLTE, tRNS per palette, IHDR, IDAT Adler, IDAT per module).</summary>
+        public int[] PngCrcs;
 
         private readonly List<int[]> m_modules = new List<int[]>();      // kind, color, x, y, w, h, extra...
         private readonly List<int[]> m_frames = new List<int[]>();       // module, ox, oy, flags per fmodule
@@ -188,14 +192,14 @@ namespace WP7Lib.Tests
 
             if (Has(ASprite.BS_MODULE_IMAGES))
             {
-                w.Write(unchecked((short)0x8888));
+                w.Write(PixelFormat);
                 w.Write((byte)m_palettes.Length);
                 w.Write((byte)m_palettes[0].Length);
                 foreach (int[] pal in m_palettes)
                 {
                     foreach (int c in pal)
                     {
-                        w.Write(c);
+                        w.Write(new byte[] { (byte)c, (byte)(c >> 8), (byte)(c >> 16), (byte)(c >> 24) }, 0, PixelFormat == unchecked((short)0x8808) ? 3 : 4);
                     }
                 }
                 w.Write(m_dataFormat);
@@ -211,6 +215,10 @@ namespace WP7Lib.Tests
                         w.Write((short)data.Length);
                     }
                     w.Write(data);
+                }
+                foreach (int crc in PngCrcs ?? new int[0])
+                {
+                    w.Write(crc);
                 }
             }
             if (m_raw != null)

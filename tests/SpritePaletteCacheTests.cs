@@ -31,6 +31,7 @@ namespace WP7Lib.Tests
         }
 
         private const string ModuleImages = "sprite_ModuleMapping_useModuleImages";
+        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
 
         /// <summary>A sprite of indexed modules (I256, w x 1 each), one frame and one animation over module 0.</summary>
         private static ASprite Indexed(int[][] palettes, params byte[][] modules)
@@ -182,8 +183,38 @@ namespace WP7Lib.Tests
                 Assert.Equal(1, s.GetCurrentPalette(false));
                 s.InitPalTransparentIndex(1);
                 Assert.Equal(2, s.GetPalTransparentIndex());
+                byte[] bgra = new byte[12];                             // module 0 decoded into the caller's array
+                typeof(ASprite).GetMethod("DecodeImageToByteArray", Private).Invoke(s, new object[] { bgra, 0, true, false });
+                Assert.Equal(new byte[] { 255, 0, 0, 255, 0, 255, 255, 255, 255, 0, 255, 0 }, bgra);
                 s.CopyPalette(0, 1);
                 AssertRow(paint, Red, Green, 0);
+            }
+        }
+
+        /// <summary>Generated palettes (4444 to 8888, blend with black) and ModifyPalette (8888 and 4444) keep each channel and the alpha.</summary>
+        [Fact]
+        public void GeneratedAndModifiedPalettesKeepEachChannel()
+        {
+            Assert.Equal(new[] { unchecked((int)0xFF8844CC) },
+                typeof(ASprite).GetMethod("GenPaletteAsInt", Private).Invoke(null, new object[] { -1, new[] { unchecked((short)0xF84C) } }));
+            using (BSpriteWriter.Config("sprite_useGenPalette", 1 << 5))
+            {
+                MethodInfo gen = typeof(ASprite).GetMethod("GenPalette", Private, null, new[] { typeof(int), typeof(short[]), typeof(short[]) }, null);
+                Assert.Equal(new[] { unchecked((short)0xF333) }, gen.Invoke(null, new object[] { 5, new[] { unchecked((short)0xFFFF) }, new short[1] }));
+            }
+            MethodInfo modify = typeof(ASprite).GetMethod("ModifyPalette", Private);
+            using (On(ModuleImages))
+            {
+                ASprite s = Indexed(new[] { new[] { Red, Clear, Blue } }, new byte[] { 0, 1, 2 });
+                modify.Invoke(s, new object[] { 0, Green });
+                AssertRow(g => s.PaintModule(g, 0, 0, 0, 0), Green, 0, Green);
+                using (On("sprite_useNokiaUI"))
+                {
+                    s = Indexed(new[] { new[] { Red, unchecked((int)0x80123456) } }, new byte[] { 0, 1 });
+                    modify.Invoke(s, new object[] { 0, 0x2040C0 });
+                    short[][] pal = (short[][])typeof(ASprite).GetField("_pal_short", Private).GetValue(s);
+                    Assert.Equal(new[] { unchecked((short)0xF24C), unchecked((short)0x824C) }, pal[0]);
+                }
             }
         }
 
@@ -458,6 +489,24 @@ namespace WP7Lib.Tests
                     s.ConvertCompressedData_I256_I256RLE(false);        // the sprite's I256 data becomes I256RLE
                     check();
                 }
+            }
+        }
+
+        /// <summary>The short (4444) palette mode colours the unpacked indices of A256_I64 and A256_I128.</summary>
+        [Theory]
+        [InlineData("A256_I64")] [InlineData("A256_I128")]
+        public void ShortPaletteModeDecodesThePackedIndices(string format)
+        {
+            using (On(ModuleImages))
+            using (On("sprite_useNokiaUI"))
+            using (BSpriteWriter.Config("sprite_useCreateRGB", false))
+            {
+                short code = (short)typeof(ASprite).GetField("ENCODE_FORMAT_" + format).GetValue(null);
+                BSpriteWriter w = new BSpriteWriter();
+                w.AddModule(0, 0, 4, 2);
+                ASprite s = w.WithModuleImages(new[] { new[] { Clear, Red } }, code, Encode(format)).Load(null);
+                short[] px = (short[])typeof(ASprite).GetMethod("DecodeImage_short", Private).Invoke(s, new object[] { 0 });
+                Assert.Equal(Array.ConvertAll(s_indices, v => v == 1 ? unchecked((short)0xFF00) : (short)0x0F0F), px[..8]);
             }
         }
 

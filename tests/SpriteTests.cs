@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using WP7Lib;
 using WP7Lib.Drawing;
@@ -241,6 +242,68 @@ namespace WP7Lib.Tests
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Dynamic PNG (modules become PNG8 images): a 0888 sprite with int module sizes, its palette 0 not wanted, loads with
+        /// palette 1's colours; with precomputed CRCs a painted module's PNG has the CRCs that a build computes itself.
+        /// </summary>
+        [Fact]
+        public void DynamicPngModulesLoadWithTheirPaletteAndCrcs()
+        {
+            int red = unchecked((int)0xFFFF0000), green = unchecked((int)0xFF00FF00), blue = unchecked((int)0xFF0000FF), yellow = unchecked((int)0xFFFFFF00);
+            using (BSpriteWriter.Config("sprite_ModuleMapping_useModuleImages", true))
+            using (BSpriteWriter.Config("sprite_useDynamicPng", true))
+            using (BSpriteWriter.Config("sprite_useCreateRGB", false))
+            using (BSpriteWriter.Config("sprite_useTransfFlip", false))
+            using (BSpriteWriter.Config("sprite_usePixelFormat0888", true))
+            {
+                // ASprite's static constructor ran with the switch off; a game's build has it on from the start
+                typeof(ASprite).GetMethod("InitCrcTable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                BSpriteWriter w = new BSpriteWriter { PixelFormat = unchecked((short)0x8808) };
+                w.Flags |= ASprite.BS_IMAGE_SIZE_INT;
+                w.AddModule(0, 0, 3, 1);
+                w.AddModule(0, 0, 2, 1);
+                w.WithModuleImages(new[] { new[] { red, green }, new[] { blue, yellow } }, ASprite.ENCODE_FORMAT_I256, new byte[] { 0, 1, 1 }, new byte[] { 1, 0 });
+                ASprite sprite = new ASprite();
+                sprite.Load(w.Build(), 0, 2, 1, null);
+                sprite.SetCurrentPalette(1);
+                Color[] px = m_fixture.Render(5, 1, g =>
+                {
+                    sprite.PaintModule(g, 0, 0, 0, 0);
+                    sprite.PaintModule(g, 1, 3, 0, 0);
+                });
+                Assert.Equal(Array.ConvertAll(new[] { blue, yellow, yellow, yellow, blue }, WP7Lib.Util.Converter.GetColor), px);
+
+                BSpriteWriter b = new BSpriteWriter();
+                b.AddModule(0, 0, 3, 1);
+                b.WithModuleImages(new[] { new[] { red, green } }, ASprite.ENCODE_FORMAT_I256, new byte[] { 0, 1, 1 });
+                byte[] computed = PaintedPng(b);                        // built by Load, CRCs computed
+                using (BSpriteWriter.Config("sprite_usePrecomputedCRC", true))
+                {
+                    b.Flags |= ASprite.BS_PNG_CRC;
+                    b.PngCrcs = new[] { ChunkEnd(computed, "PLTE", 0), 0, ChunkEnd(computed, "IHDR", 0), ChunkEnd(computed, "IDAT", -4), ChunkEnd(computed, "IDAT", 0) };
+                    Assert.Equal(computed, PaintedPng(b));          // built by the paint from the packed CRCs
+                }
+            }
+        }
+
+        /// <summary>The last PNG built by loading the sprite and painting its module 0.</summary>
+        private byte[] PaintedPng(BSpriteWriter w)
+        {
+            ASprite sprite = w.Load(null);
+            m_fixture.Render(3, 1, g => sprite.PaintModule(g, 0, 0, 0, 0));
+            FieldInfo png = typeof(ASprite).GetField("_png_result", BindingFlags.NonPublic | BindingFlags.Static);
+            FieldInfo size = typeof(ASprite).GetField("_png_size", BindingFlags.NonPublic | BindingFlags.Static);
+            return ((byte[])png.GetValue(null))[..(int)size.GetValue(null)];
+        }
+
+        /// <summary>The big-endian int at the end of a PNG chunk's data plus at: 0 its CRC, -4 its last 4 data bytes.</summary>
+        private static int ChunkEnd(byte[] png, string type, int at)
+        {
+            int k = System.Text.Encoding.ASCII.GetString(png).IndexOf(type);
+            int i = k + 4 + ((png[k - 4] << 24) | (png[k - 3] << 16) | (png[k - 2] << 8) | png[k - 1]) + at;
+            return (png[i] << 24) | (png[i + 1] << 16) | (png[i + 2] << 8) | png[i + 3];
         }
 
         [Fact]

@@ -227,7 +227,8 @@ namespace WP7Lib.Lib2D {
                     } else if (RalvaTorConfig.sprite_useNokiaUI) {
                         temp_short[i++] = (short)(((image[si++] & 240) << 8) | (numArray[image[si++] & 255] & 4095));
                     } else {
-                        temp_byte[i++] = (byte)(image[si++] & 255);
+                        temp_byte[i++] = (byte)(image[++si] & 255);
+                        si++;
                     }
                 }
             } else if (RalvaTorConfig.sprite_useEncodeFormatA8_I32 && (this._data_format == ENCODE_FORMAT_A8_I32)) {
@@ -237,7 +238,7 @@ namespace WP7Lib.Lib2D {
                     } else if (RalvaTorConfig.sprite_useNokiaUI) {
                         temp_short[i++] = (short)(((image[si] & 224) << 8) | (numArray[image[si] & 31] & 4095));
                     } else {
-                        temp_byte[i++] = (byte)(image[si] & 255);
+                        temp_byte[i++] = (byte)(image[si] & 31);
                     }
                     si++;
                 }
@@ -248,12 +249,13 @@ namespace WP7Lib.Lib2D {
                     } else if (RalvaTorConfig.sprite_useNokiaUI) {
                         temp_short[i++] = (short)(((image[si] & 240) << 8) | (numArray[image[si] & 7] & 4095));
                     } else {
-                        temp_byte[i++] = (byte)(image[si] & 255);
+                        temp_byte[i++] = (byte)(image[si] & 7);
                     }
                     si++;
                 }
             } else if (RalvaTorConfig.sprite_useEncodeFormatA256_I64 && (this._data_format == ENCODE_FORMAT_A256_I64)) {
                 int num15 = 0;
+                GetPixelBuffer_int(null); // the indices are unpacked into temp_int in every mode
                 while (i < num2) {
                     switch (num15) {
                         case 0:
@@ -292,14 +294,16 @@ namespace WP7Lib.Lib2D {
                         temp_int[i] = (((image[si++] & 255) << 24) | (numArray2[temp_int[i] & 255] & 16777215));
                         i++;
                     } else if (RalvaTorConfig.sprite_useNokiaUI) {
-                        temp_short[i] = (short)(((image[si++] & 240) << 8) | (numArray[image[i] & 255] & 4095));
+                        temp_short[i] = (short)(((image[si++] & 240) << 8) | (numArray[temp_int[i] & 255] & 4095));
                         i++;
                     } else {
-                        temp_byte[i++] = (byte)(image[si++] & 255);
+                        temp_byte[i] = (byte)temp_int[i];
+                        i++;
                     }
                 }
             } else if (RalvaTorConfig.sprite_useEncodeFormatA256_I128 && (this._data_format == ENCODE_FORMAT_A256_I128)) {
                 int num16 = 0;
+                GetPixelBuffer_int(null); // the indices are unpacked into temp_int in every mode
                 while (i < num2) {
                     switch (num16) {
                         case 0:
@@ -370,10 +374,11 @@ namespace WP7Lib.Lib2D {
                         temp_int[i] = (((image[si++] & 255) << 24) | (numArray2[temp_int[i] & 255] & 16777215));
                         i++;
                     } else if (RalvaTorConfig.sprite_useNokiaUI) {
-                        temp_short[i] = (short)(((image[si++] & 240) << 8) | (numArray[image[i] & 255] & 4095));
+                        temp_short[i] = (short)(((image[si++] & 240) << 8) | (numArray[temp_int[i] & 255] & 4095));
                         i++;
                     } else {
-                        temp_byte[i++] = (byte)(image[si++] & 255);
+                        temp_byte[i] = (byte)temp_int[i];
+                        i++;
                     }
                 }
             } else if (RalvaTorConfig.sprite_useEncodeFormatA256_I64RLE && (this._data_format == ENCODE_FORMAT_A256_I64RLE)) {
@@ -410,6 +415,8 @@ namespace WP7Lib.Lib2D {
                             } else if (RalvaTorConfig.sprite_useNokiaUI) {
                                 temp_short[i] = (short)(((num18 & 240) << 8) | (temp_short[i] & 4095));
                                 i++;
+                            } else {
+                                i++;
                             }
                         }
                     } else if (RalvaTorConfig.sprite_useCreateRGB) {
@@ -417,6 +424,8 @@ namespace WP7Lib.Lib2D {
                         i++;
                     } else if (RalvaTorConfig.sprite_useNokiaUI) {
                         temp_short[i] = (short)(((num18 & 240) << 8) | (temp_short[i] & 4095));
+                        i++;
+                    } else {
                         i++;
                     }
                 }
@@ -463,6 +472,8 @@ namespace WP7Lib.Lib2D {
                             } else if (RalvaTorConfig.sprite_useNokiaUI) {
                                 temp_short[i] = (short)(((num22 & 240) << 8) | (temp_short[i] & 4095));
                                 i++;
+                            } else {
+                                i++;
                             }
                         }
                     } else if (RalvaTorConfig.sprite_useCreateRGB) {
@@ -470,6 +481,8 @@ namespace WP7Lib.Lib2D {
                         i++;
                     } else if (RalvaTorConfig.sprite_useNokiaUI) {
                         temp_short[i] = (short)(((num22 & 240) << 8) | (temp_short[i] & 4095));
+                        i++;
+                    } else {
                         i++;
                     }
                 }
@@ -518,6 +531,8 @@ namespace WP7Lib.Lib2D {
                             } else if (RalvaTorConfig.sprite_useNokiaUI) {
                                 temp_short[i] = (short)(((num25 & 240) << 8) | (temp_short[i] & 4095));
                                 i++;
+                            } else {
+                                i++;
                             }
                         }
                     } else if (RalvaTorConfig.sprite_useCreateRGB) {
@@ -525,6 +540,8 @@ namespace WP7Lib.Lib2D {
                         i++;
                     } else if (RalvaTorConfig.sprite_useNokiaUI) {
                         temp_short[i] = (short)(((num25 & 240) << 8) | (temp_short[i] & 4095));
+                        i++;
+                    } else {
                         i++;
                     }
                 }
@@ -592,7 +609,7 @@ namespace WP7Lib.Lib2D {
                 } else if (RalvaTorConfig.sprite_useNokiaUI) {
                     num4 = 0;
                     for (num27 = 0; num27 < this._pal_short[0].Length; num27++) {
-                        if ((this._pal_short[0][num27] >> 24) == 0) {
+                        if ((this._pal_short[0][num27] & 0xF000) == 0) {
                             num4 = (short)num27;
                             break;
                         }
@@ -660,7 +677,6 @@ namespace WP7Lib.Lib2D {
             }
             int num5 = 0;
             if (RalvaTorConfig.sprite_useCreateRGB) {
-                buffer = new byte[moduleWidth * moduleHeight * num4];
                 for (int k = 0; k < moduleHeight; k++) {
                     for (int m = 0; m < moduleWidth; m++) {
                         int index = m + (k * moduleWidth);
@@ -758,7 +774,7 @@ namespace WP7Lib.Lib2D {
             }
             int length = ConvertEncoding_I256_I256RLE(input, inOffset, inSize, buffer, outOffset);
             byte[] destinationArray = new byte[length];
-            Array.Copy(buffer, 0, destinationArray, 0, length);
+            Array.Copy(buffer, outOffset, destinationArray, 0, length);
             return destinationArray;
         }
 

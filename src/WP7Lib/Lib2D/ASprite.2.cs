@@ -225,6 +225,10 @@ namespace WP7Lib.Lib2D
             }
             EndChunk();
           }
+          else if (RalvaTorConfig.sprite_usePrecomputedCRC)
+          {
+            currentChunkType++;
+          }
         }
 
         // zlib version + flags

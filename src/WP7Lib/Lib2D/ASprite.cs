@@ -56,7 +56,7 @@ namespace WP7Lib.Lib2D
 					// palette not used in THIS platform or NOT WANTED to be here
 					if (RalvaTorConfig.sprite_useDynamicPng && (pal_flags & (1 << p)) == 0)
 					{
-						offset += pixel_format == -30584 ? _colors * 4 : _colors * 2;
+						offset += pixel_format == -30584 ? _colors * 4 : (pixel_format == unchecked((short)(-30712)) ? _colors * 3 : (pixel_format == (short)12803 ? _colors : _colors * 2));
 						continue;
 					}
 					if (RalvaTorConfig.sprite_useNokiaUI)
@@ -523,6 +523,10 @@ namespace WP7Lib.Lib2D
 									for (int m = 0; m < this._nModules; m++)
 									{
 										int size_i = (short)((file[offset++] & 0xff) + ((file[offset++] & 0xff) << 8));
+										if ((_bs_flags & BS_IMAGE_SIZE_INT) != 0)
+										{
+											size_i = (size_i & 0xffff) + ((file[offset++] & 0xff) << 16) + ((file[offset++] & 0xff) << 24);
+										}
 										int offset_moduleStart = offset;
 
 										// module.

@@ -71,9 +71,9 @@ namespace WP7Lib.Lib2D
 				for (int i = 0; i < pal.Length; i++)
 				{
 					int alpha = (int)(pal[i] & 0xf000);
-					int red = (int)((pal[i] & 0x0f00) >> 2);
-					int green = (int)((pal[i] & 0x00f0) >> 2);
-					int blue = (int)((pal[i] & 0x000f) >> 2);
+					int red = (int)((pal[i] & 0x0c00) >> 2);
+					int green = (int)((pal[i] & 0x00c0) >> 2);
+					int blue = (int)((pal[i] & 0x000c) >> 2);
 
 					new_pal[i] = (short)(alpha | (red) | (green) | (blue));
 				}
@@ -89,10 +89,10 @@ namespace WP7Lib.Lib2D
 				return null;
 			for (int i = 0; i < pal.Length; i++)
 			{
-				int color = ((pal[i] & 61440) << 12) |
-							((pal[i] & 3840) << 8) |
-							((pal[i] & 240) << 4) |
-							(pal[i] & 15);
+				int color = ((pal[i] & 61440) << 16) | ((pal[i] & 61440) << 12) |
+							((pal[i] & 3840) << 12) | ((pal[i] & 3840) << 8) |
+							((pal[i] & 240) << 8) | ((pal[i] & 240) << 4) |
+							((pal[i] & 15) << 4) | (pal[i] & 15);
 				new_pal[i] = color & unchecked((int)0xffffffff);
 			}
 			if (type < 0) return new_pal;
@@ -201,7 +201,7 @@ namespace WP7Lib.Lib2D
 			_alpha = true;
 			if (RalvaTorConfig.sprite_useNokiaUI)
 			{
-				color &= 0xfff;
+				color &= 0xffffff;
 				int mmColor = (color & 0xf0) >> 4;
 				mmColor += (color & 0xf000) >> 8;
 				mmColor += (color & 0xf00000) >> 12;
@@ -210,7 +210,7 @@ namespace WP7Lib.Lib2D
 				{
 					if ((((_pal_short[palNb]))[i] & 0xfff) != 0xf0f && ((_pal_short[palNb]))[i] >> 12 != 0)
 					{
-						((_pal_short[palNb]))[i] = (short)(((_pal_short[palNb])[i] & 0xf) << 12 | mmColor);
+						((_pal_short[palNb]))[i] = (short)(((_pal_short[palNb])[i] & 0xf000) | mmColor);
 					}
 				}
 			}
@@ -221,7 +221,7 @@ namespace WP7Lib.Lib2D
 				{
 					if ((((_pal_int[palNb]))[i] & 0xffffff) != 0xff00ff && ((_pal_int[palNb]))[i] >> 24 != 0)
 					{
-						((_pal_int[palNb]))[i] = ((((_pal_int[palNb])[i] & 0xff) << 24) | color);
+						((_pal_int[palNb]))[i] = (((_pal_int[palNb])[i] & unchecked((int)0xff000000)) | color);
 					}
 				}
 			}

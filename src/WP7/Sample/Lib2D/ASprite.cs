@@ -108,7 +108,7 @@ namespace WP7Lib.Lib2D
 						if (_colors_array[x] == 0)
 							_colors_array[x] = BS_FRAMES;
 						if (RalvaTorConfig.sprite_debugLoading)
-							System.Console.WriteLine("colors = " + _colors);
+							System.Console.WriteLine("colors = " + _colors_array[x]);
 							
 						pal_data_size = _colors_array[x] * 3 + 4; // RAW RGB data (without alpha) from PNG
 						pal16_data_size = _colors_array[x] + 4;
