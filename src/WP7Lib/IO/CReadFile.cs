@@ -53,8 +53,8 @@ namespace WP7Lib.IO {
 
             try {
                 if (UserFileExists(fileName)) {
-                    IsolatedStorageFileStream sream = new IsolatedStorageFileStream(fileName, System.IO.FileMode.Open, m_storage);
-                    this.SetStream(sream, cacheSize, startOffset);
+                    IsolatedStorageFileStream stream = new IsolatedStorageFileStream(fileName, System.IO.FileMode.Open, m_storage);
+                    this.SetStream(stream, cacheSize, startOffset);
                 }
             } catch (System.Exception) { }
         }
@@ -64,7 +64,7 @@ namespace WP7Lib.IO {
             return Open(fileName, false);
         }
         public static CReadFile Open(string fileName, bool isUserFile) {
-            return Open(fileName, isUserFile, 0, 0);
+            return Open(fileName, isUserFile, CStreamReader.DEFAULT_CACHE, 0);
         }
         public static CReadFile Open(string fileName, long cacheSize, int startOffset) {
             return Open(fileName, false, cacheSize, startOffset);

@@ -123,7 +123,7 @@ namespace WP7Lib.IO {
         }
 
         public void ReadFloat(out float value) {
-            Read(m_internalBuffer, 4);
+            Read(m_internalBuffer, sizeof(float));
             value = BitConverter.ToSingle(m_internalBuffer, 0);
         }
         public int ReadInt() {
@@ -136,7 +136,7 @@ namespace WP7Lib.IO {
         }
         public void ReadInt(out int value) {
            
-            Read(m_internalBuffer, 4);
+            Read(m_internalBuffer, sizeof(int));
             value = BitConverter.ToInt32(m_internalBuffer, 0);
         }
         public uint ReadUInt() {
@@ -149,7 +149,7 @@ namespace WP7Lib.IO {
         }
         public void ReadUInt(out uint value) {
            
-            Read(m_internalBuffer, 4);
+            Read(m_internalBuffer, sizeof(uint));
             value = BitConverter.ToUInt32(m_internalBuffer, 0);
         }
 
@@ -162,7 +162,7 @@ namespace WP7Lib.IO {
             return BitConverter.ToUInt16(m_internalBuffer, 0);
         }
         public void ReadUShort(out ushort value) {
-            Read(m_internalBuffer, 2);
+            Read(m_internalBuffer, sizeof(ushort));
             value = BitConverter.ToUInt16(m_internalBuffer, 0);
         }
 
@@ -175,11 +175,11 @@ namespace WP7Lib.IO {
             return BitConverter.ToInt16(m_internalBuffer, 0);
         }
         public void ReadShort(out short value) {
-            Read(m_internalBuffer, 2);
+            Read(m_internalBuffer, sizeof(short));
             value = BitConverter.ToInt16(m_internalBuffer, 0);
         }
         public void ReadShortBE(out short value) {
-            Read(m_internalBuffer, 2);
+            Read(m_internalBuffer, sizeof(short));
             value = (short)(m_internalBuffer[1] + (m_internalBuffer[0] << 8));
         }
 
@@ -247,11 +247,11 @@ namespace WP7Lib.IO {
         }
 
         public char ReadChar() {
-            Read(m_internalBuffer, 2);
+            Read(m_internalBuffer, sizeof(char));
             return BitConverter.ToChar(m_internalBuffer, 0);
         }
         public void ReadChar(out char value) {
-            Read(m_internalBuffer, 2);
+            Read(m_internalBuffer, sizeof(char));
             value = BitConverter.ToChar(m_internalBuffer, 0);
         }
 
@@ -326,22 +326,22 @@ namespace WP7Lib.IO {
 
         public int Read(byte[] buffer, int size) {
             int allSize = size;
-            int mem = 0;
-            int tx = 0;
+            int copied = 0;
+            int chunk = 0;
 
             if (m_cache != null) {
                 do {
                     // clamp to available
-                    tx = Math.Min(size, m_cacheAvailable);
+                    chunk = Math.Min(size, m_cacheAvailable);
 
                     // transfer
-                    if (tx > 0) {
-                        Buffer.BlockCopy(m_cache, m_cachePos, buffer, mem, tx);
+                    if (chunk > 0) {
+                        Buffer.BlockCopy(m_cache, m_cachePos, buffer, copied, chunk);
 
-                        mem += tx;
-                        size -= tx;
-                        m_cachePos += tx;
-                        m_cacheAvailable -= tx;
+                        copied += chunk;
+                        size -= chunk;
+                        m_cachePos += chunk;
+                        m_cacheAvailable -= chunk;
                     }
 
                     // continue?
@@ -370,12 +370,12 @@ namespace WP7Lib.IO {
             FSeek(offset, 0);
         }
         public void FSeek(uint offset, uint start_offset) {
-            uint a = start_offset + offset;
+            uint position = start_offset + offset;
             if (m_stream != null) {
                 m_cacheAvailable = 0;
-                m_stream.Seek(a, SeekOrigin.Begin);
+                m_stream.Seek(position, SeekOrigin.Begin);
             } else {
-                m_cachePos = (int)a;
+                m_cachePos = (int)position;
                 m_cacheAvailable = (int)m_length - m_cachePos;
             }
         }
@@ -385,10 +385,10 @@ namespace WP7Lib.IO {
             }
 
             if (m_cacheAvailable > 0) {
-                int bx = Math.Min(value, m_cacheAvailable);
-                m_cacheAvailable -= bx;
-                m_cachePos += bx;
-                value -= bx;
+                int skipped = Math.Min(value, m_cacheAvailable);
+                m_cacheAvailable -= skipped;
+                m_cachePos += skipped;
+                value -= skipped;
             }
 
             if (value > 0) {

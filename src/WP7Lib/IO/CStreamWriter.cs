@@ -46,13 +46,13 @@ namespace WP7Lib.IO {
             FSeek(offset, 0);
         }
         public void FSeek(uint offset, uint start_offset) {
-            uint a = start_offset + offset;
+            uint position = start_offset + offset;
             FlushBuffer();
 
             if (m_stream != null) {
-                m_stream.Seek(a, SeekOrigin.Begin);
-            } else if (m_buffer != null && m_buffer.Length > a) {
-                m_bufferPos = (int)a;
+                m_stream.Seek(position, SeekOrigin.Begin);
+            } else if (m_buffer != null && m_buffer.Length > position) {
+                m_bufferPos = (int)position;
             }
         }
 
@@ -106,10 +106,10 @@ namespace WP7Lib.IO {
         }
 
         public void Write<T>(T value, int typeSizeInBytes) {
-            T[] bf = new T[1];
-            bf[0] = value;
-            this.Write(bf, 0, 1, typeSizeInBytes);
-            bf = null;
+            T[] values = new T[1];
+            values[0] = value;
+            this.Write(values, 0, 1, typeSizeInBytes);
+            values = null;
         }
         public void Write<T>(T[,] value, int rows, int columns, int typeSizeInBytes) {
             for (int r = 0; r < rows; r++) {
@@ -119,19 +119,18 @@ namespace WP7Lib.IO {
             }
         }
         public void Write<T>(T[] array, int offset, int length, int typeSizeInBytes) {
-            int typeSize = typeSizeInBytes;
-            length = typeSize * length;
+            length = typeSizeInBytes * length;
 
             if (m_buffer != null && (m_buffer.Length > length || m_stream == null)) {
                 if (m_buffer.Length - m_bufferPos < length) {
                     FlushBuffer();
                 }
-                Buffer.BlockCopy(array, (offset * typeSize), m_buffer, m_bufferPos, length);
+                Buffer.BlockCopy(array, (offset * typeSizeInBytes), m_buffer, m_bufferPos, length);
                 m_bufferPos += length;
             } else if (m_stream != null) {
                 FlushBuffer();
                 byte[] bufferData = new byte[length];
-                Buffer.BlockCopy(array, (offset * typeSize), bufferData, 0, length);
+                Buffer.BlockCopy(array, (offset * typeSizeInBytes), bufferData, 0, length);
                 m_stream.Write(bufferData, 0, bufferData.Length);
                 bufferData = null;
             }            

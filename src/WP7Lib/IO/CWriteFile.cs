@@ -43,7 +43,7 @@ namespace WP7Lib.IO
 
             try
             {
-                IsolatedStorageFileStream s = null;
+                IsolatedStorageFileStream stream = null;
 
                 var mode = clear ? FileMode.Truncate : FileMode.OpenOrCreate;
 
@@ -53,9 +53,9 @@ namespace WP7Lib.IO
                     mode = FileMode.CreateNew;
                 }
 
-                s = new IsolatedStorageFileStream(fileName, mode, FileAccess.Write, m_storage);
+                stream = new IsolatedStorageFileStream(fileName, mode, FileAccess.Write, m_storage);
 
-                SetStream(s);
+                SetStream(stream);
             }
             catch (Exception)
             {

@@ -113,7 +113,7 @@ namespace WP7Lib.IO
             {
             if ( Exists(index) )
                 {
-                m_reader[index] = GetReadStream(index, -1, 0);
+                m_reader[index] = GetReadStream(index, CStreamReader.FULL_CACHE, 0);
                 }
             return m_reader[index];
             }
