@@ -37,7 +37,7 @@ namespace WP7Lib.Sound
 		
 		protected AdpcmState( AdpcmState state )
 		{
-			_padding	= (byte)0x00;
+			_padding	= 0x00;
 			m_prevSample		= -1;
 			m_prevIndex			= 0xFF;
 		}

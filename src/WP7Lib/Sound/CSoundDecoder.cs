@@ -113,41 +113,40 @@ namespace WP7Lib.Sound
 			
 	        if (WP7CGame.LibConfig.Sound_DecodeForceStereo && m_formh.numChannels == 1)
 			{
-			    byte[] _outbuf = outbuf;
-			    int j = 0;
+			    int outOffset = 0;
 				
-			    // j increases the output buffer by 2 bytes per sample read for each interation
+			    // outOffset increases the output buffer by 2 bytes per sample read for each interation
 			    
 			    while (loopCount > 0)
 			    {
-			        int readBufferSize = m_readBufferSize;
+			        int bytesToRead = m_readBufferSize;
 
 			        if (m_readBufferSize > nbBytesToDecode)
-			            readBufferSize = nbBytesToDecode;
+			            bytesToRead = nbBytesToDecode;
 			
 				    nbBytesToDecode -= m_readBufferSize;
 					
-					int totalDataBytesRead = m_file.Read<sbyte>(m_readBuffer, readBufferSize);
+					int bytesRead = m_file.Read<sbyte>(m_readBuffer, bytesToRead);
 
-					m_totalDataBytesRead += unchecked((uint)totalDataBytesRead);
+					m_totalDataBytesRead += unchecked((uint)bytesRead);
 			        
-			        int totalSamples = totalDataBytesRead / m_formh.blockAlign;
+			        int samplesRead = bytesRead / m_formh.blockAlign;
 			
-			        nbSampleRead += totalSamples;
+			        nbSampleRead += samplesRead;
 
-	                for (int i = 0; i < totalDataBytesRead; i++)
-	                    _outbuf[j + (2 * i) - i % m_formh.blockAlign] = _outbuf[j + (2 * i) - i % m_formh.blockAlign + m_formh.blockAlign] = (byte)m_readBuffer[i];
+	                for (int i = 0; i < bytesRead; i++)
+	                    outbuf[outOffset + (2 * i) - i % m_formh.blockAlign] = outbuf[outOffset + (2 * i) - i % m_formh.blockAlign + m_formh.blockAlign] = (byte)m_readBuffer[i];
 
-	                j += 2 * totalDataBytesRead;
+	                outOffset += 2 * bytesRead;
 	                loopCount--;
 			    }
 			}
 			else
 			{
-		       	int totalDataBytesRead = m_file.Read<byte>(outbuf, nbBytesToDecode);
+		       	int bytesRead = m_file.Read<byte>(outbuf, nbBytesToDecode);
 
-		       	m_totalDataBytesRead += (uint)totalDataBytesRead;
-		       	nbSampleRead = totalDataBytesRead / m_formh.blockAlign;
+		       	m_totalDataBytesRead += (uint)bytesRead;
+		       	nbSampleRead = bytesRead / m_formh.blockAlign;
 			}
 
 	        if (loop && nbSampleRead < nbSample)

@@ -84,8 +84,8 @@ namespace WP7Lib.Sound {
                 m_samplesPerBlock = (((uint)m_formh.blockAlign - (uint)m_preambleSize) + 1);
             }
 
-	        UInt32 blocks = (UInt32)(m_dh.chunkSize / m_formh.blockAlign);
-            m_pcmSize = (UInt32)(blocks * m_samplesPerBlock) * 2 * m_formh.numChannels;
+	        UInt32 blocks = m_dh.chunkSize / m_formh.blockAlign;
+            m_pcmSize = blocks * m_samplesPerBlock * 2 * m_formh.numChannels;
             m_effectiveNbSamples = m_facth.factData;
 	    }
 
@@ -99,84 +99,84 @@ namespace WP7Lib.Sound {
         }
 
         public override int Decode(byte[] outbuf, int nbSample, bool loop) {
-            int end = (int)((nbSample / m_samplesPerBlock) * m_formh.blockAlign);
-            if (end + m_totalDataBytesRead >= m_dh.chunkSize) end = (int)(m_dh.chunkSize - m_totalDataBytesRead);
-            int nif = (end / m_readBufferSize);
-            if (nif * m_readBufferSize < end) nif += 1;
+            int bytesToDecode = (int)((nbSample / m_samplesPerBlock) * m_formh.blockAlign);
+            if (bytesToDecode + m_totalDataBytesRead >= m_dh.chunkSize) bytesToDecode = (int)(m_dh.chunkSize - m_totalDataBytesRead);
+            int loopCount = (bytesToDecode / m_readBufferSize);
+            if (loopCount * m_readBufferSize < bytesToDecode) loopCount += 1;
             int samplesRead = 0;
-            int j = 0;
-            int j1 = j + 1;
-            int i, Bytesread;
-            int amp, nbytesread;
+            int outIndex = 0;
+            int rightIndex = outIndex + 1;
+            int bytesToRead, bytesRead;
+            int blocksRead, remaining;
 
-            for (; nif > 0 ; nif--) {
-                i = m_readBufferSize;
-                if (m_readBufferSize > end) i = end;
-                end -= m_readBufferSize;
-                Bytesread = m_file.Read(m_readBuffer, i);
-                m_totalDataBytesRead += (uint)Bytesread;
-                int k = 0;
-                amp = (Bytesread / m_formh.blockAlign);
-                samplesRead += (int)(m_samplesPerBlock * amp);
+            for (; loopCount > 0 ; loopCount--) {
+                bytesToRead = m_readBufferSize;
+                if (m_readBufferSize > bytesToDecode) bytesToRead = bytesToDecode;
+                bytesToDecode -= m_readBufferSize;
+                bytesRead = m_file.Read(m_readBuffer, bytesToRead);
+                m_totalDataBytesRead += (uint)bytesRead;
+                int readPos = 0;
+                blocksRead = (bytesRead / m_formh.blockAlign);
+                samplesRead += (int)(m_samplesPerBlock * blocksRead);
                 if (m_formh.numChannels == 1) {
-                    for (nbytesread = amp * ((int)m_formh.blockAlign - (int)m_preambleSize + 1); nbytesread > 0 ; nbytesread--) {
+                    for (remaining = blocksRead * (m_formh.blockAlign - m_preambleSize + 1); remaining > 0 ; remaining--) {
                         if ((m_flags & ProcessControl.k_needToProcessPreamble) != 0) {
-                            m_stateLeft = new AdpcmState(m_readBuffer, k);
-                            WriteShort(outbuf, j++, m_stateLeft.GetPrevSample());
+                            m_stateLeft = new AdpcmState(m_readBuffer, readPos);
+                            WriteShort(outbuf, outIndex++, m_stateLeft.GetPrevSample());
                             if (WP7CGame.LibConfig.Sound_DecodeForceStereo) {
-                                outbuf[j * 2] = outbuf[j * 2 - 2];
-                                outbuf[j * 2 + 1] = outbuf[j * 2 - 1];
-                                j++;
+                                outbuf[outIndex * 2] = outbuf[outIndex * 2 - 2];
+                                outbuf[outIndex * 2 + 1] = outbuf[outIndex * 2 - 1];
+                                outIndex++;
                             }
-                            k += m_preambleSize;
+                            readPos += m_preambleSize;
                             m_curByteInBlock = m_preambleSize;
                             m_flags &= ~ProcessControl.k_needToProcessPreamble;
                         } else {
-                            WriteShort(outbuf, j++, AdpcmDecoder.DecodeAdpcm(m_readBuffer[k] & 0x0F, m_stateLeft));
+                            WriteShort(outbuf, outIndex++, AdpcmDecoder.DecodeAdpcm(m_readBuffer[readPos] & 0x0F, m_stateLeft));
                             if (WP7CGame.LibConfig.Sound_DecodeForceStereo) {
-                                outbuf[j * 2] = outbuf[j * 2 - 2];
-                                outbuf[j * 2 + 1] = outbuf[j * 2 - 1];
-                                j++;
+                                outbuf[outIndex * 2] = outbuf[outIndex * 2 - 2];
+                                outbuf[outIndex * 2 + 1] = outbuf[outIndex * 2 - 1];
+                                outIndex++;
                             }
-                            WriteShort(outbuf, j++, AdpcmDecoder.DecodeAdpcm(m_readBuffer[k] >> 4 & 0x0F, m_stateLeft));
+                            WriteShort(outbuf, outIndex++, AdpcmDecoder.DecodeAdpcm(m_readBuffer[readPos] >> 4 & 0x0F, m_stateLeft));
                             if (WP7CGame.LibConfig.Sound_DecodeForceStereo) {
-                                outbuf[j * 2] = outbuf[j * 2 - 2];
-                                outbuf[j * 2 + 1] = outbuf[j * 2 - 1];
-                                j++;
+                                outbuf[outIndex * 2] = outbuf[outIndex * 2 - 2];
+                                outbuf[outIndex * 2 + 1] = outbuf[outIndex * 2 - 1];
+                                outIndex++;
                             }
-                            k ++;
+                            readPos ++;
                             if(++m_curByteInBlock >= m_formh.blockAlign) {
                                 m_flags |= ProcessControl.k_needToProcessPreamble;
                             }
                         }
                     }
                 } else {
-                    int j2 = 4;
-                    for (nbytesread = (int)(m_samplesPerBlock * amp); nbytesread > 0 ; nbytesread--) {
+                    int channelBytesInChunk = 4;
+                    for (remaining = (int)(m_samplesPerBlock * blocksRead); remaining > 0 ; remaining--) {
                         if ((m_flags & ProcessControl.k_needToProcessPreamble) != 0) {
-                            m_stateLeft = new AdpcmState(m_readBuffer, k);
-                            m_stateRight = new AdpcmState(m_readBuffer, k + 4);
-                            WriteShort(outbuf, j, m_stateLeft.GetPrevSample());
-                            j += 2;
-                            WriteShort(outbuf, j1, m_stateRight.GetPrevSample());
-                            j1 += 2;
-                            k += m_preambleSize;
+                            m_stateLeft = new AdpcmState(m_readBuffer, readPos);
+                            m_stateRight = new AdpcmState(m_readBuffer, readPos + 4);
+                            WriteShort(outbuf, outIndex, m_stateLeft.GetPrevSample());
+                            outIndex += 2;
+                            WriteShort(outbuf, rightIndex, m_stateRight.GetPrevSample());
+                            rightIndex += 2;
+                            readPos += m_preambleSize;
                             m_curByteInBlock = m_preambleSize;
                             m_flags &= ~ProcessControl.k_needToProcessPreamble;
                         } else {
-                            if (m_curSampleInChunk < j2) {
-                                WriteShort(outbuf, j, AdpcmDecoder.DecodeAdpcm(m_readBuffer[k] & 0x0F, m_stateLeft));
-                                j += 2;
-                                WriteShort(outbuf, j, AdpcmDecoder.DecodeAdpcm(m_readBuffer[k] >> 4 & 0x0F, m_stateLeft));
-                                j += 2;
+                            if (m_curSampleInChunk < channelBytesInChunk) {
+                                WriteShort(outbuf, outIndex, AdpcmDecoder.DecodeAdpcm(m_readBuffer[readPos] & 0x0F, m_stateLeft));
+                                outIndex += 2;
+                                WriteShort(outbuf, outIndex, AdpcmDecoder.DecodeAdpcm(m_readBuffer[readPos] >> 4 & 0x0F, m_stateLeft));
+                                outIndex += 2;
                             }
                             else {
-                                WriteShort(outbuf, j1, AdpcmDecoder.DecodeAdpcm(m_readBuffer[k] & 0x0F, m_stateRight));
-                                j1 += 2;
-                                WriteShort(outbuf, j1, AdpcmDecoder.DecodeAdpcm(m_readBuffer[k] >> 4 & 0x0F, m_stateRight));
-                                j1 += 2;
+                                WriteShort(outbuf, rightIndex, AdpcmDecoder.DecodeAdpcm(m_readBuffer[readPos] & 0x0F, m_stateRight));
+                                rightIndex += 2;
+                                WriteShort(outbuf, rightIndex, AdpcmDecoder.DecodeAdpcm(m_readBuffer[readPos] >> 4 & 0x0F, m_stateRight));
+                                rightIndex += 2;
                             }
-                            k ++;
+                            readPos ++;
                             m_curSampleInChunk ++;
                             m_curByteInBlock++;
                             if(m_curSampleInChunk >= SAMPLES_PER_CHUNK) {
@@ -189,16 +189,16 @@ namespace WP7Lib.Sound {
                     }
                 }
             }
-            int read;
+            int result;
             if (loop && (m_totalDataBytesRead == m_dh.chunkSize)) {
                 /* If loop activated rewind sound */
                 this.GoTo(0);
-                read = (int)(m_facth.factData % nbSample);
-                if (read == 0) read = samplesRead;
+                result = (int)(m_facth.factData % nbSample);
+                if (result == 0) result = samplesRead;
             } else {
-                read = samplesRead;
+                result = samplesRead;
             }
-            return (int)read;
+            return result;
         }
         public override void GoTo(int sample) {
 		    m_file.FSeek((uint)m_baseOffset, 0);
@@ -212,7 +212,7 @@ namespace WP7Lib.Sound {
             if (rest != 0) {
                 neededSamplesPerDecode += ((int)m_samplesPerBlock - rest);
             }
-		    return (int)neededSamplesPerDecode;
+		    return neededSamplesPerDecode;
 	    }
 	}
 }

@@ -8,28 +8,28 @@ namespace WP7Lib.Sound {
         public SoundEffect LoadSound(ISoundReader pFile, uint StartOffset, out int ByteCount) {
             pFile.FSeek(StartOffset, 0);
             
-            RiffHeader mRiffHeader = RiffHeader.FromFile(pFile);
-            FormatHeader mFmtHeader = FormatHeader.FromFile(pFile);
+            RiffHeader riffHeader = RiffHeader.FromFile(pFile);
+            FormatHeader fmtHeader = FormatHeader.FromFile(pFile);
 
             CSoundDecoder decoder = null;
-            byte[] compressedData = null;
+            byte[] pcmData = null;
             ByteCount = 0;
 
-            switch (mFmtHeader.compressionCode) {
-                case 1:
-                    decoder = new CSoundDecoderPCM(pFile, ref mRiffHeader, ref mFmtHeader);
+            switch (fmtHeader.compressionCode) {
+                case (ushort)SoundCompression.PCM:
+                    decoder = new CSoundDecoderPCM(pFile, ref riffHeader, ref fmtHeader);
                     break;
-                case 17:
-                    decoder = new CSoundDecoderADPCM(pFile, ref mRiffHeader, ref mFmtHeader);
+                case (ushort)SoundCompression.ADPCM:
+                    decoder = new CSoundDecoderADPCM(pFile, ref riffHeader, ref fmtHeader);
                     break;
                 default: return null;
             }
 
             ByteCount = decoder.GetPCMSize();
-            compressedData = new byte[decoder.GetPCMSize()];
-            decoder.Decode(compressedData, decoder.GetNumSamplesPerDecode(decoder.GetNbEffectiveSamples()), false);
+            pcmData = new byte[decoder.GetPCMSize()];
+            decoder.Decode(pcmData, decoder.GetNumSamplesPerDecode(decoder.GetNbEffectiveSamples()), false);
             
-            return new SoundEffect(compressedData, (int)mFmtHeader.sampleRate, decoder.GetChannel() == 1 ? AudioChannels.Mono : AudioChannels.Stereo);
+            return new SoundEffect(pcmData, (int)fmtHeader.sampleRate, decoder.GetChannel() == 1 ? AudioChannels.Mono : AudioChannels.Stereo);
         }
     }
 }

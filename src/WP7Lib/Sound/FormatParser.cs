@@ -36,7 +36,7 @@ namespace WP7Lib.Sound
         public ushort compressionCode;
         public ushort numChannels;
         public uint sampleRate;
-        public uint avgBytesPerSample;
+        public uint avgBytesPerSecond;
         public ushort blockAlign;
         public ushort significantBitsPerSample;
 
@@ -57,7 +57,7 @@ namespace WP7Lib.Sound
             header.compressionCode = pFile.ReadU16();
             header.numChannels = pFile.ReadU16();
             header.sampleRate = pFile.ReadU32();
-            header.avgBytesPerSample = pFile.ReadU32();
+            header.avgBytesPerSecond = pFile.ReadU32();
             header.blockAlign = pFile.ReadU16();
             header.significantBitsPerSample = pFile.ReadU16();
 
