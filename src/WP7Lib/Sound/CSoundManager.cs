@@ -209,7 +209,7 @@ namespace WP7Lib.Sound
             
 
             SoundEffect se = null;
-            Song s = null;
+            Song song = null;
             if (WP7CGame.LibConfig.Sound_UseMediaPlayer && type == SoundType.Music)
             {
                 try
@@ -219,14 +219,14 @@ namespace WP7Lib.Sound
                         UnloadAll(SoundType.Music);
                     }
                     int cid = s_musicContentChannel % MAX_MUSIC_CONTENT_MANAGER;
-                    s = s_musicContentManager[cid].Load<Song>(fullName);
+                    song = s_musicContentManager[cid].Load<Song>(fullName);
                 }
                 catch (Exception)
                 {
                     return false;
                 }
 
-                if (s == null)
+                if (song == null)
                 {
                     return false;
                 }
@@ -265,12 +265,12 @@ namespace WP7Lib.Sound
             index = s_loadedSoundsIndices.IndexOf(soundFileIndex);
             if (index == -1)
             {
-                s_sounds.Add(new CSound(se, s, soundFileIndex, type));
+                s_sounds.Add(new CSound(se, song, soundFileIndex, type));
                 s_loadedSoundsIndices.Add(soundFileIndex);
             }
             else
             {
-                s_sounds[index] = new CSound(se, s, soundFileIndex, type);
+                s_sounds[index] = new CSound(se, song, soundFileIndex, type);
             }
             return true;
         }
@@ -381,8 +381,8 @@ namespace WP7Lib.Sound
         #endregion
 
         #region Update
-        static float[] m_listenPos = new float[3];
-        static float[] m_targetPos = new float[3];
+        static float[] s_listenerPos = new float[3];
+        static float[] s_listenerForward = new float[3];
         /// <summary>
         /// Update float dt, float listenerX, float listenerY, float listenerZ, float dirX, float dirY, float dirZ
         /// </summary>
@@ -393,15 +393,15 @@ namespace WP7Lib.Sound
         public static void Update(float dt, float listenerX,
             float listenerY, float listenerZ, float dirX, float dirY, float dirZ)
         {
-            m_listenPos[0] = listenerX;
-            m_listenPos[1] = listenerY;
-            m_listenPos[2] = listenerZ;
+            s_listenerPos[0] = listenerX;
+            s_listenerPos[1] = listenerY;
+            s_listenerPos[2] = listenerZ;
 
-            m_targetPos[0] = dirX;
-            m_targetPos[1] = dirY;
-            m_targetPos[2] = dirZ;
+            s_listenerForward[0] = dirX;
+            s_listenerForward[1] = dirY;
+            s_listenerForward[2] = dirZ;
 
-            SetListenerPos(m_listenPos, m_targetPos);
+            SetListenerPos(s_listenerPos, s_listenerForward);
             foreach (CSound si in s_sounds)
             {
                 if (si != null)
@@ -425,8 +425,8 @@ namespace WP7Lib.Sound
 
         public static CSound Play3D(int soundFileIndex, bool loop = true, float near = 0, float far = 1)
         {
-            m_near = near;
-            m_far = far;
+            s_near = near;
+            s_far = far;
             return PlaySound(false, soundFileIndex, loop);
         }
 
@@ -562,10 +562,10 @@ namespace WP7Lib.Sound
             }
 
             CSound si = s_sounds[index];
-            si.m_near = m_near;
-            si.m_far = m_far;
-            m_near = 0;
-            m_far = 1;
+            si.m_near = s_near;
+            si.m_far = s_far;
+            s_near = 0;
+            s_far = 1;
             PlaySound(si, loop, volume, fadeInTime, position, pitch);
 
             return si;
@@ -898,7 +898,7 @@ namespace WP7Lib.Sound
 
         public static void SetMasterVolume(int volume)
         {
-            SetMasterVolume((float)volume / 100.0f);
+            SetMasterVolume(volume / 100.0f);
         }
 
         public static void SetMasterVolume(float volume)
@@ -932,14 +932,14 @@ namespace WP7Lib.Sound
 
         public static void SetVolume(int soundFileIndex, float volume)
         {
-            CSound seInfo = GetSoundInfo(soundFileIndex);
+            CSound sound = GetSoundInfo(soundFileIndex);
 
-            if (seInfo == null)
+            if (sound == null)
                 return;
 
             WP7Lib.Util.MathEx.Clamp(ref volume, 0.0f, 1.0f);
 
-            seInfo.SetVolume(volume);
+            sound.SetVolume(volume);
         }
 
         public static void IncVolume(SoundType type, float step)
@@ -978,7 +978,7 @@ namespace WP7Lib.Sound
 
         public static void SetVolume(SoundType type, int volume)
         {
-            SetVolume(type, (float)volume / 100.0f);
+            SetVolume(type, volume / 100.0f);
         }
         #endregion
 
@@ -1172,8 +1172,8 @@ namespace WP7Lib.Sound
         static bool s_soundOn = false;
         static bool s_musicOn = false;
         internal static AudioListener[] s_listeners;
-        static float m_near;
-        static float m_far;
+        static float s_near;
+        static float s_far;
 
         /// <summary>
         /// Set vi tri listener
@@ -1192,12 +1192,12 @@ namespace WP7Lib.Sound
         /// <returns></returns>
         public static float getDistanceFromListener(Vector3 pos)
         {
-            Vector3 ma = Vector3.Zero;
-            ma.X = m_listenPos[0];
-            ma.Y = m_listenPos[1];
-            ma.Z = m_listenPos[2];
+            Vector3 listenerPos = Vector3.Zero;
+            listenerPos.X = s_listenerPos[0];
+            listenerPos.Y = s_listenerPos[1];
+            listenerPos.Z = s_listenerPos[2];
 
-            Vector3 res = pos - ma;
+            Vector3 res = pos - listenerPos;
             return res.Length();
         }
 
