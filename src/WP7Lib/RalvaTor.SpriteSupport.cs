@@ -207,9 +207,9 @@ namespace WP7Lib
             bool horizontal = dir == 4 || dir == 8;
             if (dir == 8 || dir == 32)
             {
-                int aux = color1;
+                int swap = color1;
                 color1 = color2;
-                color2 = aux;
+                color2 = swap;
             }
             int steps = (horizontal ? w : h) - 1;
             int[] buf = GetAlphaBuffer(w * h);
@@ -265,7 +265,7 @@ namespace WP7Lib
         /// </summary>
         internal static int[] TransformRGB(int[] rgb, int offset, int scanlength, int w, int h, int flags, out int tw, out int th)
         {
-            bool rot = (flags & 4) != 0;
+            bool rot = (flags & BS_AFLAG_TRANSFORM_ROT_90) != 0;
             tw = rot ? h : w;
             th = rot ? w : h;
             int[] t = new int[w * h];
@@ -273,8 +273,8 @@ namespace WP7Lib
             {
                 for (int sx = 0; sx < w; sx++)
                 {
-                    int fx = (flags & 1) != 0 ? w - 1 - sx : sx;
-                    int fy = (flags & 2) != 0 ? h - 1 - sy : sy;
+                    int fx = (flags & BS_AFLAG_TRANSFORM_FLIP_X) != 0 ? w - 1 - sx : sx;
+                    int fy = (flags & BS_AFLAG_TRANSFORM_FLIP_Y) != 0 ? h - 1 - sy : sy;
                     int dx = rot ? h - 1 - fy : fx;
                     int dy = rot ? fx : fy;
                     t[dy * tw + dx] = rgb[offset + sy * scanlength + sx];
@@ -350,9 +350,9 @@ namespace WP7Lib
 
         public static int PFX_GetGrayscaleColor(int argb)
         {
-            int r = (argb >> 16) & 0xFF, gr = (argb >> 8) & 0xFF, b = argb & 0xFF;
-            int l = (r * 77 + gr * 151 + b * 28) >> 8;
-            return (argb & unchecked((int)0xFF000000)) | (l << 16) | (l << 8) | l;
+            int red = (argb >> 16) & 0xFF, green = (argb >> 8) & 0xFF, blue = argb & 0xFF;
+            int luma = (red * 77 + green * 151 + blue * 28) >> 8;
+            return (argb & unchecked((int)0xFF000000)) | (luma << 16) | (luma << 8) | luma;
         }
 
         public static int[] PFX_ProcessSpriteEffects(Graphics gr, Image img, int x, int y, int w, int h, int flags, bool alpha, bool multiAlpha)
@@ -417,7 +417,7 @@ namespace WP7Lib
         public static int[] PFX_ProcessPixelEffect(Graphics gr, int[] source, int[] buffer, int x, int y, int w, int h, int flag, bool additive, bool multiplicative, bool keepSourceAlpha)
         {
             int tw, th;
-            bool rot = (flag & 4) != 0;
+            bool rot = (flag & BS_AFLAG_TRANSFORM_ROT_90) != 0;
             int[] s = TransformRGB(source, 0, rot ? h : w, rot ? h : w, rot ? w : h, flag, out tw, out th);
             int[] result = new int[w * h];
             for (int i = 0; i < result.Length; i++)

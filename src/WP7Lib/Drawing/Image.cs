@@ -26,8 +26,8 @@ namespace WP7Lib.Drawing
 		 */
 		public Texture2D Texture = null;
 		
-		public void SetTexture(Texture2D text) {
-			Texture = text;
+		public void SetTexture(Texture2D texture) {
+			Texture = texture;
 		}
 
         /**
@@ -52,11 +52,11 @@ namespace WP7Lib.Drawing
         {
             Image img = new Image();
 
-            Stream str = new MemoryStream(data, offset, length);
-            Texture2D tex = Microsoft.Xna.Framework.Graphics.Texture2D.FromStream(WP7Lib.RalvaTor.GraphicsDevice, str);
+            Stream stream = new MemoryStream(data, offset, length);
+            Texture2D tex = Microsoft.Xna.Framework.Graphics.Texture2D.FromStream(WP7Lib.RalvaTor.GraphicsDevice, stream);
             img.SetTexture(tex);
-            str.Close();
-            str = null;
+            stream.Close();
+            stream = null;
 
             return img;
         }
@@ -153,9 +153,9 @@ namespace WP7Lib.Drawing
         }
         public static Image createImageFromBBM(System.String filename)
         {
-            WP7Lib.IO.CReadFile cr = new WP7Lib.IO.CReadFile(filename);
+            WP7Lib.IO.CReadFile file = new WP7Lib.IO.CReadFile(filename);
 
-            byte[] data = cr.Cache;
+            byte[] data = file.Cache;
             byte depth = data[0];
             int width = WP7Lib.Util.Converter.GetShort(data, 1);
             int height = WP7Lib.Util.Converter.GetShort(data, 3);
@@ -170,8 +170,8 @@ namespace WP7Lib.Drawing
             image.SetTexture(new Texture2D(WP7Lib.RalvaTor.GraphicsDevice, width, height,false,imageFormat));
             SetPixels(image, data, 5, data.Length - 5);
 
-            cr.Release();
-            cr = null;
+            file.Release();
+            file = null;
             data = null;
             return image;
 

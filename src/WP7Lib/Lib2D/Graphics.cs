@@ -467,7 +467,7 @@ namespace WP7Lib.Lib2D
         }
         #endregion
 
-        #region Called by ASprite (added with the ASprite pieces)
+        #region Called by ASprite
         /// <summary>drawRegion on a bare texture, as ASprite's precomputed frames call it.</summary>
         public void drawRegion(Texture2D src, int x_src, int y_src, int width, int height, int transform, int x_dest, int y_dest, int anchor)
         {
