@@ -109,9 +109,9 @@ namespace WP7Lib
         {
             m_elapsedTime += gameTime.ElapsedGameTime.Ticks;
             //10,000,000 ticks = 1sec
-            if (m_elapsedTime > 10000000L)
+            if (m_elapsedTime > TimeSpan.TicksPerSecond)
             {
-                m_elapsedTime -= 10000000L;
+                m_elapsedTime -= TimeSpan.TicksPerSecond;
                 m_frameRate = m_frameCounter;
                 m_frameCounter = 0;
 
