@@ -10,7 +10,7 @@ namespace WP7Lib.Lib2D
 
 		private void BuildAnimCacheImages(int palette, int anim, int modMap)
 		{
-			bool flag = ASprite.s_gcEnabled;
+			bool gcWasEnabled = ASprite.s_gcEnabled;
 			if (!RalvaTorConfig.sprite_useDeactivateSystemGc && ASprite.s_gcEnabled)
 			{
 				GC.Collect();
@@ -24,7 +24,7 @@ namespace WP7Lib.Lib2D
 			}
 			if (!RalvaTorConfig.sprite_useDeactivateSystemGc)
 			{
-				ASprite.s_gcEnabled = flag;
+				ASprite.s_gcEnabled = gcWasEnabled;
 				if (ASprite.s_gcEnabled)
 				{
 					GC.Collect();
@@ -41,7 +41,7 @@ namespace WP7Lib.Lib2D
 			{
 				end = this.GetAnimationCount();
 			}
-			bool flag = ASprite.s_gcEnabled;
+			bool gcWasEnabled = ASprite.s_gcEnabled;
 			if (!RalvaTorConfig.sprite_useDeactivateSystemGc && ASprite.s_gcEnabled)
 			{
 				GC.Collect();
@@ -53,7 +53,7 @@ namespace WP7Lib.Lib2D
 			}
 			if (!RalvaTorConfig.sprite_useDeactivateSystemGc)
 			{
-				ASprite.s_gcEnabled = flag;
+				ASprite.s_gcEnabled = gcWasEnabled;
 				if (ASprite.s_gcEnabled)
 				{
 					GC.Collect();
@@ -65,19 +65,19 @@ namespace WP7Lib.Lib2D
 		{
 			RalvaTor.Assert(RalvaTorConfig.sprite_useModuleMapping, "BuildUsedModulesCacheImages: cant be used unless RalvaTorConfig.sprite_useModuleMapping is true");
 			RalvaTor.Assert(this._modules_usage != null, "BuildUsedModulesCacheImages: _modules_usage is null. You must call ASprite.ModuleMarking_Init() before calling this.");
-			bool flag = ASprite.s_gcEnabled;
+			bool gcWasEnabled = ASprite.s_gcEnabled;
 			if (!RalvaTorConfig.sprite_useDeactivateSystemGc && ASprite.s_gcEnabled)
 			{
 				GC.Collect();
 				ASprite.s_gcEnabled = false;
 			}
-			int num = this._modules_usage.Length;
-			for (int i = 0; i < num; i++)
+			int moduleCount = this._modules_usage.Length;
+			for (int i = 0; i < moduleCount; i++)
 			{
 				if (this.GetModuleImage(i, palette) == null && this._modules_usage[i] != 0)
 				{
 					int j;
-					for (j = i + 1; j < num; j++)
+					for (j = i + 1; j < moduleCount; j++)
 					{
 						if (this.GetModuleImage(j, palette) != null || this._modules_usage[j] == 0)
 						{
@@ -90,7 +90,7 @@ namespace WP7Lib.Lib2D
 			}
 			if (!RalvaTorConfig.sprite_useDeactivateSystemGc)
 			{
-				ASprite.s_gcEnabled = flag;
+				ASprite.s_gcEnabled = gcWasEnabled;
 				if (ASprite.s_gcEnabled)
 				{
 					GC.Collect();
@@ -102,8 +102,8 @@ namespace WP7Lib.Lib2D
 		{
 			RalvaTor.Assert(RalvaTorConfig.sprite_useModuleMapping, "FreeUnmarkedUsedModuleImages: cant be used unless RalvaTorConfig.sprite_useModuleMapping is true");
 			RalvaTor.Assert(this._modules_usage != null, "FreeUnmarkedUsedModuleImages: _modules_usage is null. You must call ASprite.ModuleMarking_Init() before calling this");
-			int num = this._modules_usage.Length;
-			for (int i = 0; i < num; i++)
+			int moduleCount = this._modules_usage.Length;
+			for (int i = 0; i < moduleCount; i++)
 			{
 				if (this.GetModuleImage(i, palette) != null && this._modules_usage[i] == 0)
 				{
@@ -133,7 +133,7 @@ namespace WP7Lib.Lib2D
 		{
 			if (RalvaTorConfig.sprite_useNokiaUI)
 			{
-				if (!RalvaTorConfig.sprite_useManualCacheRGBArrays || (this._flags & 1) == 0)
+				if (!RalvaTorConfig.sprite_useManualCacheRGBArrays || (this._flags & FLAG_USE_RGB_ARRAY) == 0)
 				{
 					this._module_image_imageAA = (Image[][])pData;
 				}
@@ -142,7 +142,7 @@ namespace WP7Lib.Lib2D
 					this._modules_image_shortAAA = (short[][][])pData;
 				}
 			}
-			else if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && (this._flags & 1) != 0))
+			else if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && (this._flags & FLAG_USE_RGB_ARRAY) != 0))
 			{
 				this._module_image_intAAA = (int[][][])pData;
 			}
@@ -156,7 +156,7 @@ namespace WP7Lib.Lib2D
 		{
 			if (RalvaTorConfig.sprite_useNokiaUI)
 			{
-				if (!RalvaTorConfig.sprite_useManualCacheRGBArrays || (this._flags & 1) == 0)
+				if (!RalvaTorConfig.sprite_useManualCacheRGBArrays || (this._flags & FLAG_USE_RGB_ARRAY) == 0)
 				{
 					return this._module_image_imageAA;
 				}
@@ -164,7 +164,7 @@ namespace WP7Lib.Lib2D
 			}
 			else
 			{
-				if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && (this._flags & 1) != 0))
+				if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && (this._flags & FLAG_USE_RGB_ARRAY) != 0))
 				{
 					return this._module_image_intAAA;
 				}
@@ -176,7 +176,7 @@ namespace WP7Lib.Lib2D
 		{
 			if (RalvaTorConfig.sprite_useManualCacheRGBArrays)
 			{
-				RalvaTor.Assert((this._flags & 1) == (sprite._flags & 1), "Error in SetModuleImagesArray: both sprites must have same cache format");
+				RalvaTor.Assert((this._flags & FLAG_USE_RGB_ARRAY) == (sprite._flags & FLAG_USE_RGB_ARRAY), "Error in SetModuleImagesArray: both sprites must have same cache format");
 			}
 			this.SetModuleImagesArray(sprite.GetModuleImagesArray());
 		}
@@ -185,7 +185,7 @@ namespace WP7Lib.Lib2D
 		{
 			if (RalvaTorConfig.sprite_useNokiaUI)
 			{
-				if (!RalvaTorConfig.sprite_useManualCacheRGBArrays || (this._flags & 1) == 0)
+				if (!RalvaTorConfig.sprite_useManualCacheRGBArrays || (this._flags & FLAG_USE_RGB_ARRAY) == 0)
 				{
 					if (this._module_image_imageAA == null)
 					{
@@ -208,7 +208,7 @@ namespace WP7Lib.Lib2D
 					}
 				}
 			}
-			else if (RalvaTorConfig.sprite_useCacheRGBArrays || RalvaTorConfig.sprite_useManualCacheRGBArrays && (this._flags & 1) != 0)
+			else if (RalvaTorConfig.sprite_useCacheRGBArrays || RalvaTorConfig.sprite_useManualCacheRGBArrays && (this._flags & FLAG_USE_RGB_ARRAY) != 0)
 			{
 				if (this._module_image_intAAA == null)
 				{
@@ -241,73 +241,73 @@ namespace WP7Lib.Lib2D
 
 		private int AllocateExtraCache()
 		{
-			int num = -1;
+			int newCache = -1;
 			if (RalvaTorConfig.sprite_useNokiaUI)
 			{
-				if (!RalvaTorConfig.sprite_useManualCacheRGBArrays || (this._flags & 1) == 0)
+				if (!RalvaTorConfig.sprite_useManualCacheRGBArrays || (this._flags & FLAG_USE_RGB_ARRAY) == 0)
 				{
 					if (this._module_image_imageAA != null)
 					{
-						int num2 = this._module_image_imageAA.Length;
-						Image[][] module_image_imageAA = this._module_image_imageAA;
-						this._module_image_imageAA = new Image[++num2][];
-						for (int i = 0; i < num2 - 1; i++)
+						int count = this._module_image_imageAA.Length;
+						Image[][] oldImages = this._module_image_imageAA;
+						this._module_image_imageAA = new Image[++count][];
+						for (int i = 0; i < count - 1; i++)
 						{
-							this._module_image_imageAA[i] = module_image_imageAA[i];
+							this._module_image_imageAA[i] = oldImages[i];
 						}
-						num = num2 - 1;
+						newCache = count - 1;
 					}
 				}
 				else if (this._modules_image_shortAAA != null)
 				{
-					int num3 = this._modules_image_shortAAA.Length;
-					short[][][] modules_image_shortAAA = this._modules_image_shortAAA;
-					this._modules_image_shortAAA = new short[++num3][][];
-					for (int j = 0; j < num3 - 1; j++)
+					int count = this._modules_image_shortAAA.Length;
+					short[][][] oldShorts = this._modules_image_shortAAA;
+					this._modules_image_shortAAA = new short[++count][][];
+					for (int j = 0; j < count - 1; j++)
 					{
-						this._modules_image_shortAAA[j] = modules_image_shortAAA[j];
+						this._modules_image_shortAAA[j] = oldShorts[j];
 					}
-					num = num3 - 1;
+					newCache = count - 1;
 				}
 			}
-			else if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && (this._flags & 1) != 0))
+			else if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && (this._flags & FLAG_USE_RGB_ARRAY) != 0))
 			{
 				if (this._module_image_intAAA != null)
 				{
-					int num4 = this._module_image_intAAA.Length;
-					int[][][] module_image_intAAA = this._module_image_intAAA;
-					this._module_image_intAAA = new int[++num4][][];
-					for (int k = 0; k < num4 - 1; k++)
+					int count = this._module_image_intAAA.Length;
+					int[][][] oldInts = this._module_image_intAAA;
+					this._module_image_intAAA = new int[++count][][];
+					for (int k = 0; k < count - 1; k++)
 					{
-						this._module_image_intAAA[k] = module_image_intAAA[k];
+						this._module_image_intAAA[k] = oldInts[k];
 					}
-					num = num4 - 1;
+					newCache = count - 1;
 				}
 			}
 			else if (this._module_image_imageAA != null)
 			{
-				int num5 = this._module_image_imageAA.Length;
-				Image[][] module_image_imageAA = this._module_image_imageAA;
-				this._module_image_imageAA = new Image[++num5][];
-				for (int l = 0; l < num5 - 1; l++)
+				int count = this._module_image_imageAA.Length;
+				Image[][] oldImages = this._module_image_imageAA;
+				this._module_image_imageAA = new Image[++count][];
+				for (int l = 0; l < count - 1; l++)
 				{
-					this._module_image_imageAA[l] = module_image_imageAA[l];
+					this._module_image_imageAA[l] = oldImages[l];
 				}
-				num = num5 - 1;
+				newCache = count - 1;
 			}
-			if (num > -1)
+			if (newCache > -1)
 			{
-				this._palettes = num + 1;
-				this.AllocateCacheArrays(num);
+				this._palettes = newCache + 1;
+				this.AllocateCacheArrays(newCache);
 			}
-			return num;
+			return newCache;
 		}
 
 		public void FreeModuleImage(int nPal, int nMod)
 		{
 			if (RalvaTorConfig.sprite_useNokiaUI)
 			{
-				if (!RalvaTorConfig.sprite_useManualCacheRGBArrays || (this._flags & 1) == 0)
+				if (!RalvaTorConfig.sprite_useManualCacheRGBArrays || (this._flags & FLAG_USE_RGB_ARRAY) == 0)
 				{
 					if (this._module_image_imageAA != null && nPal < this._module_image_imageAA.Length)
 					{
@@ -334,7 +334,7 @@ namespace WP7Lib.Lib2D
 				}
 				return;
 			}
-			if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && (this._flags & 1) != 0))
+			if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && (this._flags & FLAG_USE_RGB_ARRAY) != 0))
 			{
 				if (this._module_image_intAAA != null && nPal < this._module_image_intAAA.Length)
 				{
@@ -405,14 +405,14 @@ namespace WP7Lib.Lib2D
 				}
 				else
 				{
-					int num = palette;
+					int modulePalette = palette;
 					if (RalvaTorConfig.sprite_useFMPalette && (!RalvaTorConfig.sprite_useBSpriteFlags || (this._bs_flags & ASprite.BS_FM_PALETTE) != 0))
 					{
-						num = this.GetFrameModulePalette(frame, i);
+						modulePalette = this.GetFrameModulePalette(frame, i);
 					}
-					if (this.GetModuleImage(frameModule, num) != null)
+					if (this.GetModuleImage(frameModule, modulePalette) != null)
 					{
-						this.FreeModuleImage(num, frameModule);
+						this.FreeModuleImage(modulePalette, frameModule);
 					}
 				}
 			}
@@ -506,7 +506,7 @@ namespace WP7Lib.Lib2D
 		{
 			if (RalvaTorConfig.sprite_useNokiaUI)
 			{
-				if (!RalvaTorConfig.sprite_useManualCacheRGBArrays || (this._flags & 1) == 0)
+				if (!RalvaTorConfig.sprite_useManualCacheRGBArrays || (this._flags & FLAG_USE_RGB_ARRAY) == 0)
 				{
 					if (this._module_image_imageAA != null)
 					{
@@ -535,7 +535,7 @@ namespace WP7Lib.Lib2D
 					return;
 				}
 			}
-			else if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && (this._flags & 1) != 0))
+			else if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && (this._flags & FLAG_USE_RGB_ARRAY) != 0))
 			{
 				if (this._module_image_intAAA != null)
 				{
@@ -571,9 +571,9 @@ namespace WP7Lib.Lib2D
 			{
 				for (int i = 0; i < this._modules_extra_pointer.Length; i += 2)
 				{
-					if ((int)this._modules_extra_pointer[i] == module)
+					if (this._modules_extra_pointer[i] == module)
 					{
-						return (int)this._modules_extra_pointer[i + 1];
+						return this._modules_extra_pointer[i + 1];
 					}
 				}
 			}

@@ -110,7 +110,7 @@ namespace WP7Lib.Lib2D
 			if ( f2 == -1 || f2 >= frames_cnt )
 				f2 = frames_cnt - 1;
 
-            if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & 1)!=0))) {
+            if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & FLAG_USE_RGB_ARRAY)!=0))) {
                 if ( !buildAsBytes )
                 {
                     //store image data as RGB arrays...
@@ -333,7 +333,7 @@ namespace WP7Lib.Lib2D
 		}
 		private void FreeCachedFrames()
 		{
-            if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & 1) != 0)))
+            if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & FLAG_USE_RGB_ARRAY) != 0)))
             {
                 if (_frame_image_intAAA != null)
                 {

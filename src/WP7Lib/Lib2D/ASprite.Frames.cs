@@ -56,7 +56,7 @@ public partial class ASprite
 		{
 			// release raw data only if rgb arrays are loaded after it
 
-			if( !RalvaTorConfig.sprite_useManualCacheRGBArrays || ( _flags & 1 ) == 0 ) 
+			if( !RalvaTorConfig.sprite_useManualCacheRGBArrays || ( _flags & FLAG_USE_RGB_ARRAY ) == 0 ) 
 			{
 				if( RalvaTorConfig.sprite_debugLoading )
 					System.Console.WriteLine( "FreeCacheData: Releasing the RAW data since we should have an image cache." );

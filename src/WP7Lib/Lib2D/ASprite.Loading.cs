@@ -25,9 +25,9 @@ namespace WP7Lib.Lib2D {
 					_modules_w_byte = new byte[_nModules];
 					_modules_h_byte = new byte[_nModules];
 				}
-				int st = 0;
-				int len_st = 0;
-				short[][] array_st = null;
+				int extraInfoSize = 0;
+				int extraInfoModules = 0;
+				short[][] moduleExtraInfo = null;
 				if(RalvaTorConfig.sprite_useMultipleModuleTypes) {
 					_module_types = new byte[_nModules];
 					if(RalvaTorConfig.sprite_useModuleColorAsByte) {
@@ -148,15 +148,15 @@ namespace WP7Lib.Lib2D {
 							}
 						}
 						if(isMarkerZMod) {
-							if(array_st == null) array_st = new short[_nModules][];
-							short[] array = new short[3];
+							if(moduleExtraInfo == null) moduleExtraInfo = new short[_nModules][];
+							short[] extraInfo = new short[3];
 							int start = (file[offset++] & 0xff) + ((file[offset++] & 0xff) << 8) + ((file[offset++] & 0xff) << 16) + ((file[offset++] & 0xff) << 24);
-							array[0] = (short)(start & 0xFFFF);
-							array[1] = (short)((start >> 16) & 0xFFFF);
-							array[2] = (short)(file[offset++]);
-							array_st[i] = array;
-							len_st++;
-							st += 3;
+							extraInfo[0] = (short)(start & 0xFFFF);
+							extraInfo[1] = (short)((start >> 16) & 0xFFFF);
+							extraInfo[2] = file[offset++];
+							moduleExtraInfo[i] = extraInfo;
+							extraInfoModules++;
+							extraInfoSize += 3;
 						}
 					}
 					if(hasModuleXY) {
@@ -196,55 +196,55 @@ namespace WP7Lib.Lib2D {
 
 					if(RalvaTorConfig.sprite_useMultipleModuleTypes) {
 						if(isMarkerT) {
-							if(array_st == null) array_st = new short[_nModules][];
-							short[] array = new short[2];
-							array[0] = (short)((file[offset++] & 0xff) + ((file[offset++] & 0xff) << 8));
-							array[1] = (short)((file[offset++] & 0xff) + ((file[offset++] & 0xff) << 8));
-							array_st[i] = array;
-							len_st++;
-							st += 2;
+							if(moduleExtraInfo == null) moduleExtraInfo = new short[_nModules][];
+							short[] extraInfo = new short[2];
+							extraInfo[0] = (short)((file[offset++] & 0xff) + ((file[offset++] & 0xff) << 8));
+							extraInfo[1] = (short)((file[offset++] & 0xff) + ((file[offset++] & 0xff) << 8));
+							moduleExtraInfo[i] = extraInfo;
+							extraInfoModules++;
+							extraInfoSize += 2;
 						}
 						if(isMarkerA) {
-							if(array_st == null) array_st = new short[_nModules][];
-							short[] array = new short[4];
-							array[0] = (short)((file[offset++] & 0xff) + ((file[offset++] & 0xff) << 8));
-							array[1] = (short)((file[offset++] & 0xff) + ((file[offset++] & 0xff) << 8));
-							array[2] = (short)((file[offset++] & 0xff) + ((file[offset++] & 0xff) << 8));
-							array[3] = (short)((file[offset++] & 0xff) + ((file[offset++] & 0xff) << 8));
-							array_st[i] = array;
-							len_st++;
-							st += 4;
+							if(moduleExtraInfo == null) moduleExtraInfo = new short[_nModules][];
+							short[] extraInfo = new short[4];
+							extraInfo[0] = (short)((file[offset++] & 0xff) + ((file[offset++] & 0xff) << 8));
+							extraInfo[1] = (short)((file[offset++] & 0xff) + ((file[offset++] & 0xff) << 8));
+							extraInfo[2] = (short)((file[offset++] & 0xff) + ((file[offset++] & 0xff) << 8));
+							extraInfo[3] = (short)((file[offset++] & 0xff) + ((file[offset++] & 0xff) << 8));
+							moduleExtraInfo[i] = extraInfo;
+							extraInfoModules++;
+							extraInfoSize += 4;
 						}
 					}
 				}
 				if(RalvaTorConfig.sprite_useMultipleModuleTypes) {
-					if(len_st > 0) {
-						_modules_extra_info = new short[st];
-						_modules_extra_pointer = new short[len_st<<1];
+					if(extraInfoModules > 0) {
+						_modules_extra_info = new short[extraInfoSize];
+						_modules_extra_pointer = new short[extraInfoModules<<1];
 						int count = 0;
 						short st_index = 0;
 						for(short i=0;i<_nModules;++i) {
-							int li = 0;
+							int infoLength = 0;
 							if(_module_types[i] == 3 || _module_types[i] == 4) {
-								li = 2;
+								infoLength = 2;
 							} else if(_module_types[i] == 6 || _module_types[i] == 7) {
-								li = 4;
+								infoLength = 4;
 							} else if(_module_types[i] == 9) {
-								li = 3;
+								infoLength = 3;
 							}
-							if(li > 0) {
+							if(infoLength > 0) {
 								_modules_extra_pointer[count<<1] = i;
 								_modules_extra_pointer[(count<<1)+1] = st_index;
-								for(int j=0;j<li;j++) {
-									_modules_extra_info[st_index] = array_st[i][j];
+								for(int j=0;j<infoLength;j++) {
+									_modules_extra_info[st_index] = moduleExtraInfo[i][j];
 									st_index++;
 								}
-								array_st[i] = null;
+								moduleExtraInfo[i] = null;
 								count++;
 							}
 						}
 					}
-					array_st = null;
+					moduleExtraInfo = null;
 				}
 			}
 			if(RalvaTorConfig.sprite_useModuleUsageFromSprite) {
@@ -547,12 +547,12 @@ namespace WP7Lib.Lib2D {
 				}
 				if(RalvaTorConfig.sprite_usePrecomputedFrameRect) {
 					if(RalvaTorConfig.sprite_alwaysBsSkipFrameRc || (_bs_flags & BS_SKIP_FRAME_RC) != 0) {
-						int num = GetFrameCount();
-						if(num > 0) {
+						int frameCount = GetFrameCount();
+						if(frameCount > 0) {
 							int i = 0;
 							if((_bs_flags & BS_FM_OFF_SHORT) == 0) {
-								_frames_rc = new byte[num << 2];
-								for(int f = 0;f < num;f++) {
+								_frames_rc = new byte[frameCount << 2];
+								for(int f = 0;f < frameCount;f++) {
 									GetFrameRect(s_rc, f, 0, 0, 0);
 									_frames_rc[i++] = (byte)s_rc[0];
 									_frames_rc[i++] = (byte)s_rc[1];
@@ -560,8 +560,8 @@ namespace WP7Lib.Lib2D {
 									_frames_rc[i++] = (byte)(s_rc[3] - s_rc[1]);
 								}
 							} else {
-								_frames_rc_short = new short[num << 2];
-								for(int f = 0;f < num;f++) {
+								_frames_rc_short = new short[frameCount << 2];
+								for(int f = 0;f < frameCount;f++) {
 									GetFrameRect(s_rc, f, 0, 0, 0);
 									_frames_rc_short[i++] = (short)s_rc[0];
 									_frames_rc_short[i++] = (short)s_rc[1];

@@ -607,7 +607,7 @@ namespace WP7Lib.Lib2D
 						{
 							for (int i = m1; i <= m2; i++)
 							{
-								if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & 1) != 0)))
+								if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & FLAG_USE_RGB_ARRAY) != 0)))
 								{
 									_module_image_intAAA[pal][i] = _module_image_intAAA[pal_copy][i];
 								}
@@ -692,7 +692,7 @@ namespace WP7Lib.Lib2D
 					{
 						try
 						{
-							if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & 1) != 0)))
+							if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & FLAG_USE_RGB_ARRAY) != 0)))
 							{
 								if (_module_image_intAAA[pal] == null)
 								{
@@ -736,7 +736,7 @@ namespace WP7Lib.Lib2D
 								System.Array.Copy(_pal_data, pal * (pal_data_len + pal16_data_len) + pal_data_len, data, (41/*offset until palette data*/ + pal_data_len + 8/*unknow chunk between RGB pal data and alpha 16 data according to http://en.wikipedia.org/wiki/Portable_Network_Graphics*/), pal16_data_len);
 							}
 							
-							if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & 1) != 0)))
+							if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & FLAG_USE_RGB_ARRAY) != 0)))
 							{
 								_module_image_intAAA[pal][0] = new int[data.Length];
 								System.Array.Copy(data, 0, _module_image_intAAA[pal][0], 0, data.Length);
@@ -781,7 +781,7 @@ namespace WP7Lib.Lib2D
 		{
 			int len = W * H;
 			
-			if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & 1) != 0)))
+			if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & FLAG_USE_RGB_ARRAY) != 0)))
 			{
 				if (RalvaTorConfig.sprite_allowRAWSprites == false || (_bs_flags & 0x08) == 0)
 				{
@@ -814,7 +814,7 @@ namespace WP7Lib.Lib2D
 			
 			int len = W * H;
 			
-			if (!RalvaTorConfig.sprite_useManualCacheRGBArrays || ((_flags & 1) == 0))
+			if (!RalvaTorConfig.sprite_useManualCacheRGBArrays || ((_flags & FLAG_USE_RGB_ARRAY) == 0))
 			{
 				for (int i = 0; i < len; i++)
 				{

@@ -581,7 +581,7 @@ namespace WP7Lib.Lib2D
                         if (!RalvaTorConfig.sprite_useBSpriteFlags || (_bs_flags & BS_SINGLE_IMAGE) != 0)
                         {
                             if (RalvaTorConfig.sprite_useCacheRGBArrays || 
-                                (RalvaTorConfig.sprite_useManualCacheRGBArrays && (_flags & 1) != 0))
+                                (RalvaTorConfig.sprite_useManualCacheRGBArrays && (_flags & FLAG_USE_RGB_ARRAY) != 0))
                             {
                                 if (_module_image_intAAA == null || _module_image_intAAA[_crt_pal] == null)
                                     BuildCacheImages(_crt_pal, 0, 0, 0);
@@ -746,7 +746,7 @@ namespace WP7Lib.Lib2D
                         }
 
                         bool alpha = _alpha;
-                        if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && (_flags & 1) != 0))
+                        if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && (_flags & FLAG_USE_RGB_ARRAY) != 0))
                         {
                             if (data == null)
                             {

@@ -450,10 +450,10 @@ namespace WP7Lib.Lib2D
             {
                 if (p_useCacheRGB)
                 {
-                    this._flags |= 1;
+                    this._flags |= FLAG_USE_RGB_ARRAY;
                     return;
                 }
-                this._flags &= -2;
+                this._flags &= ~FLAG_USE_RGB_ARRAY;
                 return;
             }
             System.Console.WriteLine("SetUseCacheRGB: You need to enable sprite_useManualCacheRGBArrays to use this functionality!");

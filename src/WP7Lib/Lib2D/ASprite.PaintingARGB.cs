@@ -90,7 +90,7 @@ namespace WP7Lib.Lib2D
 	        posX += offsetX;
 	        posY += offsetY;
 
-            if (RalvaTorConfig.sprite_useManualCacheRGBArrays && (_flags & 1) != 0) {
+            if (RalvaTorConfig.sprite_useManualCacheRGBArrays && (_flags & FLAG_USE_RGB_ARRAY) != 0) {
                 int[] frameRGB = GetFrameRGB(frame, _crt_pal);
                 if (frameRGB != null) {
                     if (!RalvaTor.pfx_useSpriteEffects || RalvaTor.PFX_GetEnabledSpriteEffectsMask() == 0 ||

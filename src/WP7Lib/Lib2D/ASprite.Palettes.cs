@@ -753,7 +753,7 @@ namespace WP7Lib.Lib2D
 						int flg = _aryPrecomputedFlags[frame][i];
 
 						if (RalvaTorConfig.sprite_useCacheRGBArrays ||
-							(RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & 1) != 0)))
+							(RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & FLAG_USE_RGB_ARRAY) != 0)))
 						{
 							// Use cached rgb array to draw
 							if (!RalvaTorConfig.sprite_ModuleMapping_useModuleImages)

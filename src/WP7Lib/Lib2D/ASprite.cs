@@ -45,7 +45,7 @@ namespace WP7Lib.Lib2D
         public const int BS_AFLAG_TRANSFORM_MASK = 7;
         public const int FLAG_INDEX_EX_MASK = 0xC0;         // two high flag bits become index bits 8, 9
         public const int INDEX_MASK = 0x3FF;                // 10 index bits, palette from bit 10
-        public const int FLAG_USE_RGB_ARRAY = 1;            // read as (_flags & 1)
+        public const int FLAG_USE_RGB_ARRAY = 1;
 
         //-------- Pixel encodings (_data_format), values from the loaders' literals;
         // I2, I4, I16 and I127RLE have none in the code: chosen after I256 = 0x5602, I64RLE = 0x64F0.
