@@ -79,7 +79,7 @@ namespace WP7Lib.Lib2D
     {
       if (RalvaTorConfig.sprite_useDynamicPng)
       {
-        mod = module;
+        _png_module = module;
         return BuildPNG8(pal, bPalInited, DecodeImage_byte(module), width, height, flags);
       }
       else
@@ -375,7 +375,7 @@ namespace WP7Lib.Lib2D
           }
           else
           {
-            PutInt(_PNG_packed_IDAT_ADLER[mod]);
+            PutInt(_PNG_packed_IDAT_ADLER[_png_module]);
           }
         }
         else
@@ -439,7 +439,7 @@ namespace WP7Lib.Lib2D
           {
             if (currentChunkType == CHUNK_IHDR)
             {
-              PutInt(_PNG_packed_IHDR_CRC[mod]);
+              PutInt(_PNG_packed_IHDR_CRC[_png_module]);
             }
             else if (currentChunkType == CHUNK_PLTE)
             {
@@ -451,7 +451,7 @@ namespace WP7Lib.Lib2D
             }
             else if (currentChunkType == CHUNK_IDAT)
             {
-              PutInt(_PNG_packed_IDAT_CRC[mod]);
+              PutInt(_PNG_packed_IDAT_CRC[_png_module]);
             }
           }
 

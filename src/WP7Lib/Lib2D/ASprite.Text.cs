@@ -163,10 +163,10 @@ namespace WP7Lib.Lib2D
                 
                 if( RalvaTorConfig.sprite_bufferTextPageFormatting )
                 {
-                    var flag = info[ ( i + 1 ) * 3 ];
-                    _bBold = 0 != ( flag & WRAP_TEXT_FORMATTING_FLAG_IS_BOLD );
-                    _bUnderline = 0 != ( flag & WRAP_TEXT_FORMATTING_FLAG_IS_UNDERLINED );
-                    SetCurrentPalette( flag & WRAP_TEXT_FORMATTING_MASK_PALETTE );
+                    var formatting = info[ ( i + 1 ) * 3 ];
+                    _bBold = 0 != ( formatting & WRAP_TEXT_FORMATTING_FLAG_IS_BOLD );
+                    _bUnderline = 0 != ( formatting & WRAP_TEXT_FORMATTING_FLAG_IS_UNDERLINED );
+                    SetCurrentPalette( formatting & WRAP_TEXT_FORMATTING_MASK_PALETTE );
                 }
                 DrawString( g, s, ox, oy, 0, false );
             }
@@ -1048,14 +1048,14 @@ namespace WP7Lib.Lib2D
         
         private void DrawNumber( Graphics g, int num, int radix, int minDigit, int x, int y, int anchor, bool restorecol )
         {
-            var o1 = GetChars( _itoa_buffer, num, radix, minDigit );
-            var o2 = _index1;
-            var o3 = _index2;
-            SetSubString( o1, k_itoa_buffer_size );
+            var start = GetChars( _itoa_buffer, num, radix, minDigit );
+            var savedIndex1 = _index1;
+            var savedIndex2 = _index2;
+            SetSubString( start, k_itoa_buffer_size );
             
             DrawStringOrChars( g, null, _itoa_buffer, x, y, anchor, restorecol, true );
             
-            SetSubString( o2, o3 );
+            SetSubString( savedIndex1, savedIndex2 );
         }
             
         private static int GetChars( char[] charBuf, int i, int radix, int minDigit )
@@ -1066,8 +1066,8 @@ namespace WP7Lib.Lib2D
                 charBuf = _itoa_buffer;
             }
             
-            var j = charBuf.Length;
-            var k = j - 1;
+            var end = charBuf.Length;
+            var pos = end - 1;
             var negative = i < 0;
             if( !negative )
             {                  
@@ -1075,31 +1075,31 @@ namespace WP7Lib.Lib2D
             }
             while( i <= -radix )
             {
-                charBuf[ k-- ] = (char)( '0' - i % radix );
+                charBuf[ pos-- ] = (char)( '0' - i % radix );
                 i /= radix;
             }
-            charBuf[ k ] = (char) ( '0' - i );
-            while( j - k < minDigit )
+            charBuf[ pos ] = (char) ( '0' - i );
+            while( end - pos < minDigit )
             {
-                charBuf[ -- k ] = '0';
+                charBuf[ -- pos ] = '0';
             }
             if( negative )
             {
-                charBuf[ -- k ] = '-';
+                charBuf[ -- pos ] = '-';
             }
-            return k;
+            return pos;
         }
         
         private void UpdateNumberSize( int num, int radix, int minDigit )
         {
-            int o1 = GetChars( _itoa_buffer, num, radix, minDigit );
-            int o2 = _index1;
-            int o3 = _index2;
-            SetSubString(o1, k_itoa_buffer_size );
+            int start = GetChars( _itoa_buffer, num, radix, minDigit );
+            int savedIndex1 = _index1;
+            int savedIndex2 = _index2;
+            SetSubString(start, k_itoa_buffer_size );
             
             UpdateStringOrCharsSize( null, _itoa_buffer );
             
-            SetSubString( o2, o3 );
+            SetSubString( savedIndex1, savedIndex2 );
         }
         
         private static void UseLineBreakChar( bool use ) {
@@ -1154,51 +1154,51 @@ namespace WP7Lib.Lib2D
             
             if( ( RalvaTorConfig.sprite_useGenPalette & (1 << PAL_RED_YELLOW) ) != 0 && type == PAL_RED_YELLOW )
             {
-                for( var k = 0; k < pal.Length; k++ )
+                for( var i = 0; i < pal.Length; i++ )
                 {
-                    new_pal[ k ] = ( pal[ k ] | 0xff3300 ) & ~0xff;
+                    new_pal[ i ] = ( pal[ i ] | 0xff3300 ) & ~0xff;
                 }
             }
             if( ( RalvaTorConfig.sprite_useGenPalette & (1 << PAL_BLUE_CYAN) ) != 0 && type == PAL_BLUE_CYAN )
             {
-                for( var l = 0; l < pal.Length; l++ )
+                for( var i = 0; i < pal.Length; i++ )
                 {
-                    new_pal[ l ] = ( pal[ l ] | 0x33ff ) & ~0xff0000;
+                    new_pal[ i ] = ( pal[ i ] | 0x33ff ) & ~0xff0000;
                 }
             }
             
             if( ( RalvaTorConfig.sprite_useGenPalette & (1 << PAL_GREEN) ) != 0 && type == PAL_GREEN )
             {
-                for( var i1 = 0; i1 < pal.Length; i1++ )
+                for( var i = 0; i < pal.Length; i++ )
                 {
-                    new_pal[ i1 ] = pal[ i1 ] & ~0xff00ff;
+                    new_pal[ i ] = pal[ i ] & ~0xff00ff;
                 }
             }
             
             if( ( RalvaTorConfig.sprite_useGenPalette & (1 << PAL_GREY) ) != 0 && type == PAL_GREY )
             {
                 //Grey: R G B = sum / 3
-                for( var j1 = 0; j1 < pal.Length; j1++ )
+                for( var i = 0; i < pal.Length; i++ )
                 {
-                    var r1 = ( pal[ j1 ] & 0xff0000 ) >> 16;
-                    var g1 = ( pal[ j1 ] & 0xff00 ) >> 8;
-                    var b1 = pal[ j1 ] & 0xff;
+                    var r = ( pal[ i ] & 0xff0000 ) >> 16;
+                    var g = ( pal[ i ] & 0xff00 ) >> 8;
+                    var b = pal[ i ] & 0xff;
 
-                    r1 = ( r1 + g1 + b1 ) / 3 & 0xFF;
-                    new_pal[ j1 ] = ( pal[ j1 ] & ~0xffffff ) | ( r1 << 16 ) | ( r1 << 8 ) | r1;
+                    r = ( r + g + b ) / 3 & 0xFF;
+                    new_pal[ i ] = ( pal[ i ] & ~0xffffff ) | ( r << 16 ) | ( r << 8 ) | r;
                 }
             }
             
             if( ( RalvaTorConfig.sprite_useGenPalette & (1 << PAL_BLEND_BLACK) ) != 0 && type == PAL_BLEND_BLACK )
             {
                 //Blend with black: RGB = RGB * 1/4
-                for( var k1 = 0; k1 < pal.Length; k1++ )
+                for( var i = 0; i < pal.Length; i++ )
                 {
-                    var j2 = pal[ k1 ] & ~0xffffff;
-                    var l2 = ( pal[ k1 ] & 0xfc0000 ) >> 2;
-                    var k3 = ( pal[ k1 ] & 0xfc00 ) >> 2;
-                    var l3 = ( pal[ k1 ] & 0xfc ) >> 2;
-                    new_pal[ k1 ] = j2 | l2 | k3 | l3;
+                    var alpha = pal[ i ] & ~0xffffff;
+                    var red = ( pal[ i ] & 0xfc0000 ) >> 2;
+                    var green = ( pal[ i ] & 0xfc00 ) >> 2;
+                    var blue = ( pal[ i ] & 0xfc ) >> 2;
+                    new_pal[ i ] = alpha | red | green | blue;
                 }
             }
             return new_pal;

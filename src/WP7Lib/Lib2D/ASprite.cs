@@ -195,7 +195,7 @@ namespace WP7Lib.Lib2D
         private static int _png_size;
         private static int _png_start_crc;
         private int currentChunkType;
-        private int mod;
+        private int _png_module;
         private int[] _PNG_packed_IHDR_CRC;
         private int[] _PNG_packed_PLTE_CRC;
         private int[] _PNG_packed_tRNS_CRC;
