@@ -416,7 +416,7 @@ namespace WP7Lib.Lib2D
 							len = len / 3;
 							for (int i = 0; i < len; i++)
 							{
-								intData[i] = (int)(((file[offset++] & 0xFF) << 16) | ((file[offset++] & 0xFF) << 8) | (file[offset++] & 0xFF) | (255 << 24));
+								intData[i] = (((file[offset++] & 0xFF) << 16) | ((file[offset++] & 0xFF) << 8) | (file[offset++] & 0xFF) | (255 << 24));
 								if ((intData[i] & 0xFFFFFF) == 0xFF00FF)
 								{
 									intData[i] = 0xFF00FF;

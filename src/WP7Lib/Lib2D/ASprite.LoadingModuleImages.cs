@@ -92,9 +92,9 @@ namespace WP7Lib.Lib2D
 							else
 							{
 								int color = (file[offset++] & 0xff);
-								color |= (file[offset++] & (int)0xff) << 8;
-								color |= (file[offset++] & (int)0xff) << 16;
-								color |= (file[offset++] & (int)0xff) << 24;
+								color |= (file[offset++] & 0xff) << 8;
+								color |= (file[offset++] & 0xff) << 16;
+								color |= (file[offset++] & 0xff) << 24;
 								if ((color & (uint)0xFF000000) != 0xFF000000)
 								{
 									_alpha = true;
@@ -244,8 +244,8 @@ namespace WP7Lib.Lib2D
 							else
 							{
 								int color = (file[offset++] & 255);
-								color += (file[offset++] & (int)0xff) << 8;
-								color += (file[offset++] & (int)0xff) << 16;
+								color += (file[offset++] & 0xff) << 8;
+								color += (file[offset++] & 0xff) << 16;
 
 								if (color == 0xFF00FF)
 								{
@@ -457,7 +457,7 @@ namespace WP7Lib.Lib2D
 									_modules_data_array[m] = new byte[size_i];
 								}
 
-								Array.Copy(file, (int)offset, GetModuleData(m), GetStartModuleData(m, 0), (int)size_i);
+								Array.Copy(file, offset, GetModuleData(m), GetStartModuleData(m, 0), size_i);
 								offset += size_i;
 							}
 							// load PNG packed CRCs
@@ -674,7 +674,7 @@ namespace WP7Lib.Lib2D
 							{
 								_modules_data_array[m] = new byte[size_i];
 							}
-							Array.Copy(file, (int)offset, GetModuleData(m), (int)GetStartModuleData(m, (int)0), (int)size_i);
+							Array.Copy(file, offset, GetModuleData(m), GetStartModuleData(m, 0), size_i);
 							offset += size_i;
 						}
 					}

@@ -79,7 +79,7 @@ namespace WP7Lib.Lib2D
 
                 if (RalvaTorConfig.pfx_useSpriteEffectScale && RalvaTor.PFX_IsEffectEnabled(11))
                 {
-                    int scale = (int)RalvaTor.PFX_GetParam(11, 1);
+                    int scale = RalvaTor.PFX_GetParam(11, 1);
                     w = (w * scale) / 100;
                     h = (h * scale) / 100;
                 }
@@ -100,7 +100,7 @@ namespace WP7Lib.Lib2D
 						{
                             if (RalvaTorConfig.pfx_useSpriteEffectBlend && RalvaTor.PFX_IsEffectEnabled(10))
                             {
-                                int alpha = (int)RalvaTor.PFX_GetParam(10, 1);
+                                int alpha = RalvaTor.PFX_GetParam(10, 1);
                                 RalvaTor.AlphaRect_SetColor((_module_colors_int[module] & 0x00FFFFFF) | (alpha << 24));
                                 RalvaTor.AlphaRect_Draw(g, posX, posY, w, h);
                             }
@@ -133,7 +133,7 @@ namespace WP7Lib.Lib2D
 
                         if (RalvaTorConfig.pfx_useSpriteEffectBlend && RalvaTor.PFX_IsEffectEnabled(10))
                         {
-                            int alpha = (int)RalvaTor.PFX_GetParam(10, 1);
+                            int alpha = RalvaTor.PFX_GetParam(10, 1);
                             RalvaTor.DrawAlphaRect(g, posX, posY, w, h, (_module_colors_int[module] & 0x00FFFFFF) | (alpha << 24));
                         }
                         else
@@ -229,7 +229,7 @@ namespace WP7Lib.Lib2D
 
                         int color1 = _module_colors_int[module];
                         int color2 = _modules_extra_info[pos] & 0xFFFF;
-                        color2 |= ((_modules_extra_info[pos + 1] << BS_MODULES_WH_SHORT) & unchecked((int)0xFFFF0000));
+                        color2 |= ((_modules_extra_info[pos + 1] << 16) & unchecked((int)0xFFFF0000));
                         int dir = _modules_extra_info[pos + 2];
                         int rectX = 0;
                         int rectY = 0;
@@ -413,26 +413,26 @@ namespace WP7Lib.Lib2D
 							{
 								if (RalvaTorConfig.sprite_drawRegionFlippedBug)
 								{
-									WP7Lib.Drawing.Image tmp = WP7Lib.Drawing.Image.createImage(_module_image_imageAA[_crt_pal][0], (int)_modules_x_byte[module] &0xFF, (int)_modules_y_byte[module] &0xFF, w, h, 0);
+									WP7Lib.Drawing.Image tmp = WP7Lib.Drawing.Image.createImage(_module_image_imageAA[_crt_pal][0], _modules_x_byte[module] &0xFF, _modules_y_byte[module] &0xFF, w, h, 0);
 									g.drawImage(tmp, posX, posY, 0);
 								}
 								else
-                                    g.drawRegion(_module_image_imageAA[_crt_pal][0], (int)_modules_x_byte[module] & 0xFF, (int)_modules_y_byte[module] & 0xFF, w, h, 0, posX, posY, 0); 
+                                    g.drawRegion(_module_image_imageAA[_crt_pal][0], _modules_x_byte[module] & 0xFF, _modules_y_byte[module] & 0xFF, w, h, 0, posX, posY, 0); 
                             }
 						} else 
 						if (RalvaTorConfig.sprite_useModuleXYShort) 
 						{
 							if (CheckOperation(_module_image_imageAA[_crt_pal][0], posX, posY, w, h, 
 											0, 
-											(int)_modules_x_short[module], (int)_modules_y_short[module] )) 
+											_modules_x_short[module], _modules_y_short[module] )) 
 							{
 								if (RalvaTorConfig.sprite_drawRegionFlippedBug)
 								{
-									WP7Lib.Drawing.Image tmp = WP7Lib.Drawing.Image.createImage(_module_image_imageAA[_crt_pal][0], (int)_modules_x_short[module], (int)_modules_y_short[module], w, h, 0);
+									WP7Lib.Drawing.Image tmp = WP7Lib.Drawing.Image.createImage(_module_image_imageAA[_crt_pal][0], _modules_x_short[module], _modules_y_short[module], w, h, 0);
 									g.drawImage(tmp, posX, posY, 0);
 								}
 								else
-                                g.drawRegion(_module_image_imageAA[_crt_pal][0], (int)_modules_x_short[module], (int)_modules_y_short[module], w, h, 0, posX, posY, 0); 
+                                g.drawRegion(_module_image_imageAA[_crt_pal][0], _modules_x_short[module], _modules_y_short[module], w, h, 0, posX, posY, 0); 
 						}
 					}
                     if (!RalvaTorConfig.sprite_fpsRegion)
@@ -544,7 +544,7 @@ namespace WP7Lib.Lib2D
                     // Check for scaling
                     if (RalvaTorConfig.pfx_useSpriteEffectScale && RalvaTor.PFX_IsEffectEnabled(11))
                     {
-                        int scale = (int)RalvaTor.PFX_GetParam(11, 1);
+                        int scale = RalvaTor.PFX_GetParam(11, 1);
                         int sw = (w * scale) / 100;
                         int sh = (h * scale) / 100;
                         if (posX + sw < clipX || posY + sh < clipY || posX >= clipX + clipW || posY >= clipY + clipH)
@@ -609,8 +609,8 @@ namespace WP7Lib.Lib2D
                                     if (RalvaTorConfig.sprite_useModuleXY)
                                         if (!RalvaTorConfig.sprite_useBSpriteFlags || (_bs_flags & 2) != 0)
                                         {
-                                            x = (int)_modules_x_byte[module] & 0xFF;
-                                            y = (int)_modules_y_byte[module] & 0xFF;
+                                            x = _modules_x_byte[module] & 0xFF;
+                                            y = _modules_y_byte[module] & 0xFF;
                                         }
                                 if (RalvaTorConfig.sprite_useCacheFlipXY)
                                 {
@@ -689,8 +689,8 @@ namespace WP7Lib.Lib2D
 				
 				        if (RalvaTorConfig.sprite_useModuleXY && _modules_x_byte != null)
 				        {	
-                            x = (int)_modules_x_byte[module] & 0xFF;
-                            y = (int)_modules_y_byte[module] & 0xFF;
+                            x = _modules_x_byte[module] & 0xFF;
+                            y = _modules_y_byte[module] & 0xFF;
 				        }
 				        else if(RalvaTorConfig.sprite_useModuleXYShort)
 				        {

@@ -70,10 +70,10 @@ namespace WP7Lib.Lib2D
 			{
 				for (int i = 0; i < pal.Length; i++)
 				{
-					int alpha = (int)(pal[i] & 0xf000);
-					int red = (int)((pal[i] & 0x0c00) >> 2);
-					int green = (int)((pal[i] & 0x00c0) >> 2);
-					int blue = (int)((pal[i] & 0x000c) >> 2);
+					int alpha = pal[i] & 0xf000;
+					int red = (pal[i] & 0x0c00) >> 2;
+					int green = (pal[i] & 0x00c0) >> 2;
+					int blue = (pal[i] & 0x000c) >> 2;
 
 					new_pal[i] = (short)(alpha | (red) | (green) | (blue));
 				}

@@ -686,13 +686,13 @@ namespace WP7Lib.Lib2D
                         {
                             if( RalvaTorConfig.sprite_newTextRendering )
                             {
-                                z = GetCharFrame( (int) '_' );
+                                z = GetCharFrame( '_' );
                                 id = ox + ( ( GetSpaceWidth() - GetCharWidth( z ) ) >> 1 );
                                 PaintFrame( g, z, id, oy, 0 );
                             }
                             else if( RalvaTorConfig.sprite_fontUseOneFramePerLetter )
                             {
-                                z = _pMapChar[ (int) '_'] & 0xFF;
+                                z = _pMapChar[ '_'] & 0xFF;
                                 id = ox + ( ( GetSpaceWidth() - GetCharWidth( z ) ) >> 1 );
                                 PaintFrame( g, z, id, oy, 0, 0, 0 );
                             }
@@ -773,7 +773,7 @@ namespace WP7Lib.Lib2D
 						
                         if( _bUnderline )
                         {
-                            z = GetCharFrame( (int) '_' );
+                            z = GetCharFrame( '_' );
                             id = ox + (( GetCharWidth(c) - GetCharWidth(z) ) >> 1);
                             PaintFrame( g, z, id, oy, 0 );
                         }
@@ -794,7 +794,7 @@ namespace WP7Lib.Lib2D
                     {
                         if( _bUnderline && RalvaTorConfig.sprite_fontUseOneFramePerLetter )
                         {
-                            z = _pMapChar[ (int) '_' ] & 0xFF;
+                            z = _pMapChar[ '_' ] & 0xFF;
                             id = ox + (( GetCharWidth( c ) - GetCharWidth( z ) ) >> 1);
                             PaintFrame( g, z, id, oy, 0, 0, 0 );
                         }
@@ -807,7 +807,7 @@ namespace WP7Lib.Lib2D
                     {
                         if( _bUnderline )
                         {
-                            z = _pMapChar[ (int) '_'] & 0xFF;
+                            z = _pMapChar[ '_'] & 0xFF;
                             id = ox + (( GetCharWidth(c) - GetCharWidth(z) ) >> 1);
                             PaintFModule( g, 0, z, id, oy, 0, 0, 0 );
                         }
@@ -931,7 +931,7 @@ namespace WP7Lib.Lib2D
             }
             if(_pMapChar != null && c > ' ' && c < _pMapChar.Length)
             {
-                var z = _pMapChar[(int) c] & 0xFF;
+                var z = _pMapChar[c] & 0xFF;
                 return (GetModuleWidth(_fmodules[z << 2] & 0xFF) & 0xFF) + (sbyte)_fmodules[(z << 2) + 1] + (sbyte)_fmodules[1];
             }
             return 0;
