@@ -232,17 +232,17 @@ namespace WP7Lib.Lib2D
         }
 
         // zlib version + flags
-        int tamanyo = width * height + height;
+        int idatSize = width * height + height;
 
-        BeginChunk(IDAT, tamanyo + BLOCK_INFO_SIZE);
+        BeginChunk(IDAT, idatSize + BLOCK_INFO_SIZE);
 
         Array.Copy(MAGIC_IDAT_h, 0, _png_result, _png_size, MAGIC_IDAT_h.Length);
         _png_size += 3;
 
-        _png_result[_png_size++] = (byte)(tamanyo & 0xff);
-        _png_result[_png_size++] = (byte)((tamanyo & 0xff00) >> 8);
-        _png_result[_png_size++] = (byte)(~tamanyo & 0xff);
-        _png_result[_png_size++] = (byte)((~tamanyo & 0xff00) >> 8);
+        _png_result[_png_size++] = (byte)(idatSize & 0xff);
+        _png_result[_png_size++] = (byte)((idatSize & 0xff00) >> 8);
+        _png_result[_png_size++] = (byte)(~idatSize & 0xff);
+        _png_result[_png_size++] = (byte)((~idatSize & 0xff00) >> 8);
 
         // add "height" filter-bytes and make it all with "width" bytes
 
@@ -370,7 +370,7 @@ namespace WP7Lib.Lib2D
         {
           if (RalvaTorConfig.sprite_useBSpriteFlags && (_bs_flags & BS_PNG_CRC) == 0)
           {
-            adler = Adler32(adler, _png_result, adlerStart, tamanyo);
+            adler = Adler32(adler, _png_result, adlerStart, idatSize);
             PutInt((int)adler);
           }
           else
@@ -380,7 +380,7 @@ namespace WP7Lib.Lib2D
         }
         else
         {
-          adler = Adler32(adler, _png_result, adlerStart, tamanyo);
+          adler = Adler32(adler, _png_result, adlerStart, idatSize);
           PutInt((int)adler);
         }
 

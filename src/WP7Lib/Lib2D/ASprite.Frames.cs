@@ -220,10 +220,10 @@ public partial class ASprite
 				int module = ( mmp[off++] & 0xff );
 				module = module + ( ( mmp[off++] & 0xff ) << 8 );
 
-				int mmod = ( mmp[off++] & 0xff );
-				mmod = mmod + ( ( mmp[off++] & 0xff ) << 8 );
+				int mappedModule = ( mmp[off++] & 0xff );
+				mappedModule = mappedModule + ( ( mmp[off++] & 0xff ) << 8 );
 				
-				_map[map][module] = (short)mmod;
+				_map[map][module] = (short)mappedModule;
 			}
 		}
 	}
@@ -663,36 +663,36 @@ public partial class ASprite
 	
 	private int GetFrameModuleFlags( int frame, int fmodule, int flags ) 
 	{
-		int ff;
+		int fmFlags;
 		
 		if( RalvaTorConfig.sprite_useSingleArrayForFMAF ) 
 		{
 			int ind = ( _frames_fm_start[frame] + fmodule ) << 2;
-			ff = _fmodules[ind + 3] & 0xff;
+			fmFlags = _fmodules[ind + 3] & 0xff;
 		} 
 		else 
 		{
-			ff = _fmodules_flags[_frames_fm_start[frame] + fmodule] & 0xff;
+			fmFlags = _fmodules_flags[_frames_fm_start[frame] + fmodule] & 0xff;
 		}
 		
 		if( RalvaTorConfig.sprite_useTransMappings) 
 		{
 			// transform the flags for modules
 			if( ( flags & 1 ) != 0 )
-				ff = TRANSFORM_FLIP_X[ff & 0x7] | ( ff & 0xF8 );
+				fmFlags = TRANSFORM_FLIP_X[fmFlags & 0x7] | ( fmFlags & 0xF8 );
 			
 			if( ( flags & 2 ) != 0 )
-				ff = TRANSFORM_FLIP_Y[ff & 0x7] | ( ff & 0xF8 );
+				fmFlags = TRANSFORM_FLIP_Y[fmFlags & 0x7] | ( fmFlags & 0xF8 );
 			
 			if( ( flags & 4 ) != 0 )
-				ff = TRANSFORM_ROT_90[ff & 0x7] | ( ff & 0xF8 );
+				fmFlags = TRANSFORM_ROT_90[fmFlags & 0x7] | ( fmFlags & 0xF8 );
 		} 
 		else 
 		{
-			ff = flags ^ ff;
+			fmFlags = flags ^ fmFlags;
 		}
 
-		return ff;
+		return fmFlags;
 	}
 	
 	private int GetFrameModulePalette( int frame, int fmodule ) 

@@ -32,7 +32,7 @@ namespace WP7Lib.Lib2D
 						short PNG_IHDR_bytes = file[offset++];
 						short png_width = file[offset++];
 						short png_height = file[offset++];
-						short huh = file[offset++];
+						short unused = file[offset++];
 					}
 					
 					
@@ -881,18 +881,18 @@ namespace WP7Lib.Lib2D
 					if (modMap >= 0)
 						RalvaTor.Assert(RalvaTorConfig.sprite_useModuleMapping, "BuildFrameCacheImages: Module Mapping parameter is set but module mapping is not enabled!");
 					
-					int palette_ = palette;
+					int modulePalette = palette;
 					if (RalvaTorConfig.sprite_useFMPalette)
 					{
 						if (!RalvaTorConfig.sprite_useBSpriteFlags || ((_bs_flags & BS_FM_PALETTE) != 0))
 						{
-							palette_ = GetFrameModulePalette(frame, i);
+							modulePalette = GetFrameModulePalette(frame, i);
 						}
 					}
 					
-					if (GetModuleImage(module, palette_) == null)
+					if (GetModuleImage(module, modulePalette) == null)
 					{
-						BuildCacheImages(palette_, module, module, -1);
+						BuildCacheImages(modulePalette, module, module, -1);
 					}
 				}
 			}

@@ -468,15 +468,15 @@ namespace WP7Lib.Lib2D
                     {
                         imageFlagIndex = flags;
                     }
-                    Image imgt = null;
+                    Image transformedImage = null;
                     if (imageFlagIndex < _module_image_imageAAA[_crt_pal][module].Length)
-                        imgt = _module_image_imageAAA[_crt_pal][module][imageFlagIndex];
+                        transformedImage = _module_image_imageAAA[_crt_pal][module][imageFlagIndex];
 
-                    if (imgt == null)
-                        imgt = BuildPNG8(_crt_pal, false, module, w, h, imageFlagIndex);
+                    if (transformedImage == null)
+                        transformedImage = BuildPNG8(_crt_pal, false, module, w, h, imageFlagIndex);
 
-					if (CheckOperation(imgt, posX, posY, w, h, 0, 0, 0)) 
-						g.drawImage(imgt, posX, posY, 0);
+					if (CheckOperation(transformedImage, posX, posY, w, h, 0, 0, 0)) 
+						g.drawImage(transformedImage, posX, posY, 0);
 				}
 				else
 				{
@@ -487,16 +487,16 @@ namespace WP7Lib.Lib2D
                                 "Not loaded module image: " + "pal = " + _crt_pal + " module = " + module );
                     if (RalvaTorConfig.sprite_usePrecomputedCRC && RalvaTorConfig.sprite_useBSpriteFlags && (_bs_flags & BS_PNG_CRC) != 0)
                     {
-                        Image __image_imageAA = _module_image_imageAA[_crt_pal][module];
-                        if (__image_imageAA == null)
-                            __image_imageAA = this.BuildPNG8(_crt_pal, false, module, w, h, 0);
+                        Image moduleImage = _module_image_imageAA[_crt_pal][module];
+                        if (moduleImage == null)
+                            moduleImage = this.BuildPNG8(_crt_pal, false, module, w, h, 0);
 
-                        RalvaTor.Assert(__image_imageAA != null, "Not loaded module image");
+                        RalvaTor.Assert(moduleImage != null, "Not loaded module image");
                         if ((flags & 15) != 0)
                             Console.WriteLine("WARNING_PaintModule : Transformations requested : " + flags + "   for module : " + module + " at [" + posX + "x" + posY + "]   PM_DynPng_MultiImages.jpp   " + 66);
 
-                        if (CheckOperation(__image_imageAA, posX, posY, w, h, 0, 0, 0))
-                            g.drawImage(__image_imageAA, posX, posY, 0);
+                        if (CheckOperation(moduleImage, posX, posY, w, h, 0, 0, 0))
+                            g.drawImage(moduleImage, posX, posY, 0);
                     }
                     else if (RalvaTorConfig.sprite_useLoadImageWithoutTransf)
                     {
@@ -614,11 +614,11 @@ namespace WP7Lib.Lib2D
                                         }
                                 if (RalvaTorConfig.sprite_useCacheFlipXY)
                                 {
-                                    int aux_flag = midp2_flags[flags & 7];
-                                    if (aux_flag > 2)
-                                        aux_flag = Graphics.TRANS_NONE; // fix for fake Graphics.TRANS_MIRROR_ROT270 constant
+                                    int flipIndex = midp2_flags[flags & 7];
+                                    if (flipIndex > 2)
+                                        flipIndex = Graphics.TRANS_NONE; // fix for fake Graphics.TRANS_MIRROR_ROT270 constant
 
-                                    img = _module_image_imageAA[_crt_pal][aux_flag];   // Get flipped image version, pre-calculated at load time
+                                    img = _module_image_imageAA[_crt_pal][flipIndex];   // Get flipped image version, pre-calculated at load time
 
                                     if (midp2_flags[flags & 7] == 2)
                                         x = img.getWidth() - (x + w);

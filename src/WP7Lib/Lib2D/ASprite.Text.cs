@@ -183,10 +183,10 @@ namespace WP7Lib.Lib2D
             }
         }
         
-        private static void SetSubString( int i1, int i2 )
+        private static void SetSubString( int start, int end )
         {
-            _index1 = i1;
-            _index2 = i2;
+            _index1 = start;
+            _index2 = end;
         }
         
         public void UpdateStringSize( byte[] bs )
