@@ -399,7 +399,7 @@ namespace WP7Lib.Lib2D
 			{
 				int frameModule = this.GetFrameModule(frame, i);
 				int frameModuleFlags = this.GetFrameModuleFlags(frame, i);
-				if (RalvaTorConfig.sprite_useHyperFM && (frameModuleFlags & ASprite.BS_MODULES_WH_SHORT) != 0)
+				if (RalvaTorConfig.sprite_useHyperFM && (frameModuleFlags & 0x10) != 0)
 				{
 					this.FreeFrameCacheImages(palette, frameModule);
 				}

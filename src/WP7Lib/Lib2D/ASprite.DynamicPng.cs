@@ -27,7 +27,7 @@ namespace WP7Lib.Lib2D
       if (RalvaTorConfig.sprite_useDynamicPng)
       {
         _png_result = new byte[RalvaTorConfig.PNG_BUFFER_SIZE];
-        for (int n = 0; n < BS_FRAMES; n++)
+        for (int n = 0; n < 256; n++)
         {
           int c = n;
           for (int k = 8; k > 0; --k)
@@ -88,7 +88,7 @@ namespace WP7Lib.Lib2D
       }
     }
 
-    static readonly int[] crcTable = new int[BS_FRAMES];
+    static readonly int[] crcTable = new int[256];
     static readonly int CRC32_POLYNOMIAL = unchecked((int)0xedb88320);
     static long Adler32(long adler, byte[] buf, int index, int len)
     {
@@ -1158,7 +1158,7 @@ namespace WP7Lib.Lib2D
         {
           a = (paletteB & 0x00ff00ff) * blendValue;
           b = ((paletteB >> 8) & 0x00ff00ff) * blendValue;
-          blendValue = BS_FRAMES - blendValue;
+          blendValue = 256 - blendValue;
 
           while (--colors >= 0)
           {
@@ -1252,8 +1252,8 @@ namespace WP7Lib.Lib2D
     private int _alignY;
 
     private const int WRAP_TEXT_FORMATTING_MASK_PALETTE = 4095;
-    private static readonly int WRAP_TEXT_FORMATTING_FLAG_IS_BOLD = (BS_SKIP_FRAME_RC);
-    private static readonly int WRAP_TEXT_FORMATTING_FLAG_IS_UNDERLINED = (BS_FRAME_COLL_RC);
+    private static readonly int WRAP_TEXT_FORMATTING_FLAG_IS_BOLD = 0x1000;
+    private static readonly int WRAP_TEXT_FORMATTING_FLAG_IS_UNDERLINED = 0x2000;
 
     public static void BCI_DisableCacheParams()
     {

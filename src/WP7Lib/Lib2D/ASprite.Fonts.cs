@@ -45,7 +45,7 @@ namespace WP7Lib.Lib2D
                         if (count > 0)
                         {
                             //write the packet
-                            output[i] = (byte)(BS_IMAGE_SIZE_INT | (count));
+                            output[i] = (byte)(0x80 | (count));
                             //write the data
                             int j = -1;
                             do
@@ -63,7 +63,7 @@ namespace WP7Lib.Lib2D
                         if (count == 127)
                         {
                             //write the packet
-                            output[i] = (byte)(BS_IMAGE_SIZE_INT | (count));
+                            output[i] = (byte)(0x80 | (count));
                             //write the data
                             int j = -1;
                             do
@@ -104,7 +104,7 @@ namespace WP7Lib.Lib2D
                 if (count > 0)
                 {
                     //write the packet
-                    output[i] = (byte)(BS_IMAGE_SIZE_INT | (count));
+                    output[i] = (byte)(0x80 | (count));
                     //write the data
                     int j = -1;
                     do
@@ -527,7 +527,7 @@ namespace WP7Lib.Lib2D
         {
             if (RalvaTorConfig.sprite_newTextRendering)
             {
-                _nSpaceWidth = GetFrameModuleX(GetCharFrame(BS_MODULES_XY_SHORT), 0);
+                _nSpaceWidth = GetFrameModuleX(GetCharFrame(' '), 0);
                 return;
             }
             _nSpaceWidth = GetModuleWidth(0);
@@ -648,9 +648,9 @@ namespace WP7Lib.Lib2D
             {
                 int c = s[k];
 
-                if (c == BS_MODULES_XY_SHORT || (RalvaTorConfig.sprite_useCanBreakLine && c == k_cCanBreakLine))
+                if (c == ' ' || (RalvaTorConfig.sprite_useCanBreakLine && c == k_cCanBreakLine))
                 {
-                    if (!RalvaTorConfig.sprite_useCanBreakLine || c == BS_MODULES_XY_SHORT)
+                    if (!RalvaTorConfig.sprite_useCanBreakLine || c == ' ')
                         wline_w += (short)GetSpaceWidth();
 
                     last_space = (short)k;
@@ -733,7 +733,7 @@ namespace WP7Lib.Lib2D
                 }
                 else
                 {
-                    if (c < BS_MODULES_XY_SHORT)
+                    if (c < ' ')
                     {
                         /* skip specials - NLINE is handled before BOLD and aren't needed in size comp */
                         if (c == '\n')

@@ -1027,7 +1027,7 @@ public partial class ASprite
 					index |= ( (flags&FLAG_INDEX_EX_MASK) << 2 );
 			}
 				
-			if( ( flags & BS_MODULES_WH_SHORT ) != 0 )
+			if( ( flags & 0x10 ) != 0 )
 				nModA += CountFrameModules( index ) - 1;
 		}
 		return nModA;
@@ -1194,7 +1194,7 @@ public partial class ASprite
 				}
 					
 				
-				if( ( flags & BS_MODULES_WH_SHORT ) == 0 && _module_types[index] == 5 ) 
+				if( ( flags & 0x10 ) == 0 && _module_types[index] == 5 ) 
 				{
 					if( markerID == -1 || markerID == GetMarkerID( index ) ) 
 						nmatch++;

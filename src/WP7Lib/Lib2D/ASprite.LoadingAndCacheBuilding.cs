@@ -106,7 +106,7 @@ namespace WP7Lib.Lib2D
 						
 						_colors_array[x] = file[offset++] & 0xFF;
 						if (_colors_array[x] == 0)
-							_colors_array[x] = BS_FRAMES;
+							_colors_array[x] = 256;
 						if (RalvaTorConfig.sprite_debugLoading)
 							System.Console.WriteLine("colors = " + _colors_array[x]);
 							
@@ -137,7 +137,7 @@ namespace WP7Lib.Lib2D
 
 						_colors = file[offset++] & 0xFF;
 						if (_colors == 0)
-							_colors = BS_FRAMES;
+							_colors = 256;
 						if (RalvaTorConfig.sprite_debugLoading)
 							System.Console.WriteLine("colors = " + _colors);
 						

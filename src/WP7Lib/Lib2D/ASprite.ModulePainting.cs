@@ -255,20 +255,20 @@ namespace WP7Lib.Lib2D
                         else if (dir == 1)
                             dir = 8;
                         else if (dir == 2)
-                            dir = BS_MODULES_WH_SHORT;
+                            dir = 16;
                         else
-                            dir = BS_MODULES_XY_SHORT;
+                            dir = 32;
 
                         // Check for ROT90 to rotate the direction
                         if ((flags & 4) != 0)
                         {
                             if (dir == 4)
-                                dir = BS_MODULES_WH_SHORT;
+                                dir = 16;
                             else if (dir == 8)
-                                dir = BS_MODULES_XY_SHORT;
-                            else if (dir == BS_MODULES_WH_SHORT)
+                                dir = 32;
+                            else if (dir == 16)
                                 dir = 8;
-                            else if (dir == BS_MODULES_XY_SHORT)
+                            else if (dir == 32)
                                 dir = 4;
                         }
 

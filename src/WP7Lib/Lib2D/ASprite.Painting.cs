@@ -60,7 +60,7 @@ namespace WP7Lib.Lib2D
                                 module |= (flags & ASprite.FLAG_INDEX_EX_MASK) << 2;
                             }
                         }
-                        if ((flags & ASprite.BS_MODULES_WH_SHORT) == 0 && (this._module_types[module] == 5))
+                        if ((flags & 0x10) == 0 && (this._module_types[module] == 5))
                         {
                             if (markerID == -1 || markerID == this.GetMarkerID(module))
                             {
@@ -732,37 +732,37 @@ namespace WP7Lib.Lib2D
                     return;
                 }
             }
-            if ((anchor & 4) != 0)
+            if ((anchor & GRPH.LEFT) != 0)
             {
                 posX -= ASprite.s_rc[0];
             }
             else
             {
-                if ((anchor & 1) != 0)
+                if ((anchor & GRPH.HCENTER) != 0)
                 {
                     posX -= ASprite.s_rc[0] + (ASprite.s_rc[2] - ASprite.s_rc[0] >> 1);
                 }
                 else
                 {
-                    if ((anchor & 8) != 0)
+                    if ((anchor & GRPH.RIGHT) != 0)
                     {
                         posX -= ASprite.s_rc[2];
                     }
                 }
             }
-            if ((anchor & ASprite.BS_MODULES_WH_SHORT) != 0)
+            if ((anchor & GRPH.TOP) != 0)
             {
                 posY -= ASprite.s_rc[1];
             }
             else
             {
-                if ((anchor & 2) != 0)
+                if ((anchor & GRPH.VCENTER) != 0)
                 {
                     posY -= ASprite.s_rc[1] + (ASprite.s_rc[3] - ASprite.s_rc[1] >> 1);
                 }
                 else
                 {
-                    if ((anchor & ASprite.BS_MODULES_XY_SHORT) != 0)
+                    if ((anchor & GRPH.BOTTOM) != 0)
                     {
                         posY -= ASprite.s_rc[3];
                     }
@@ -777,27 +777,27 @@ namespace WP7Lib.Lib2D
             this.GetFrameRect(frame, rectIndex, rect, 0);
             if (rect[2] != 0 && rect[3] != 0)
             {
-                if ((anchor & 4) != 0)
+                if ((anchor & GRPH.LEFT) != 0)
                 {
                     posX -= rect[0];
                 }
-                else if ((anchor & 1) != 0)
+                else if ((anchor & GRPH.HCENTER) != 0)
                 {
                     posX -= rect[0] + (rect[2] >> 1);
                 }
-                else if ((anchor & 8) != 0)
+                else if ((anchor & GRPH.RIGHT) != 0)
                 {
                     posX -= rect[0] + rect[2];
                 }
-                if ((anchor & ASprite.BS_MODULES_WH_SHORT) != 0)
+                if ((anchor & GRPH.TOP) != 0)
                 {
                     posY -= rect[1];
                 }
-                else if ((anchor & 2) != 0)
+                else if ((anchor & GRPH.VCENTER) != 0)
                 {
                     posY -= rect[1] + (rect[3] >> 1);
                 }
-                else if ((anchor & ASprite.BS_MODULES_XY_SHORT) != 0)
+                else if ((anchor & GRPH.BOTTOM) != 0)
                 {
                     posY -= rect[1] + rect[3];
                 }
@@ -833,7 +833,7 @@ namespace WP7Lib.Lib2D
                     {
                         int module = this.GetFrameModule(frame, i);
                         int moduleType = this.GetModuleType(module);
-                        if (moduleType == 5 && module < ASprite.BS_MODULES_XY_SHORT)
+                        if (moduleType == 5 && module < 32)
                         {
                             prevMarker = 1 << module;
                         }
@@ -902,7 +902,7 @@ namespace WP7Lib.Lib2D
             }
             
             int oldModule = module;
-            if (RalvaTorConfig.sprite_useModuleMapping && (!RalvaTorConfig.sprite_useHyperFM || ((fModuleFlags & ASprite.BS_MODULES_WH_SHORT) == 0)) && this._cur_map >= 0)
+            if (RalvaTorConfig.sprite_useModuleMapping && (!RalvaTorConfig.sprite_useHyperFM || ((fModuleFlags & 0x10) == 0)) && this._cur_map >= 0)
             {
                 module = this._map[this._cur_map][module];
             }
@@ -911,7 +911,7 @@ namespace WP7Lib.Lib2D
             int posAdjustY = 0;
             int dimX = 0;
             int dimY = 0;
-            if (!RalvaTorConfig.sprite_useHyperFM || (fModuleFlags & ASprite.BS_MODULES_WH_SHORT) == 0)
+            if (!RalvaTorConfig.sprite_useHyperFM || (fModuleFlags & 0x10) == 0)
             {
                 dimX = this.GetModuleWidth(module);
                 dimY = this.GetModuleHeight(module);
@@ -1089,7 +1089,7 @@ namespace WP7Lib.Lib2D
 
             posX += posAdjustX;
             posY += posAdjustY;
-            if (RalvaTorConfig.sprite_useHyperFM && (fModuleFlags & ASprite.BS_MODULES_WH_SHORT) != 0)
+            if (RalvaTorConfig.sprite_useHyperFM && (fModuleFlags & 0x10) != 0)
             {
                 this.PaintFrame(g, module, posX, posY, fModuleFlags & 15, hx, hy);
                 return;
