@@ -79,7 +79,7 @@ namespace WP7Lib.Lib2D
 
                 if (RalvaTorConfig.pfx_useSpriteEffectScale && RalvaTor.PFX_IsEffectEnabled(11))
                 {
-                    int scale = (int)RalvaTor.PFX_GetParam(11, 1);
+                    int scale = RalvaTor.PFX_GetParam(11, 1);
                     w = (w * scale) / 100;
                     h = (h * scale) / 100;
                 }
@@ -100,7 +100,7 @@ namespace WP7Lib.Lib2D
 						{
                             if (RalvaTorConfig.pfx_useSpriteEffectBlend && RalvaTor.PFX_IsEffectEnabled(10))
                             {
-                                int alpha = (int)RalvaTor.PFX_GetParam(10, 1);
+                                int alpha = RalvaTor.PFX_GetParam(10, 1);
                                 RalvaTor.AlphaRect_SetColor((_module_colors_int[module] & 0x00FFFFFF) | (alpha << 24));
                                 RalvaTor.AlphaRect_Draw(g, posX, posY, w, h);
                             }
@@ -133,7 +133,7 @@ namespace WP7Lib.Lib2D
 
                         if (RalvaTorConfig.pfx_useSpriteEffectBlend && RalvaTor.PFX_IsEffectEnabled(10))
                         {
-                            int alpha = (int)RalvaTor.PFX_GetParam(10, 1);
+                            int alpha = RalvaTor.PFX_GetParam(10, 1);
                             RalvaTor.DrawAlphaRect(g, posX, posY, w, h, (_module_colors_int[module] & 0x00FFFFFF) | (alpha << 24));
                         }
                         else
@@ -229,7 +229,7 @@ namespace WP7Lib.Lib2D
 
                         int color1 = _module_colors_int[module];
                         int color2 = _modules_extra_info[pos] & 0xFFFF;
-                        color2 |= ((_modules_extra_info[pos + 1] << BS_MODULES_WH_SHORT) & unchecked((int)0xFFFF0000));
+                        color2 |= ((_modules_extra_info[pos + 1] << 16) & unchecked((int)0xFFFF0000));
                         int dir = _modules_extra_info[pos + 2];
                         int rectX = 0;
                         int rectY = 0;
@@ -255,20 +255,20 @@ namespace WP7Lib.Lib2D
                         else if (dir == 1)
                             dir = 8;
                         else if (dir == 2)
-                            dir = BS_MODULES_WH_SHORT;
+                            dir = 16;
                         else
-                            dir = BS_MODULES_XY_SHORT;
+                            dir = 32;
 
                         // Check for ROT90 to rotate the direction
                         if ((flags & 4) != 0)
                         {
                             if (dir == 4)
-                                dir = BS_MODULES_WH_SHORT;
+                                dir = 16;
                             else if (dir == 8)
-                                dir = BS_MODULES_XY_SHORT;
-                            else if (dir == BS_MODULES_WH_SHORT)
+                                dir = 32;
+                            else if (dir == 16)
                                 dir = 8;
-                            else if (dir == BS_MODULES_XY_SHORT)
+                            else if (dir == 32)
                                 dir = 4;
                         }
 
@@ -413,26 +413,26 @@ namespace WP7Lib.Lib2D
 							{
 								if (RalvaTorConfig.sprite_drawRegionFlippedBug)
 								{
-									WP7Lib.Drawing.Image tmp = WP7Lib.Drawing.Image.createImage(_module_image_imageAA[_crt_pal][0], (int)_modules_x_byte[module] &0xFF, (int)_modules_y_byte[module] &0xFF, w, h, 0);
+									WP7Lib.Drawing.Image tmp = WP7Lib.Drawing.Image.createImage(_module_image_imageAA[_crt_pal][0], _modules_x_byte[module] &0xFF, _modules_y_byte[module] &0xFF, w, h, 0);
 									g.drawImage(tmp, posX, posY, 0);
 								}
 								else
-                                    g.drawRegion(_module_image_imageAA[_crt_pal][0], (int)_modules_x_byte[module] & 0xFF, (int)_modules_y_byte[module] & 0xFF, w, h, 0, posX, posY, 0); 
+                                    g.drawRegion(_module_image_imageAA[_crt_pal][0], _modules_x_byte[module] & 0xFF, _modules_y_byte[module] & 0xFF, w, h, 0, posX, posY, 0); 
                             }
 						} else 
 						if (RalvaTorConfig.sprite_useModuleXYShort) 
 						{
 							if (CheckOperation(_module_image_imageAA[_crt_pal][0], posX, posY, w, h, 
 											0, 
-											(int)_modules_x_short[module], (int)_modules_y_short[module] )) 
+											_modules_x_short[module], _modules_y_short[module] )) 
 							{
 								if (RalvaTorConfig.sprite_drawRegionFlippedBug)
 								{
-									WP7Lib.Drawing.Image tmp = WP7Lib.Drawing.Image.createImage(_module_image_imageAA[_crt_pal][0], (int)_modules_x_short[module], (int)_modules_y_short[module], w, h, 0);
+									WP7Lib.Drawing.Image tmp = WP7Lib.Drawing.Image.createImage(_module_image_imageAA[_crt_pal][0], _modules_x_short[module], _modules_y_short[module], w, h, 0);
 									g.drawImage(tmp, posX, posY, 0);
 								}
 								else
-                                g.drawRegion(_module_image_imageAA[_crt_pal][0], (int)_modules_x_short[module], (int)_modules_y_short[module], w, h, 0, posX, posY, 0); 
+                                g.drawRegion(_module_image_imageAA[_crt_pal][0], _modules_x_short[module], _modules_y_short[module], w, h, 0, posX, posY, 0); 
 						}
 					}
                     if (!RalvaTorConfig.sprite_fpsRegion)
@@ -468,15 +468,15 @@ namespace WP7Lib.Lib2D
                     {
                         imageFlagIndex = flags;
                     }
-                    Image imgt = null;
+                    Image transformedImage = null;
                     if (imageFlagIndex < _module_image_imageAAA[_crt_pal][module].Length)
-                        imgt = _module_image_imageAAA[_crt_pal][module][imageFlagIndex];
+                        transformedImage = _module_image_imageAAA[_crt_pal][module][imageFlagIndex];
 
-                    if (imgt == null)
-                        imgt = BuildPNG8(_crt_pal, false, module, w, h, imageFlagIndex);
+                    if (transformedImage == null)
+                        transformedImage = BuildPNG8(_crt_pal, false, module, w, h, imageFlagIndex);
 
-					if (CheckOperation(imgt, posX, posY, w, h, 0, 0, 0)) 
-						g.drawImage(imgt, posX, posY, 0);
+					if (CheckOperation(transformedImage, posX, posY, w, h, 0, 0, 0)) 
+						g.drawImage(transformedImage, posX, posY, 0);
 				}
 				else
 				{
@@ -487,16 +487,16 @@ namespace WP7Lib.Lib2D
                                 "Not loaded module image: " + "pal = " + _crt_pal + " module = " + module );
                     if (RalvaTorConfig.sprite_usePrecomputedCRC && RalvaTorConfig.sprite_useBSpriteFlags && (_bs_flags & BS_PNG_CRC) != 0)
                     {
-                        Image __image_imageAA = _module_image_imageAA[_crt_pal][module];
-                        if (__image_imageAA == null)
-                            __image_imageAA = this.BuildPNG8(_crt_pal, false, module, w, h, 0);
+                        Image moduleImage = _module_image_imageAA[_crt_pal][module];
+                        if (moduleImage == null)
+                            moduleImage = this.BuildPNG8(_crt_pal, false, module, w, h, 0);
 
-                        RalvaTor.Assert(__image_imageAA != null, "Not loaded module image");
+                        RalvaTor.Assert(moduleImage != null, "Not loaded module image");
                         if ((flags & 15) != 0)
                             Console.WriteLine("WARNING_PaintModule : Transformations requested : " + flags + "   for module : " + module + " at [" + posX + "x" + posY + "]   PM_DynPng_MultiImages.jpp   " + 66);
 
-                        if (CheckOperation(__image_imageAA, posX, posY, w, h, 0, 0, 0))
-                            g.drawImage(__image_imageAA, posX, posY, 0);
+                        if (CheckOperation(moduleImage, posX, posY, w, h, 0, 0, 0))
+                            g.drawImage(moduleImage, posX, posY, 0);
                     }
                     else if (RalvaTorConfig.sprite_useLoadImageWithoutTransf)
                     {
@@ -544,7 +544,7 @@ namespace WP7Lib.Lib2D
                     // Check for scaling
                     if (RalvaTorConfig.pfx_useSpriteEffectScale && RalvaTor.PFX_IsEffectEnabled(11))
                     {
-                        int scale = (int)RalvaTor.PFX_GetParam(11, 1);
+                        int scale = RalvaTor.PFX_GetParam(11, 1);
                         int sw = (w * scale) / 100;
                         int sh = (h * scale) / 100;
                         if (posX + sw < clipX || posY + sh < clipY || posX >= clipX + clipW || posY >= clipY + clipH)
@@ -581,7 +581,7 @@ namespace WP7Lib.Lib2D
                         if (!RalvaTorConfig.sprite_useBSpriteFlags || (_bs_flags & BS_SINGLE_IMAGE) != 0)
                         {
                             if (RalvaTorConfig.sprite_useCacheRGBArrays || 
-                                (RalvaTorConfig.sprite_useManualCacheRGBArrays && (_flags & 1) != 0))
+                                (RalvaTorConfig.sprite_useManualCacheRGBArrays && (_flags & FLAG_USE_RGB_ARRAY) != 0))
                             {
                                 if (_module_image_intAAA == null || _module_image_intAAA[_crt_pal] == null)
                                     BuildCacheImages(_crt_pal, 0, 0, 0);
@@ -609,16 +609,16 @@ namespace WP7Lib.Lib2D
                                     if (RalvaTorConfig.sprite_useModuleXY)
                                         if (!RalvaTorConfig.sprite_useBSpriteFlags || (_bs_flags & 2) != 0)
                                         {
-                                            x = (int)_modules_x_byte[module] & 0xFF;
-                                            y = (int)_modules_y_byte[module] & 0xFF;
+                                            x = _modules_x_byte[module] & 0xFF;
+                                            y = _modules_y_byte[module] & 0xFF;
                                         }
                                 if (RalvaTorConfig.sprite_useCacheFlipXY)
                                 {
-                                    int aux_flag = midp2_flags[flags & 7];
-                                    if (aux_flag > 2)
-                                        aux_flag = Graphics.TRANS_NONE; // fix for fake Graphics.TRANS_MIRROR_ROT270 constant
+                                    int flipIndex = midp2_flags[flags & 7];
+                                    if (flipIndex > 2)
+                                        flipIndex = Graphics.TRANS_NONE; // fix for fake Graphics.TRANS_MIRROR_ROT270 constant
 
-                                    img = _module_image_imageAA[_crt_pal][aux_flag];   // Get flipped image version, pre-calculated at load time
+                                    img = _module_image_imageAA[_crt_pal][flipIndex];   // Get flipped image version, pre-calculated at load time
 
                                     if (midp2_flags[flags & 7] == 2)
                                         x = img.getWidth() - (x + w);
@@ -689,8 +689,8 @@ namespace WP7Lib.Lib2D
 				
 				        if (RalvaTorConfig.sprite_useModuleXY && _modules_x_byte != null)
 				        {	
-                            x = (int)_modules_x_byte[module] & 0xFF;
-                            y = (int)_modules_y_byte[module] & 0xFF;
+                            x = _modules_x_byte[module] & 0xFF;
+                            y = _modules_y_byte[module] & 0xFF;
 				        }
 				        else if(RalvaTorConfig.sprite_useModuleXYShort)
 				        {
@@ -746,7 +746,7 @@ namespace WP7Lib.Lib2D
                         }
 
                         bool alpha = _alpha;
-                        if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && (_flags & 1) != 0))
+                        if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && (_flags & FLAG_USE_RGB_ARRAY) != 0))
                         {
                             if (data == null)
                             {

@@ -32,7 +32,7 @@ namespace WP7Lib.Lib2D
 						short PNG_IHDR_bytes = file[offset++];
 						short png_width = file[offset++];
 						short png_height = file[offset++];
-						short huh = file[offset++];
+						short unused = file[offset++];
 					}
 					
 					
@@ -106,7 +106,7 @@ namespace WP7Lib.Lib2D
 						
 						_colors_array[x] = file[offset++] & 0xFF;
 						if (_colors_array[x] == 0)
-							_colors_array[x] = BS_FRAMES;
+							_colors_array[x] = 256;
 						if (RalvaTorConfig.sprite_debugLoading)
 							System.Console.WriteLine("colors = " + _colors_array[x]);
 							
@@ -137,7 +137,7 @@ namespace WP7Lib.Lib2D
 
 						_colors = file[offset++] & 0xFF;
 						if (_colors == 0)
-							_colors = BS_FRAMES;
+							_colors = 256;
 						if (RalvaTorConfig.sprite_debugLoading)
 							System.Console.WriteLine("colors = " + _colors);
 						
@@ -416,7 +416,7 @@ namespace WP7Lib.Lib2D
 							len = len / 3;
 							for (int i = 0; i < len; i++)
 							{
-								intData[i] = (int)(((file[offset++] & 0xFF) << 16) | ((file[offset++] & 0xFF) << 8) | (file[offset++] & 0xFF) | (255 << 24));
+								intData[i] = (((file[offset++] & 0xFF) << 16) | ((file[offset++] & 0xFF) << 8) | (file[offset++] & 0xFF) | (255 << 24));
 								if ((intData[i] & 0xFFFFFF) == 0xFF00FF)
 								{
 									intData[i] = 0xFF00FF;
@@ -607,7 +607,7 @@ namespace WP7Lib.Lib2D
 						{
 							for (int i = m1; i <= m2; i++)
 							{
-								if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & 1) != 0)))
+								if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & FLAG_USE_RGB_ARRAY) != 0)))
 								{
 									_module_image_intAAA[pal][i] = _module_image_intAAA[pal_copy][i];
 								}
@@ -692,7 +692,7 @@ namespace WP7Lib.Lib2D
 					{
 						try
 						{
-							if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & 1) != 0)))
+							if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & FLAG_USE_RGB_ARRAY) != 0)))
 							{
 								if (_module_image_intAAA[pal] == null)
 								{
@@ -736,7 +736,7 @@ namespace WP7Lib.Lib2D
 								System.Array.Copy(_pal_data, pal * (pal_data_len + pal16_data_len) + pal_data_len, data, (41/*offset until palette data*/ + pal_data_len + 8/*unknow chunk between RGB pal data and alpha 16 data according to http://en.wikipedia.org/wiki/Portable_Network_Graphics*/), pal16_data_len);
 							}
 							
-							if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & 1) != 0)))
+							if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & FLAG_USE_RGB_ARRAY) != 0)))
 							{
 								_module_image_intAAA[pal][0] = new int[data.Length];
 								System.Array.Copy(data, 0, _module_image_intAAA[pal][0], 0, data.Length);
@@ -781,7 +781,7 @@ namespace WP7Lib.Lib2D
 		{
 			int len = W * H;
 			
-			if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & 1) != 0)))
+			if (RalvaTorConfig.sprite_useCacheRGBArrays || (RalvaTorConfig.sprite_useManualCacheRGBArrays && ((_flags & FLAG_USE_RGB_ARRAY) != 0)))
 			{
 				if (RalvaTorConfig.sprite_allowRAWSprites == false || (_bs_flags & 0x08) == 0)
 				{
@@ -814,7 +814,7 @@ namespace WP7Lib.Lib2D
 			
 			int len = W * H;
 			
-			if (!RalvaTorConfig.sprite_useManualCacheRGBArrays || ((_flags & 1) == 0))
+			if (!RalvaTorConfig.sprite_useManualCacheRGBArrays || ((_flags & FLAG_USE_RGB_ARRAY) == 0))
 			{
 				for (int i = 0; i < len; i++)
 				{
@@ -881,18 +881,18 @@ namespace WP7Lib.Lib2D
 					if (modMap >= 0)
 						RalvaTor.Assert(RalvaTorConfig.sprite_useModuleMapping, "BuildFrameCacheImages: Module Mapping parameter is set but module mapping is not enabled!");
 					
-					int palette_ = palette;
+					int modulePalette = palette;
 					if (RalvaTorConfig.sprite_useFMPalette)
 					{
 						if (!RalvaTorConfig.sprite_useBSpriteFlags || ((_bs_flags & BS_FM_PALETTE) != 0))
 						{
-							palette_ = GetFrameModulePalette(frame, i);
+							modulePalette = GetFrameModulePalette(frame, i);
 						}
 					}
 					
-					if (GetModuleImage(module, palette_) == null)
+					if (GetModuleImage(module, modulePalette) == null)
 					{
-						BuildCacheImages(palette_, module, module, -1);
+						BuildCacheImages(modulePalette, module, module, -1);
 					}
 				}
 			}

@@ -27,7 +27,7 @@ namespace WP7Lib.Lib2D
       if (RalvaTorConfig.sprite_useDynamicPng)
       {
         _png_result = new byte[RalvaTorConfig.PNG_BUFFER_SIZE];
-        for (int n = 0; n < BS_FRAMES; n++)
+        for (int n = 0; n < 256; n++)
         {
           int c = n;
           for (int k = 8; k > 0; --k)
@@ -79,7 +79,7 @@ namespace WP7Lib.Lib2D
     {
       if (RalvaTorConfig.sprite_useDynamicPng)
       {
-        mod = module;
+        _png_module = module;
         return BuildPNG8(pal, bPalInited, DecodeImage_byte(module), width, height, flags);
       }
       else
@@ -88,7 +88,7 @@ namespace WP7Lib.Lib2D
       }
     }
 
-    static readonly int[] crcTable = new int[BS_FRAMES];
+    static readonly int[] crcTable = new int[256];
     static readonly int CRC32_POLYNOMIAL = unchecked((int)0xedb88320);
     static long Adler32(long adler, byte[] buf, int index, int len)
     {
@@ -232,17 +232,17 @@ namespace WP7Lib.Lib2D
         }
 
         // zlib version + flags
-        int tamanyo = width * height + height;
+        int idatSize = width * height + height;
 
-        BeginChunk(IDAT, tamanyo + BLOCK_INFO_SIZE);
+        BeginChunk(IDAT, idatSize + BLOCK_INFO_SIZE);
 
         Array.Copy(MAGIC_IDAT_h, 0, _png_result, _png_size, MAGIC_IDAT_h.Length);
         _png_size += 3;
 
-        _png_result[_png_size++] = (byte)(tamanyo & 0xff);
-        _png_result[_png_size++] = (byte)((tamanyo & 0xff00) >> 8);
-        _png_result[_png_size++] = (byte)(~tamanyo & 0xff);
-        _png_result[_png_size++] = (byte)((~tamanyo & 0xff00) >> 8);
+        _png_result[_png_size++] = (byte)(idatSize & 0xff);
+        _png_result[_png_size++] = (byte)((idatSize & 0xff00) >> 8);
+        _png_result[_png_size++] = (byte)(~idatSize & 0xff);
+        _png_result[_png_size++] = (byte)((~idatSize & 0xff00) >> 8);
 
         // add "height" filter-bytes and make it all with "width" bytes
 
@@ -370,17 +370,17 @@ namespace WP7Lib.Lib2D
         {
           if (RalvaTorConfig.sprite_useBSpriteFlags && (_bs_flags & BS_PNG_CRC) == 0)
           {
-            adler = Adler32(adler, _png_result, adlerStart, tamanyo);
+            adler = Adler32(adler, _png_result, adlerStart, idatSize);
             PutInt((int)adler);
           }
           else
           {
-            PutInt(_PNG_packed_IDAT_ADLER[mod]);
+            PutInt(_PNG_packed_IDAT_ADLER[_png_module]);
           }
         }
         else
         {
-          adler = Adler32(adler, _png_result, adlerStart, tamanyo);
+          adler = Adler32(adler, _png_result, adlerStart, idatSize);
           PutInt((int)adler);
         }
 
@@ -439,7 +439,7 @@ namespace WP7Lib.Lib2D
           {
             if (currentChunkType == CHUNK_IHDR)
             {
-              PutInt(_PNG_packed_IHDR_CRC[mod]);
+              PutInt(_PNG_packed_IHDR_CRC[_png_module]);
             }
             else if (currentChunkType == CHUNK_PLTE)
             {
@@ -451,7 +451,7 @@ namespace WP7Lib.Lib2D
             }
             else if (currentChunkType == CHUNK_IDAT)
             {
-              PutInt(_PNG_packed_IDAT_CRC[mod]);
+              PutInt(_PNG_packed_IDAT_CRC[_png_module]);
             }
           }
 
@@ -1158,7 +1158,7 @@ namespace WP7Lib.Lib2D
         {
           a = (paletteB & 0x00ff00ff) * blendValue;
           b = ((paletteB >> 8) & 0x00ff00ff) * blendValue;
-          blendValue = BS_FRAMES - blendValue;
+          blendValue = 256 - blendValue;
 
           while (--colors >= 0)
           {
@@ -1252,8 +1252,8 @@ namespace WP7Lib.Lib2D
     private int _alignY;
 
     private const int WRAP_TEXT_FORMATTING_MASK_PALETTE = 4095;
-    private static readonly int WRAP_TEXT_FORMATTING_FLAG_IS_BOLD = (BS_SKIP_FRAME_RC);
-    private static readonly int WRAP_TEXT_FORMATTING_FLAG_IS_UNDERLINED = (BS_FRAME_COLL_RC);
+    private static readonly int WRAP_TEXT_FORMATTING_FLAG_IS_BOLD = 0x1000;
+    private static readonly int WRAP_TEXT_FORMATTING_FLAG_IS_UNDERLINED = 0x2000;
 
     public static void BCI_DisableCacheParams()
     {
