@@ -6,8 +6,8 @@ using WP7Lib.Lib2D;
 namespace WP7Lib.Tests
 {
     /// <summary>
-    /// Writes a BSprite (version 0x05DF) the way ASprite.Load reads it (interlaced readers of src/Lib2D/ASprite.cs,
-    /// module images of src/WP7Lib/Lib2D/ASprite.cs). Flags pick the short/byte variants; by default there is no
+    /// Writes a BSprite (version 0x05DF) the way ASprite.Load reads it (interlaced readers of src/WP7Lib/Lib2D/ASprite.Loading.cs,
+    /// module images of src/WP7Lib/Lib2D/ASprite.LoadingModuleImages.cs). Flags pick the short/byte variants; by default there is no
     /// image data (the extern image gives the modules' pixels). WithModuleImages adds palettes + pixel data.
     /// </summary>
     public class BSpriteWriter
