@@ -366,53 +366,51 @@ namespace WP7Lib.Cpp
         // -------------------------------------------------------------------------
         public static void Memcpy<T>(Array dst, int dstOffset, int dstTypeSizeInBytes, ref T src, int byteCount)
             {
-            T[] tmp;
-            T[] b = new T[1];
-            b[0] = src;
-            tmp = b;
+            T[] tmp = new T[1];
+            tmp[0] = src;
 
             Buffer.BlockCopy(tmp, 0, dst, dstOffset * dstTypeSizeInBytes, byteCount);
             }
 
         public static void Memcpy<T>(byte[] dst, int index, ref T src, int byteCount)
         {
-            T[] tmpArray; T[] b = new T[1]; b[0] = src; tmpArray = b;
+            T[] tmpArray = new T[1]; tmpArray[0] = src;
             Buffer.BlockCopy(tmpArray, 0, dst, index, byteCount);
         }
 
         public static void Memcpy<T>(sbyte[] dst, int index, ref T src, int byteCount)
         {
-            T[] tmpArray; T[] b = new T[1]; b[0] = src; tmpArray = b;
+            T[] tmpArray = new T[1]; tmpArray[0] = src;
             Buffer.BlockCopy(tmpArray, 0, dst, index, byteCount);
         }
 
         public static void Memcpy<T>(short[] dst, int index, ref T src, int byteCount)
         {
-            T[] tmpArray; T[] b = new T[1]; b[0] = src; tmpArray = b;
+            T[] tmpArray = new T[1]; tmpArray[0] = src;
             Buffer.BlockCopy(tmpArray, 0, dst, index << 1, byteCount);
         }
 
         public static void Memcpy<T>(ushort[] dst, int index, ref T src, int byteCount)
         {
-            T[] tmpArray; T[] b = new T[1]; b[0] = src; tmpArray = b;
+            T[] tmpArray = new T[1]; tmpArray[0] = src;
             Buffer.BlockCopy(tmpArray, 0, dst, index << 1, byteCount);
         }
 
         public static void Memcpy<T>(int[] dst, int index, ref T src, int byteCount)
         {
-            T[] tmpArray; T[] b = new T[1]; b[0] = src; tmpArray = b;
+            T[] tmpArray = new T[1]; tmpArray[0] = src;
             Buffer.BlockCopy(tmpArray, 0, dst, index << 2, byteCount);
         }
 
         public static void Memcpy<T>(uint[] dst, int index, ref T src, int byteCount)
         {
-            T[] tmpArray; T[] b = new T[1]; b[0] = src; tmpArray = b;
+            T[] tmpArray = new T[1]; tmpArray[0] = src;
             Buffer.BlockCopy(tmpArray, 0, dst, index << 2, byteCount);
         }
 
         public static void Memcpy<T>(float[] dst, int index, ref T src, int byteCount)
         {
-            T[] tmpArray; T[] b = new T[1]; b[0] = src; tmpArray = b;
+            T[] tmpArray = new T[1]; tmpArray[0] = src;
             Buffer.BlockCopy(tmpArray, 0, dst, index << 2, byteCount);
         }
         #endregion
