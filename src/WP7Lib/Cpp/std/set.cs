@@ -190,13 +190,13 @@ namespace WP7Lib.Cpp.std
             return 0;
         }
 
-        public iterator find(T p)
+        public iterator find(T key)
         {
             iterator i = begin();
             iterator end = this.end();
             
             for ( ; i != end; i++)
-                if (comparer.Compare(i, p) == 0)
+                if (comparer.Compare(i, key) == 0)
                     break;
 
             return i;
